@@ -171,8 +171,8 @@ public sealed class DocumentLayout
     {
         var columnCount = section.Columns.Count;
         var src0 = new BodySource(this, section, i, null);
-        var columnWidth = src0.Columns()[0].Width;
-        var height0 = Flow.LayoutStatic(Ctx, section.Blocks, columnWidth, null).Height;
+        var columnWidth = src0.Columns()[0].width;
+        var height0 = Flow.LayoutStatic(Ctx, section.Blocks, columnWidth, null).height;
         // Measuring registers note references in StaticNotes; they are dropped so the trial leaves
         // none behind.
         Ctx.StaticNotes.Clear();
@@ -343,7 +343,7 @@ public sealed class DocumentLayout
         // The body starts at the top margin, or lower if the header runs past it: a margin of 72
         // and a header ending at 90 give 90.
         var headerBottom = page.MarginTop;
-        if (Get(section.Headers, hfKey, null) is { Count: > 0 } headerBlocks)
+        if (Py.Get(section.Headers, hfKey, null) is { Count: > 0 } headerBlocks)
         {
             // A bottom of 1e9 keeps the header in one region however tall it is.
             var hsrc = new StaticSource(
@@ -367,11 +367,11 @@ public sealed class DocumentLayout
         }
 
         var footTop = pg.Height - page.MarginBottom;
-        if (Get(section.Footers, hfKey, null) is { Count: > 0 } footerBlocks)
+        if (Py.Get(section.Footers, hfKey, null) is { Count: > 0 } footerBlocks)
         {
             // The footer is measured first so its bottom can sit FooterDistance above the page
             // edge: height 792, distance 36 and a 20pt footer give y = 736.
-            var foothei = Flow.LayoutStatic(Ctx, footerBlocks, page.ContentWidth, marginVars).Height;
+            var foothei = Flow.LayoutStatic(Ctx, footerBlocks, page.ContentWidth, marginVars).height;
             var y = pg.Height - page.FooterDistance - foothei;
             var fsrc = new StaticSource(
                 new Region(
@@ -465,7 +465,7 @@ public sealed class DocumentLayout
         // 30pt remains.
         engine.Y += Math.Max(engine.PendingAfter, 12.0);
         if (engine.Y + 30.0 > engine.Bottom())
-            engine.NextFrame("column", moveFloats: true);
+            engine.NextFrame("column");
 
         engine.Emit(new LineItem(engine.Region.X, engine.Y, engine.Region.X + 144.0, engine.Y, 0.5, "000000"));
         engine.Y += 6.0;
@@ -480,7 +480,7 @@ public sealed class DocumentLayout
             // NoteMark returns CurrentNote, so it must hold this endnote's number while its body
             // flows.
             Ctx.CurrentNote = Ctx.FormatNote("endnote", n);
-            engine.FlowBlocks(Get(doc.Endnotes, noteId, null) ?? new List<Block>());
+            engine.FlowBlocks(Py.Get(doc.Endnotes, noteId, null) ?? new List<Block>());
         }
 
         engine.Finish();
@@ -525,7 +525,7 @@ public sealed class DocumentLayout
         {
             // A separator runs to its section's recorded bottom, or to the body bottom when none
             // was recorded.
-            var bottom = Get(canvas.SectionBottoms, sec, canvas.BodyBottom);
+            var bottom = Py.Get(canvas.SectionBottoms, sec, canvas.BodyBottom);
             canvas.Items.Add(new LineItem(x, y0, x, bottom, 0.5, "000000"));
         }
     }

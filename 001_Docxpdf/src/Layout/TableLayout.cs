@@ -329,7 +329,7 @@ namespace Docxpdf.Layout
                     {
                         var firstCell = table.Rows.Count > 0 && table.Rows[0].Cells.Count > 0 ? table.Rows[0].Cells[0] : null;
                         double? cellL = (firstCell != null && firstCell.Margins.TryGetValue("left", out var cl)) ? (double?)cl : null;
-                        x0 -= cellL.HasValue ? cellL.Value : Get(table.CellMargins, "left", 0.0);
+                        x0 -= cellL.HasValue ? cellL.Value : Py.Get(table.CellMargins, "left", 0.0);
                     }
                     break;
             }

@@ -543,7 +543,7 @@ namespace Docxpdf.Parser
                 return false;
             }
             // The chart text uses the theme's minor font when the font library knows it.
-            FontFace ff = FontRegistry.Library.Find(ctx.Theme.Minor);
+            FontFace ff = FontRegistry.Library.Find(ctx.Theme.Minor, false, false);
             if (ff is not null)
                 vec.Font = ff.Register();
             fl.Kind = "image";

@@ -10,7 +10,6 @@ using static Docxpdf.Util.Py;
 
 namespace Docxpdf.Parser
 {
-    using Props = Dictionary<string, object>;
 
     public sealed class Theme
     {

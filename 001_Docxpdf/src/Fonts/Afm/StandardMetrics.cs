@@ -1,0 +1,5 @@
+namespace Docxpdf.Fonts.Afm;
+
+internal static class StandardMetrics
+{
+}
