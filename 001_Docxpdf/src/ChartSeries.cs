@@ -2,6 +2,9 @@ using System.Collections.Generic;
 
 namespace Docxpdf;
 
+/// <summary>One series of a c:chartSpace chart: its name, category labels, values (null where a
+/// point is missing), scatter X values (null unless every one parses) and srgb colour (null for the
+/// palette).</summary>
 public sealed class ChartSeries
 {
     public string Name { get; }
@@ -13,6 +16,8 @@ public sealed class ChartSeries
     { Name = name; Categories = categories; Values = values; XValues = xValues; Color = color; }
 }
 
+/// <summary>One series of a cx:chartSpace chart: its layoutId, name, category levels (outermost
+/// first, the leaf labels last) and values.</summary>
 public sealed class ChartExSeries
 {
     public string Layout { get; }
