@@ -75,7 +75,7 @@ internal static class FontScan
 
     // ------------------------------------------------------------------
     // Table directory.
-    static SfntDir ReadDir(FileSrc f, long offset)
+    internal static SfntDir ReadDir(FileSrc f, long offset)
     {
         var head = f.Read(offset, 12);
         if (head.Length < 12) throw new InvalidDataException("bad sfnt header");
@@ -240,7 +240,7 @@ internal static class FontScan
         return BeReader.U16(data, 44);
     }
 
-    static List<NameRec> ReadNames(FileSrc f, SfntDir dir)
+    internal static List<NameRec> ReadNames(FileSrc f, SfntDir dir)
     {
         if (!dir.Tables.TryGetValue("name", out var rec)) throw new KeyNotFoundException("name");
         var data = f.Read(rec.Offset, rec.Length);
@@ -292,7 +292,7 @@ internal static class FontScan
         return null;
     }
 
-    static string? PickName(List<NameRec> names, int nameId)
+    internal static string? PickName(List<NameRec> names, int nameId)
     {
         // Preference: Windows Unicode US English, Mac Roman language 0, then the same two
         // platforms in any language. A decode failure propagates, and IndexFile then skips the
