@@ -9,7 +9,7 @@ public interface IFrameSource
     /// <summary>True when the flow never moves to another region (headers, footers, cells).</summary>
     bool Static { get; }
 
-    /// <summary>True for header and footer content, drawn behind the body.</summary>
+    /// <summary>True for header and footer content; its floating objects go on the lowest layer.</summary>
     bool HeaderFooter { get; }
 
     /// <summary>True when the first region carries on below content already on the page.</summary>
