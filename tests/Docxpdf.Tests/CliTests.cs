@@ -4,11 +4,7 @@ using static Docxpdf.Tests.TestDocx;
 
 namespace Docxpdf.Tests;
 
-[CollectionDefinition("Console", DisableParallelization = true)]
-public class ConsoleCollection { }
-
 /// <summary>The command line through its own Main, output and exit code.</summary>
-[Collection("Console")]
 public class CliTests
 {
     static readonly MethodInfo Main = Assembly.Load("docxpdf").GetType("Docxpdf.Cli.Program")!

@@ -2,6 +2,9 @@ using System.IO.Compression;
 using System.Text;
 using UglyToad.PdfPig;
 
+// Tests share the process-wide font library and console, which some of them swap.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Docxpdf.Tests;
 
 /// <summary>Builds small .docx packages in memory and reads PDFs back.</summary>
