@@ -95,6 +95,7 @@ public class LayoutTests
         var pieces = Texts(pages[0]).OrderBy(t => t.Y).ToList();
         Assert.True(pieces.Count > 2);
         Assert.Equal(word, string.Concat(pieces.Select(t => t.Text)));
-        Assert.All(pieces, t => Assert.True(End(t) <= 72 + 50 + 0.05));
+        // 1000 twips less the default cell margins of 5.4 on each side.
+        Assert.All(pieces, t => Assert.True(End(t) <= pieces[0].X + 50 - 10.8 + 0.05));
     }
 }

@@ -109,7 +109,7 @@ internal sealed class LineBreaker
         var line = new Line(atoms.GetRange(s, end - s), first, s);
         first = false;
         i = end;
-        if (i < atoms.Count && i == limit)
+        if (i < atoms.Count && IsBreak(atoms[i]))
         {
             line.EndsWithBreak = true;
             line.BreakKind = atoms[i].Kind;
