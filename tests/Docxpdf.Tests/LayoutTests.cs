@@ -62,6 +62,19 @@ public class LayoutTests
     }
 
     [Fact]
+    public void TrailingLineBreakKeepsALineForTheMarkButAPageBreakDoesNot()
+    {
+        var pages = Lay("<w:p><w:r><w:t>a</w:t><w:br/></w:r></w:p>" + TestDocx.Paras("b") +
+                        "<w:p><w:r><w:t>c</w:t><w:br w:type=\"page\"/></w:r></w:p>" + TestDocx.Paras("d"));
+        var p1 = Texts(pages[0]);
+        double a = p1.Single(t => t.Text == "a").Y, b = p1.Single(t => t.Text == "b").Y,
+            c = p1.Single(t => t.Text == "c").Y;
+        Assert.Equal(2 * (c - b), b - a, 2);
+        Assert.Equal(2, pages.Count);
+        Assert.Equal(a, Texts(pages[1]).Single(t => t.Text == "d").Y, 2);
+    }
+
+    [Fact]
     public void LongParagraphContinuesOnTheNextPage()
     {
         var pages = Lay("<w:p><w:r><w:t>" + Words(1500) + "</w:t></w:r></w:p>");

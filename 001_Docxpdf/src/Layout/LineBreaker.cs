@@ -80,7 +80,7 @@ internal sealed class LineBreaker
         if (i >= atoms.Count)
         {
             if (finished) return null;
-            // An empty paragraph, or the paragraph mark after a break that ended the text,
+            // An empty paragraph, or the paragraph mark after a line break that ended the text,
             // still takes one empty line.
             finished = true;
             var mark = new Line(new List<Atom>(), first, i);
@@ -114,8 +114,9 @@ internal sealed class LineBreaker
             line.EndsWithBreak = true;
             line.BreakKind = atoms[i].Kind;
             i++;
-            // A break that is the last atom leaves the paragraph mark for one more line.
-            finished = false;
+            // A line break that is the last atom leaves the paragraph mark a line of its own; after
+            // a page or column break the mark stays with the break and the paragraph is done.
+            finished = i >= atoms.Count && line.BreakKind != "newline";
             return line;
         }
         finished = i >= atoms.Count;
