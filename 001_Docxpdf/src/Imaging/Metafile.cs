@@ -991,8 +991,8 @@ public sealed class Metafile : Vector
                     Height = I32(o + 12), Escapement = I32(o + 20), Weight = I32(o + 28),
                     Italic = _d[o + 32] != 0, Underline = _d[o + 33] != 0, Strike = _d[o + 34] != 0, Charset = _d[o + 35],
                 };
-                if (o + 44 + 64 > _end) throw new InvalidDataException();
-                var face = Encoding.Unicode.GetString(_d, o + 44, 64);
+                if (o + 40 + 64 > _end) throw new InvalidDataException();
+                var face = Encoding.Unicode.GetString(_d, o + 40, 64);
                 int z = face.IndexOf('\0');
                 f.Face = z >= 0 ? face.Substring(0, z) : face;
                 _objs[I32(o + 8)] = f;
@@ -1206,7 +1206,7 @@ public sealed class Metafile : Vector
                 Done(s, true, true);
                 break;
             }
-            case 0x061D: PatBlt(U32(p), I16(p + 8), I16(p + 6), I16(p + 4), I16(p + 2)); break;   // PATBLT
+            case 0x061D: PatBlt(U32(p), I16(p + 10), I16(p + 8), I16(p + 6), I16(p + 4)); break;   // PATBLT
             case 0x041F:                                                       // SETPIXEL
             {
                 double y = I16(p + 4), x = I16(p + 6);
