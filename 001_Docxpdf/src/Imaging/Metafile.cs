@@ -718,7 +718,10 @@ public sealed class Metafile : Vector
                 (bx, by) = (bx * c - by * sn, bx * sn + by * c);
             }
             double ux = -by, uy = bx;
-            double natural = _c.StringWidth(text, fn, size), width = natural, hs = 1;
+            var runs = Runs(text, fn, f);
+            double natural = 0;
+            foreach (var r in runs) natural += _c.StringWidth(r.Text, r.Font, size);
+            double width = natural, hs = 1;
             if (dx != null && dx.Length > 0)
             {
                 double sum = 0;
@@ -756,8 +759,13 @@ public sealed class Metafile : Vector
             }
             _c.Transform(bx * hs, by * hs, ux, uy, ox, oy);
             _c.SetFillColor(_dc.TextColor);
-            _c.SetFont(fn, size);
-            _c.DrawString(0, 0, text);
+            double at = 0;
+            foreach (var r in runs)
+            {
+                _c.SetFont(r.Font, size);
+                _c.DrawString(at, 0, r.Text);
+                at += _c.StringWidth(r.Text, r.Font, size);
+            }
             if (f.Underline || f.Strike)
             {
                 _c.SetStrokeColor(_dc.TextColor);
@@ -767,6 +775,33 @@ public sealed class Metafile : Vector
                 if (f.Strike) _c.Line(0, size * 0.3, natural, size * 0.3);
             }
             _c.RestoreState();
+        }
+
+        /// <summary>
+        /// Splits text into runs by font: characters the face lacks go to the library's fallback
+        /// face for them. Standard fonts are left whole, as DrawString splits those itself.
+        /// </summary>
+        List<(string Font, string Text)> Runs(string text, string fn, Font f)
+        {
+            var runs = new List<(string Font, string Text)>();
+            FontFace face = FontRegistry.FaceOf(fn);
+            if (face == null) { runs.Add((fn, text)); return runs; }
+            var sb = new StringBuilder();
+            string cur = fn;
+            foreach (int cp in Py.CodePoints(text))
+            {
+                string ch = cp >= 0xD800 && cp <= 0xDFFF ? ((char)cp).ToString() : char.ConvertFromUtf32(cp), use = fn;
+                if (cp > 32 && !FontRegistry.HasGlyph(fn, cp))
+                {
+                    try { use = FontRegistry.Library.FallbackFor(ch, face.Bold, face.Italic, face)?.Register() ?? fn; }
+                    catch (FontLoadException) { use = fn; }
+                }
+                if (use != cur && sb.Length > 0) { runs.Add((cur, sb.ToString())); sb.Clear(); }
+                cur = use;
+                sb.Append(ch);
+            }
+            if (sb.Length > 0) runs.Add((cur, sb.ToString()));
+            return runs;
         }
 
         /// <summary>ANSI text bytes decoded with the font's character set; symbol fonts keep byte values.</summary>
