@@ -212,7 +212,7 @@ public class ConverterTests
         "<pic:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"914400\" cy=\"914400\"/></a:xfrm><a:prstGeom prst=\"rect\"/></pic:spPr></pic:pic>");
 
     [Fact]
-    public void PicturesChartsAndEquations()
+    public void PicturesMetafilesChartsAndEquations()
     {
         string chart = "<c:chartSpace xmlns:c=\"http://schemas.openxmlformats.org/drawingml/2006/chart\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><c:chart>" +
             "<c:title><c:tx><c:rich><a:p><a:r><a:t>Sales</a:t></a:r></a:p></c:rich></c:tx></c:title><c:plotArea><c:barChart><c:barDir val=\"col\"/><c:grouping val=\"clustered\"/>" +
@@ -220,14 +220,16 @@ public class ConverterTests
             "<c:val><c:numLit><c:ptCount val=\"2\"/><c:pt idx=\"0\"><c:v>10</c:v></c:pt><c:pt idx=\"1\"><c:v>35</c:v></c:pt></c:numLit></c:val></c:ser></c:barChart></c:plotArea>" +
             "<c:legend><c:legendPos val=\"b\"/></c:legend></c:chart></c:chartSpace>";
         string math = "<w:p><m:oMath><m:f><m:num><m:r><m:t>a</m:t></m:r></m:num><m:den><m:r><m:t>b</m:t></m:r></m:den></m:f><m:r><m:t>+x</m:t></m:r></m:oMath></w:p>";
-        string body = Picture("img") + Picture("img") + Picture("bad") +
+        byte[] emf = MetafileTests.Emf(MetafileTests.R(82, 1, MetafileTests.LogFontW(-10, "Arial")), MetafileTests.R(37, 1),
+            MetafileTests.R(84, 0, 0, 0, 0, 1, 0, 0, 10, 20, 7, 76, 0, 0, 0, 0, 0, 0, "Vectors"));
+        string body = Picture("img") + Picture("img") + Picture("bad") + Picture("emf") +
             Graphic("http://schemas.openxmlformats.org/drawingml/2006/chart", "<c:chart r:id=\"ch\"/>", 3657600, 2743200) + math;
         var parts = new Dictionary<string, object>
         {
             ["word/media/a.png"] = Png(4, 3, 255, 0, 0), ["word/media/b.png"] = new byte[] { 137, 80, 78, 71, 1, 2, 3 },
-            ["word/charts/chart1.xml"] = chart,
+            ["word/charts/chart1.xml"] = chart, ["word/media/c.emf"] = emf,
         };
-        string rels = Rel("img", "image", "media/a.png") + Rel("bad", "image", "media/b.png") + Rel("ch", "chart", "charts/chart1.xml");
+        string rels = Rel("img", "image", "media/a.png") + Rel("emf", "image", "media/c.emf") + Rel("bad", "image", "media/b.png") + Rel("ch", "chart", "charts/chart1.xml");
         using var pdf = Open(Docx(body, parts, rels), out var r);
         var page = pdf.GetPage(1);
         var images = page.GetImages().ToList();
@@ -237,6 +239,7 @@ public class ConverterTests
         Assert.Contains("Some images could not be read and were left out.", r.Warnings);
         string text = string.Join(" ", page.GetWords().Select(w => w.Text));
         Assert.Contains("Sales", text);
+        Assert.Contains("Vectors", text);
         Assert.Contains("North", text);
         Assert.Contains("Q2", text);
         var letters = page.Letters.Select(l => l.Value).ToList();

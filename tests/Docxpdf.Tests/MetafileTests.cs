@@ -13,7 +13,7 @@ namespace Docxpdf.Tests;
 public class MetafileTests
 {
     /// <summary>A record: ints are 32-bit, shorts 16-bit, strings UTF-16, byte arrays raw; padded to a multiple of 4.</summary>
-    static byte[] R(int type, params object[] parts)
+    internal static byte[] R(int type, params object[] parts)
     {
         var b = new MemoryStream();
         foreach (var p in parts)
@@ -31,7 +31,7 @@ public class MetafileTests
     /// An EMF whose frame is 100 x 50 mm on a device of one pixel per millimetre, so MM_TEXT
     /// units are millimetres; drawn into a 200 x 100 pt box each unit is 2 pt.
     /// </summary>
-    static byte[] Emf(params byte[][] records)
+    internal static byte[] Emf(params byte[][] records)
     {
         var eof = R(14, 0, 16, 20);
         int total = 88 + records.Sum(r => r.Length) + eof.Length;
@@ -66,7 +66,7 @@ public class MetafileTests
         return o.ToArray();
     }
 
-    static byte[] LogFontW(int height, string face)
+    internal static byte[] LogFontW(int height, string face)
         => BitConverter.GetBytes(height).Concat(new byte[12]).Concat(BitConverter.GetBytes(400)).Concat(new byte[8])
             .Concat(Encoding.Unicode.GetBytes(face.PadRight(32, '\0'))).ToArray();
 
