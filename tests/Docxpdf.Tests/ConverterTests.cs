@@ -226,7 +226,7 @@ public class ConverterTests
             Graphic("http://schemas.openxmlformats.org/drawingml/2006/chart", "<c:chart r:id=\"ch\"/>", 3657600, 2743200) + math;
         var parts = new Dictionary<string, object>
         {
-            ["word/media/a.png"] = Png(4, 3, 255, 0, 0), ["word/media/b.png"] = new byte[] { 137, 80, 78, 71, 1, 2, 3 },
+            ["word/media/a.png"] = ImagesTests.Png(4, 3, 8, 0, new byte[15]), ["word/media/b.png"] = new byte[] { 137, 80, 78, 71, 1, 2, 3 },
             ["word/charts/chart1.xml"] = chart, ["word/media/c.emf"] = emf,
         };
         string rels = Rel("img", "image", "media/a.png") + Rel("emf", "image", "media/c.emf") + Rel("bad", "image", "media/b.png") + Rel("ch", "chart", "charts/chart1.xml");

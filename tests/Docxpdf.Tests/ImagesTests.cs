@@ -31,7 +31,7 @@ public class ImagesTests
     }
 
     /// <summary>A PNG whose image data is the given filtered rows (each with its filter byte).</summary>
-    static byte[] Png(int w, int h, int depth, int type, byte[] rows, int interlace = 0, byte[] plte = null, byte[] trns = null)
+    internal static byte[] Png(int w, int h, int depth, int type, byte[] rows, int interlace = 0, byte[] plte = null, byte[] trns = null)
     {
         var o = new MemoryStream();
         o.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });

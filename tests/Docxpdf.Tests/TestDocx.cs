@@ -62,34 +62,6 @@ internal static class TestDocx
     /// <summary>Wraps XML in a part with the usual namespace declarations (root element given).</summary>
     public static string Part(string root, string inner) => $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:{root} {NsDecl}>{inner}</w:{root}>";
 
-    /// <summary>An 8-bit RGB PNG of one colour.</summary>
-    public static byte[] Png(int w, int h, byte r, byte g, byte b)
-    {
-        var raw = new MemoryStream();
-        using (var z = new ZLibStream(raw, CompressionLevel.Optimal, true))
-            for (int y = 0; y < h; y++)
-            {
-                z.WriteByte(0);
-                for (int x = 0; x < w; x++) { z.WriteByte(r); z.WriteByte(g); z.WriteByte(b); }
-            }
-        var png = new MemoryStream();
-        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
-        void Chunk(string type, byte[] data)
-        {
-            byte[] t = Encoding.ASCII.GetBytes(type);
-            png.Write(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(data.Length)));
-            png.Write(t); png.Write(data);
-            uint crc = System.IO.Hashing.Crc32.HashToUInt32(t.Concat(data).ToArray());
-            png.Write(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(crc)));
-        }
-        byte[] ihdr = new byte[13];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr, w);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4), h);
-        ihdr[8] = 8; ihdr[9] = 2;
-        Chunk("IHDR", ihdr); Chunk("IDAT", raw.ToArray()); Chunk("IEND", Array.Empty<byte>());
-        return png.ToArray();
-    }
-
     /// <summary>The text of each page of a PDF.</summary>
     public static List<string> PageTexts(byte[] pdf)
     {
