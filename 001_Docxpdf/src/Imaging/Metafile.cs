@@ -836,8 +836,7 @@ public sealed class Metafile : Vector
         {
             if (!_mf._bitmaps.TryGetValue(key, out var img))
             {
-                byte[] png = Dib.ToPng(_d, bmi, bmiEnd, bits, bitsEnd, usage, src, alpha);
-                img = png == null ? null : RasterImage.Load(png);
+                img = Dib.ToImage(_d, bmi, bmiEnd, bits, bitsEnd, usage, src, alpha);
                 _mf._bitmaps[key] = img;
             }
             if (img == null) return;
@@ -1352,7 +1351,7 @@ public sealed class Metafile : Vector
 
     // ---------------------------------------------------------------- DIB decoding
 
-    /// <summary>Device-independent bitmaps (BITMAPINFO + bits) turned into in-memory PNG files.</summary>
+    /// <summary>Device-independent bitmaps (BITMAPINFO + bits) turned into RasterImages.</summary>
     static class Dib
     {
         sealed class Pixels
@@ -1379,7 +1378,7 @@ public sealed class Metafile : Vector
             catch (InvalidDataException) { return null; }
         }
 
-        public static byte[] ToPng(byte[] d, int bmi, int bmiEnd, int bits, int bitsEnd, int usage,
+        public static RasterImage ToImage(byte[] d, int bmi, int bmiEnd, int bits, int bitsEnd, int usage,
             (int X, int Y, int W, int H)? src, bool alpha)
         {
             Pixels px;
@@ -1387,14 +1386,14 @@ public sealed class Metafile : Vector
             catch (InvalidDataException) { return null; }
             catch (IndexOutOfRangeException) { return null; }
             if (px == null) return null;
-            if (px.Raw != null) return px.Raw;
+            if (px.Raw != null) return RasterImage.Load(px.Raw);
             if (src is { } s && !(s.X == 0 && s.Y == 0 && s.W == px.W && s.H == px.H))
             {
                 int x0 = Math.Max(0, Math.Min(s.X, s.X + s.W)), y0 = Math.Max(0, Math.Min(s.Y, s.Y + s.H));
                 int x1 = Math.Min(px.W, Math.Max(s.X, s.X + s.W)), y1 = Math.Min(px.H, Math.Max(s.Y, s.Y + s.H));
                 if (x1 > x0 && y1 > y0) px = Sub(px, x0, y0, x1 - x0, y1 - y0);
             }
-            return Png(px);
+            return RasterImage.FromPixels(new Decoded { Width = px.W, Height = px.H, Kind = ColorKind.Rgb, Pixels = px.Rgb, Alpha = px.A });
         }
 
         /// <summary>The average colour of a pattern bitmap, standing in for the pattern.</summary>
@@ -1578,61 +1577,6 @@ public sealed class Metafile : Vector
                 }
             }
             return idx;
-        }
-
-        static readonly uint[] CrcTable = MakeCrc();
-
-        static uint[] MakeCrc()
-        {
-            var t = new uint[256];
-            for (uint n = 0; n < 256; n++)
-            {
-                uint c = n;
-                for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
-                t[n] = c;
-            }
-            return t;
-        }
-
-        static void Chunk(MemoryStream o, string type, byte[] data)
-        {
-            void Be(uint v) { o.WriteByte((byte)(v >> 24)); o.WriteByte((byte)(v >> 16)); o.WriteByte((byte)(v >> 8)); o.WriteByte((byte)v); }
-            Be((uint)data.Length);
-            byte[] t = Encoding.ASCII.GetBytes(type);
-            o.Write(t, 0, 4);
-            o.Write(data, 0, data.Length);
-            uint c = 0xFFFFFFFF;
-            foreach (byte b in t) c = CrcTable[(c ^ b) & 0xFF] ^ (c >> 8);
-            foreach (byte b in data) c = CrcTable[(c ^ b) & 0xFF] ^ (c >> 8);
-            Be(c ^ 0xFFFFFFFF);
-        }
-
-        /// <summary>An 8-bit RGB or RGBA PNG with no row filters.</summary>
-        static byte[] Png(Pixels p)
-        {
-            int ch = p.A != null ? 4 : 3;
-            var raw = new byte[(p.W * ch + 1) * p.H];
-            int o = 0;
-            for (int y = 0; y < p.H; y++)
-            {
-                raw[o++] = 0;
-                for (int x = 0; x < p.W; x++)
-                {
-                    int i = y * p.W + x;
-                    raw[o++] = p.Rgb[i * 3]; raw[o++] = p.Rgb[i * 3 + 1]; raw[o++] = p.Rgb[i * 3 + 2];
-                    if (ch == 4) raw[o++] = p.A[i];
-                }
-            }
-            var ms = new MemoryStream();
-            ms.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A }, 0, 8);
-            var ihdr = new byte[13];
-            ihdr[0] = (byte)(p.W >> 24); ihdr[1] = (byte)(p.W >> 16); ihdr[2] = (byte)(p.W >> 8); ihdr[3] = (byte)p.W;
-            ihdr[4] = (byte)(p.H >> 24); ihdr[5] = (byte)(p.H >> 16); ihdr[6] = (byte)(p.H >> 8); ihdr[7] = (byte)p.H;
-            ihdr[8] = 8; ihdr[9] = (byte)(ch == 4 ? 6 : 2);
-            Chunk(ms, "IHDR", ihdr);
-            Chunk(ms, "IDAT", Zlib.Compress(raw));
-            Chunk(ms, "IEND", Array.Empty<byte>());
-            return ms.ToArray();
         }
     }
 }

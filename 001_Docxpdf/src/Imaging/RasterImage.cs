@@ -37,9 +37,7 @@ namespace Docxpdf.Imaging
                     pdf = FromDecoded(TiffCodec.Decode(data));
                 else
                     return null;
-                if (pdf == null) return null;
-                var key = Convert.ToHexString(SHA256.HashData(data));
-                return new RasterImage { PixelWidth = pdf.Width, PixelHeight = pdf.Height, Source = new ImageSource(key, pdf) };
+                return Make(Convert.ToHexString(SHA256.HashData(data)), pdf);
             }
             catch
             {
@@ -47,6 +45,21 @@ namespace Docxpdf.Imaging
                 return null;
             }
         }
+
+        /// <summary>A picture from pixels already decoded (a metafile's bitmap), keyed by its size and
+        /// samples; null when there are too few pixels.</summary>
+        internal static RasterImage FromPixels(Decoded d)
+        {
+            var pdf = FromDecoded(d);
+            if (pdf == null) return null;
+            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            hash.AppendData(d.Pixels);
+            if (d.Alpha != null) hash.AppendData(d.Alpha);
+            return Make(d.Width + "x" + d.Height + ":" + Convert.ToHexString(hash.GetHashAndReset()), pdf);
+        }
+
+        private static RasterImage Make(string key, PdfImageData pdf)
+            => pdf == null ? null : new RasterImage { PixelWidth = pdf.Width, PixelHeight = pdf.Height, Source = new ImageSource(key, pdf) };
 
         /// <summary>A copy with the crop fractions replaced, sharing this picture's source.</summary>
         public RasterImage WithCrop(double l, double t, double r, double b) => new RasterImage
