@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Docxpdf.Fonts.Afm;
+using Docxpdf.Util;
 
 namespace Docxpdf.Fonts;
 
@@ -56,23 +57,14 @@ public sealed class StandardFont
         return (0, (byte)'?');
     }
 
-    /// <summary>Next code point of <paramref name="text"/> at <paramref name="i"/>, advancing past a surrogate pair.</summary>
-    static int NextCodePoint(string text, ref int i)
-    {
-        int cp = text[i];
-        if (char.IsHighSurrogate(text[i]) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1]))
-            cp = char.ConvertToUtf32(text[i], text[++i]);
-        return cp;
-    }
-
     /// <summary>Width in points; each character is measured in the font Runs draws it with.</summary>
     public double StringWidth(string text, double size)
     {
         if (string.IsNullOrEmpty(text)) return 0;
         int units = 0;
-        for (int i = 0; i < text.Length; i++)
+        foreach (int cp in Py.CodePoints(text))
         {
-            var (which, code) = Encode(NextCodePoint(text, ref i));
+            var (which, code) = Encode(cp);
             var table = which == 0 ? _widths : which == 1 ? StandardMetrics.Symbol : StandardMetrics.ZapfDingbats;
             units += table[code - StandardMetrics.FirstCode];
         }
@@ -95,9 +87,9 @@ public sealed class StandardFont
         if (string.IsNullOrEmpty(text)) yield break;
         var buf = new List<byte>();
         int cur = -1;
-        for (int i = 0; i < text.Length; i++)
+        foreach (int cp in Py.CodePoints(text))
         {
-            var (which, code) = Encode(NextCodePoint(text, ref i));
+            var (which, code) = Encode(cp);
             if (which != cur && buf.Count > 0)
             {
                 yield return (cur, buf.ToArray());

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Docxpdf.Util;
 
 namespace Docxpdf.Fonts;
 
@@ -246,14 +247,8 @@ public sealed class TtfData
     {
         if (string.IsNullOrEmpty(text)) return 0;
         double w = 0;
-        for (int i = 0; i < text.Length; i++)
-        {
-            int cp = text[i];
-            if (char.IsHighSurrogate(text[i]) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1]))
-                cp = char.ConvertToUtf32(text[i], text[++i]);
-            if (cp == 0xA0) cp = ' ';
-            w += CharWidth(cp);
-        }
+        foreach (int cp in Py.CodePoints(text))
+            w += CharWidth(cp == 0xA0 ? ' ' : cp);
         return w * size / 1000.0;
     }
 
