@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Docxpdf.Layout;
 
 namespace Docxpdf
 {
@@ -35,11 +36,8 @@ namespace Docxpdf
             }
         }
 
-        /// <summary>Python's str.isspace(): bidi class WS, B or S, or category Zs.</summary>
-        public static bool IsPySpace(int cp)
-            => (cp >= 0x09 && cp <= 0x0D) || (cp >= 0x1C && cp <= 0x20) || cp == 0x85 || cp == 0xA0
-               || cp == 0x1680 || (cp >= 0x2000 && cp <= 0x200A) || cp == 0x2028 || cp == 0x2029
-               || cp == 0x202F || cp == 0x205F || cp == 0x3000;
+        /// <summary>Python's str.isspace() for a code point; every such character is in the BMP.</summary>
+        public static bool IsPySpace(int cp) => cp >= 0 && cp <= 0xFFFF && PyText.IsPySpace((char)cp);
 
         static readonly int[] Starts =
         {
