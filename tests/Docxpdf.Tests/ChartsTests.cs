@@ -1,6 +1,5 @@
 using System.Text;
 using Docxpdf;
-using Docxpdf.Pdf;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using Xunit;
@@ -25,15 +24,7 @@ public class ChartsTests
 
     /// <summary>Draws the chart over a 400 x 300 page and returns the PDF.</summary>
     static byte[] Render(ChartVector chart)
-    {
-        var ms = new MemoryStream();
-        var c = new PdfCanvas(ms);
-        c.SetPageSize(400, 300);
-        chart.Draw(c, 0, 0, 400, 300);
-        c.ShowPage();
-        c.Save();
-        return ms.ToArray();
-    }
+        => TestDocx.Pdf(c => { c.SetPageSize(400, 300); chart.Draw(c, 0, 0, 400, 300); c.ShowPage(); });
 
     static List<Word> Words(byte[] pdf)
     {

@@ -1,6 +1,5 @@
 using System.Text;
 using Docxpdf.Fonts;
-using Docxpdf.Pdf;
 using UglyToad.PdfPig;
 using Xunit;
 
@@ -15,16 +14,7 @@ public class FontsTests
 
     /// <summary>One page with one line of text in the given registered font.</summary>
     static byte[] DrawLine(string font, string text)
-    {
-        var ms = new MemoryStream();
-        var c = new PdfCanvas(ms);
-        c.SetPageSize(300, 100);
-        c.SetFont(font, 12);
-        c.DrawString(10, 50, text);
-        c.ShowPage();
-        c.Save();
-        return ms.ToArray();
-    }
+        => TestDocx.Pdf(c => { c.SetPageSize(300, 100); c.SetFont(font, 12); c.DrawString(10, 50, text); c.ShowPage(); });
 
     [Fact]
     public void InstalledFaceMeasuresWithItsAdvanceWidths()

@@ -69,13 +69,7 @@ public class ImagesTests
 
     /// <summary>Draws each picture on one page and returns the PDF.</summary>
     static byte[] Draw(params RasterImage[] images)
-    {
-        var ms = new MemoryStream();
-        var c = new PdfCanvas(ms);
-        for (int i = 0; i < images.Length; i++) c.DrawImage(images[i], 10 + 60 * i, 10, 50, 50);
-        c.Save();
-        return ms.ToArray();
-    }
+        => TestDocx.Pdf(c => { for (int i = 0; i < images.Length; i++) c.DrawImage(images[i], 10 + 60 * i, 10, 50, 50); });
 
     static RasterImage Prepare(byte[] data, Dictionary<string, double> crop = null)
         => Assert.IsType<RasterImage>(DrawingReader.PrepareImage(data, crop, (k, m) => Assert.Fail(k)));

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Docxpdf.Imaging;
 using Docxpdf.Parser;
-using Docxpdf.Pdf;
 using UglyToad.PdfPig;
 using Xunit;
 
@@ -75,13 +74,7 @@ public class MetafileTests
 
     /// <summary>Plays the picture into the box (100, 200, 200 x 100) of a page and returns the PDF.</summary>
     static byte[] Draw(Metafile m)
-    {
-        var ms = new MemoryStream();
-        var c = new PdfCanvas(ms);
-        m.Draw(c, 100, 200, 200, 100);
-        c.Save();
-        return ms.ToArray();
-    }
+        => TestDocx.Pdf(c => m.Draw(c, 100, 200, 200, 100));
 
     /// <summary>All flate streams of the PDF inflated, which includes the page content.</summary>
     static string Content(byte[] pdf)

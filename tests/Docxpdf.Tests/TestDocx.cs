@@ -62,6 +62,16 @@ internal static class TestDocx
     /// <summary>Wraps XML in a part with the usual namespace declarations (root element given).</summary>
     public static string Part(string root, string inner) => $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:{root} {NsDecl}>{inner}</w:{root}>";
 
+    /// <summary>A PDF of what <paramref name="draw"/> puts on a PdfCanvas.</summary>
+    public static byte[] Pdf(Action<Docxpdf.Pdf.PdfCanvas> draw)
+    {
+        var ms = new MemoryStream();
+        var c = new Docxpdf.Pdf.PdfCanvas(ms);
+        draw(c);
+        c.Save();
+        return ms.ToArray();
+    }
+
     /// <summary>The text of each page of a PDF.</summary>
     public static List<string> PageTexts(byte[] pdf)
     {
