@@ -527,23 +527,15 @@ public sealed class Metafile : Vector
         /// <summary>
         /// Bezier segments of an elliptical arc from parameter a0 sweeping da radians; sgn is the
         /// y sign of the parameter (see ArcSign). join draws a line to the start instead of moving.
+        /// Geom.BezierArc puts angle u at (cx + rx cos u, cy + ry sin u), so the parameter t is
+        /// the angle sgn * t.
         /// </summary>
         void ArcSegs(Shape s, double cx, double cy, double rx, double ry, double a0, double da, double sgn, bool join)
         {
-            int n = Math.Max(1, (int)Math.Ceiling(Math.Abs(da) / (Math.PI / 2) - 1e-9));
-            double step = da / n, k = 4.0 / 3.0 * Math.Tan(step / 4);
-            (double, double) P(double t) => (cx + rx * Math.Cos(t), cy + sgn * ry * Math.Sin(t));
-            var p0 = P(a0);
-            if (join) s.LineTo(T(p0.Item1, p0.Item2)); else s.MoveTo(T(p0.Item1, p0.Item2));
-            for (int i = 0; i < n; i++)
-            {
-                double t0 = a0 + i * step, t1 = t0 + step;
-                var (x0, y0) = P(t0);
-                var (x1, y1) = P(t1);
-                double d0x = -rx * Math.Sin(t0), d0y = sgn * ry * Math.Cos(t0);
-                double d1x = -rx * Math.Sin(t1), d1y = sgn * ry * Math.Cos(t1);
-                s.CurveTo(T(x0 + k * d0x, y0 + k * d0y), T(x1 - k * d1x, y1 - k * d1y), T(x1, y1));
-            }
+            var curves = Geom.BezierArc(cx - rx, cy - ry, cx + rx, cy + ry, sgn * a0 * 180 / Math.PI, sgn * da * 180 / Math.PI);
+            var p0 = T(cx + rx * Math.Cos(a0), cy + sgn * ry * Math.Sin(a0));
+            if (join) s.LineTo(p0); else s.MoveTo(p0);
+            foreach (var c in curves) s.CurveTo(T(c[2], c[3]), T(c[4], c[5]), T(c[6], c[7]));
         }
 
         void Ellipse(double l, double t, double r, double b)
