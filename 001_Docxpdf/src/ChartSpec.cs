@@ -64,10 +64,11 @@ public sealed class ChartSpec : ChartVector {
         }
         if (!string.IsNullOrEmpty(Legend) && lnames.Count > 0) {
             var colors = LegendColors();
-            if (Legend == "b") {
+            if (Legend == "b" || Legend == "t") {
                 var ws = lnames.Select(n => StringWidth(n, Font, 7) + 16).ToList();
-                // Each bottom entry takes its text width plus 16 for the swatch and gap. The row
-                // is centred but never starts left of 4.
+                // A top legend is drawn along the bottom too, in the room left under the plot.
+                // Each entry takes its text width plus 16 for the swatch and gap. The row is
+                // centred but never starts left of 4.
                 double lx = Math.Max(4, (w - PyF.Sum(ws)) / 2);
                 for (int i = 0; i < Math.Min(colors.Count, lnames.Count); i++) {
                     c.Rect(lx, 11, 5, 5, colors[i], null, 1, null, 0, 0);
@@ -315,6 +316,9 @@ public sealed class ChartSpec : ChartVector {
         cA.categoryNames = cats;
         AxisFonts(cA, vA);
         ValueRange(vA, data);
+        // Stacked lines plot each series on top of the ones before it: the running totals.
+        if (Grouping == "stacked" || Grouping == "percentStacked")
+            for (int i = 1; i < data.Count; i++) for (int k = 0; k < data[i].Count; k++) data[i][k] += data[i - 1][k];
         var cols = Series.Select((s, i) => ColorOf(i, s)).ToList();
         vA.SetPosition(x, y, h);
         vA.Configure(Dims(data));

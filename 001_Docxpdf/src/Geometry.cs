@@ -117,7 +117,8 @@ namespace Docxpdf
                     return _poly(new[] { P(box.w / 2, 0), P(box.w, box.h * 0.38), P(box.w * 0.81, box.h),
                         P(box.w * 0.19, box.h), P(0, box.h * 0.38) });
             }
-            if (name == "homePlate")
+            // A pentagon flagged _homeplate is drawn as a home plate.
+            if (name == "homePlate" || name == "pentagon")
             {
                 double x = pinn * pz("adj", 50000);
                 return _poly(new[] { P(0, 0), P(box.w - x, 0), P(box.w, box.h / 2), P(box.w - x, box.h), P(0, box.h) });

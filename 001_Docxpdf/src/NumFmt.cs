@@ -131,6 +131,28 @@ namespace Docxpdf
             return S(n);
         }
 
+        // Spelled-out English ordinal below one thousand: the last word of the cardinal takes its
+        // ordinal form, so 21 gives "twenty-first" and 100 gives "one hundredth".
+        public static string OrdinalText(int n)
+        {
+            if (n >= 1000) return OrdinalSuffix(n);
+            string c = CardinalText(n);
+            int i = System.Math.Max(c.LastIndexOf(' '), c.LastIndexOf('-')) + 1;
+            string w = c.Substring(i);
+            switch (w)
+            {
+                case "one": w = "first"; break;
+                case "two": w = "second"; break;
+                case "three": w = "third"; break;
+                case "five": w = "fifth"; break;
+                case "eight": w = "eighth"; break;
+                case "nine": w = "ninth"; break;
+                case "twelve": w = "twelfth"; break;
+                default: w = w.EndsWith("y", System.StringComparison.Ordinal) ? w.Substring(0, w.Length - 1) + "ieth" : w + "th"; break;
+            }
+            return c.Substring(0, i) + w;
+        }
+
         // Number with its English ordinal suffix.
         public static string OrdinalSuffix(int n)
         {
@@ -355,7 +377,7 @@ namespace Docxpdf
                 case "ordinal":
                     return OrdinalSuffix(n);
                 case "ordinalText":
-                    return OrdinalSuffix(n);
+                    return Capitalize(OrdinalText(n));
                 case "cardinalText":
                     return Capitalize(CardinalText(n));
                 case "chicago":
@@ -423,7 +445,7 @@ namespace Docxpdf
                     return (0 < n && n <= 20) ? ((char)(0x2474 + n - 1)).ToString() : "(" + S(n) + ")";
                 case "ideographEnclosedCircle":
                     // Only 1 to 10 have an enclosed form.
-                    return (0 < n && n <= 10) ? ((char)(0x3220 + n - 1)).ToString() : S(n);
+                    return (0 < n && n <= 10) ? ((char)(0x3280 + n - 1)).ToString() : S(n);
                 case "decimalFullWidth":
                 case "decimalFullWidth2":
                     {

@@ -55,6 +55,22 @@ public class ChartsTests
     }
 
     [Fact]
+    public void StackedLinesAddUpAndATopLegendStaysInTheChart()
+    {
+        string Ser(string name, double a, double b) =>
+            $"<c:ser><c:tx><c:strRef><c:strCache><c:ptCount val=\"1\"/><c:pt idx=\"0\"><c:v>{name}</c:v></c:pt></c:strCache></c:strRef></c:tx>" +
+            Nums("val", a, b) + "</c:ser>";
+        var chart = Assert.IsType<ChartSpec>(Charts.ParseChart(ChartPart(
+            "<c:lineChart><c:grouping val=\"stacked\"/>" + Ser("Low", 10, 20) + Ser("High", 5, 5) + "</c:lineChart>", "<c:legend/>")));
+        chart.Legend = "t";
+        var prims = chart.Primitives(400, 300);
+        var lines = prims.Where(p => p.Kind == "polyline" && p.StrokeWidth == 1.75).ToList();
+        // The second series rides on the first: 15 and 25 lie above 10 and 20.
+        Assert.True(lines[1].Points[1] > lines[0].Points[1] && lines[1].Points[3] > lines[0].Points[3]);
+        Assert.All(prims.Where(p => p.Kind == "string" && (p.Text == "Low" || p.Text == "High")), p => Assert.InRange(p.X, 0, 360));
+    }
+
+    [Fact]
     public void ScatterAxesFollowTheDataAndTheXAxisJoinsTheBottom()
     {
         var chart = Charts.ParseChart(ChartPart(

@@ -222,7 +222,13 @@ public class ConverterTests
         string math = "<w:p><m:oMath><m:f><m:num><m:r><m:t>a</m:t></m:r></m:num><m:den><m:r><m:t>b</m:t></m:r></m:den></m:f><m:r><m:t>+x</m:t></m:r></m:oMath></w:p>";
         byte[] emf = MetafileTests.Emf(MetafileTests.R(82, 1, MetafileTests.LogFontW(-10, "Arial")), MetafileTests.R(37, 1),
             MetafileTests.R(84, 0, 0, 0, 0, 1, 0, 0, 10, 20, 7, 76, 0, 0, 0, 0, 0, 0, "Vectors"));
-        string body = Picture("img") + Picture("img") + Picture("bad") + Picture("emf") +
+        // The same chart again inside a drawing group, as a graphicFrame with its own xfrm.
+        string group = Graphic("http://schemas.microsoft.com/office/word/2010/wordprocessingGroup",
+            "<wpg:wgp xmlns:wpg=\"http://schemas.microsoft.com/office/word/2010/wordprocessingGroup\"><wpg:grpSpPr/><wpg:graphicFrame>" +
+            "<wpg:cNvPr id=\"2\" name=\"c\"/><wpg:cNvFrPr/><wpg:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"914400\" cy=\"685800\"/></wpg:xfrm>" +
+            "<a:graphic><a:graphicData uri=\"http://schemas.openxmlformats.org/drawingml/2006/chart\"><c:chart r:id=\"ch\"/></a:graphicData></a:graphic>" +
+            "</wpg:graphicFrame></wpg:wgp>", 914400, 685800);
+        string body = group + Picture("img") + Picture("img") + Picture("bad") + Picture("emf") +
             Graphic("http://schemas.openxmlformats.org/drawingml/2006/chart", "<c:chart r:id=\"ch\"/>", 3657600, 2743200) + math;
         var parts = new Dictionary<string, object>
         {
@@ -245,6 +251,7 @@ public class ConverterTests
         var letters = page.Letters.Select(l => l.Value).ToList();
         int a = letters.LastIndexOf("a"), b = letters.LastIndexOf("b");
         Assert.True(page.Letters[a].GlyphRectangle.Bottom > page.Letters[b].GlyphRectangle.Top, "numerator above denominator");
+        Assert.Equal(2, System.Text.RegularExpressions.Regex.Count(AllText(pdf), "Sales"));
     }
 
     [Fact]
@@ -277,6 +284,21 @@ public class ConverterTests
         string text = PageTexts(DocxConverter.Convert(broken))[0];
         Assert.Contains("Broken", text);
         Assert.Contains("tail", text);
+
+        // A DOCTYPE declares w:jc's w:val a token after an attribute with a plain default, so its
+        // blanks are trimmed and the paragraph is centred.
+        byte[] declared = Docx("", new()
+        {
+            ["word/document.xml"] = $"<?xml version=\"1.0\"?><!DOCTYPE w:document [<!ATTLIST w:jc w:x CDATA \"d\" w:val NMTOKEN #IMPLIED>]>" +
+                $"<w:document xmlns:w=\"{W}\"><w:body><w:p><w:pPr><w:jc w:val=\"  center \"/></w:pPr><w:r><w:t>Mid</w:t></w:r></w:p></w:body></w:document>",
+        });
+        using var pdf = PdfDocument.Open(DocxConverter.Convert(declared));
+        var mid = pdf.GetPage(1).GetWords().Single().BoundingBox;
+        Assert.Equal(306, (mid.Left + mid.Right) / 2, 0);
+
+        var drawing = Docxpdf.Parser.Xml.ParseXml(Encoding.UTF8.GetBytes(
+            "<dsp:drawing xmlns:dsp=\"http://schemas.microsoft.com/office/drawing/2008/diagram\"><dsp:spTree/></dsp:drawing>"));
+        Assert.NotNull(Docxpdf.Parser.Xml.Find(drawing, "dsp:spTree"));
     }
 
     [Fact]

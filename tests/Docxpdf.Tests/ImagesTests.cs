@@ -148,23 +148,35 @@ public class ImagesTests
     }
 
     [Fact]
-    public void UncompressedRgbTiffIsDecoded()
+    public void TiffStripsAreDecodedAndDeflateStopsAtTheStripSize()
     {
-        // little-endian, nine IFD entries, then the six bytes of a 2x1 RGB strip
-        var o = new MemoryStream();
-        void U16(int v) { o.WriteByte((byte)v); o.WriteByte((byte)(v >> 8)); }
-        void U32(int v) { U16(v); U16(v >> 16); }
-        void Tag(int tag, int type, int value) { U16(tag); U16(type); U32(1); U32(value); }
-        o.Write("II*\0"u8); U32(8); U16(9);
-        Tag(256, 3, 2); Tag(257, 3, 1); Tag(258, 3, 8); Tag(259, 3, 1); Tag(262, 3, 2);
-        Tag(273, 4, 8 + 2 + 9 * 12 + 4); Tag(277, 3, 3); Tag(278, 3, 1); Tag(279, 4, 6);
-        U32(0);
-        o.Write(new byte[] { 10, 20, 30, 40, 50, 60 });
+        // little-endian, nine IFD entries, then the bytes of a 2x1 RGB strip
+        byte[] Tiff(int compression, byte[] strip)
+        {
+            var o = new MemoryStream();
+            void U16(int v) { o.WriteByte((byte)v); o.WriteByte((byte)(v >> 8)); }
+            void U32(int v) { U16(v); U16(v >> 16); }
+            void Tag(int tag, int type, int value) { U16(tag); U16(type); U32(1); U32(value); }
+            o.Write("II*\0"u8); U32(8); U16(9);
+            Tag(256, 3, 2); Tag(257, 3, 1); Tag(258, 3, 8); Tag(259, 3, compression); Tag(262, 3, 2);
+            Tag(273, 4, 8 + 2 + 9 * 12 + 4); Tag(277, 3, 3); Tag(278, 3, 1); Tag(279, 4, strip.Length);
+            U32(0);
+            o.Write(strip);
+            return o.ToArray();
+        }
 
-        using var doc = PdfDocument.Open(Draw(Prepare(o.ToArray())));
+        using var doc = PdfDocument.Open(Draw(Prepare(Tiff(1, new byte[] { 10, 20, 30, 40, 50, 60 }))));
         var im = doc.GetPage(1).GetImages().Single();
         Assert.Equal((2, 1), (im.WidthInSamples, im.HeightInSamples));
         Assert.Equal(new byte[] { 10, 20, 30, 40, 50, 60 }, Pixels(im));
+
+        // A Deflate strip that would inflate to 32 MB is read only as far as the six bytes it needs.
+        var z = new MemoryStream();
+        using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) zs.Write(new byte[32 << 20]);
+        byte[] deflated = Tiff(8, z.ToArray());
+        long before = GC.GetAllocatedBytesForCurrentThread();
+        Prepare(deflated);
+        Assert.InRange(GC.GetAllocatedBytesForCurrentThread() - before, 0, 4 << 20);
     }
 
     [Fact]

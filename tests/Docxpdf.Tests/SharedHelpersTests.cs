@@ -31,6 +31,19 @@ public class SharedHelpersTests
         Assert.Equal("MCMXC", NumFmt.FormatNumber(1990, "upperRoman"));
         Assert.Equal("BB", NumFmt.FormatNumber(28, "upperLetter"));
         Assert.Equal("7", NumFmt.FormatNumber(7, "nonsense"));
+        Assert.Equal("Twenty-first", NumFmt.FormatNumber(21, "ordinalText"));
+        Assert.Equal("One hundred twelfth", NumFmt.FormatNumber(112, "ordinalText"));
+        Assert.Equal("Fortieth", NumFmt.FormatNumber(40, "ordinalText"));
+    }
+
+    [Fact]
+    public void PentagonFlaggedAsHomePlateIsDrawnAsOne()
+    {
+        var flag = new Dictionary<string, double> { ["_homeplate"] = 1 };
+        string Points(string name, Dictionary<string, double> adj = null) =>
+            string.Join(" ", Geometry.PresetPath(name, 100, 50, adj).SelectMany(c => c.A));
+        Assert.Equal(Points("homePlate", flag), Points("pentagon", flag));
+        Assert.NotEqual(Points("homePlate"), Points("pentagon"));
     }
 
     [Fact]

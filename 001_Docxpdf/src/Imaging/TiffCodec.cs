@@ -115,7 +115,7 @@ namespace Docxpdf.Imaging
                     1 => Slice(data, off, len),
                     32773 => PackBits(data, off, len, exRow),
                     5 => Lzw(data, off, len, exRow),
-                    _ => Zlib.InflateAny(data, (int)off, (int)len),
+                    _ => Zlib.InflateAny(data, (int)off, (int)len, exRow),
                 };
                 if (raw == null) return null;
                 // A compressed block that comes out short is padded with zeros; short uncompressed data means a damaged file.

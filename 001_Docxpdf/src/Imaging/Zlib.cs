@@ -82,16 +82,19 @@ namespace Docxpdf.Imaging
         public static byte[] Decompress(byte[] data) => Decompress(data, 0, data.Length, -1);
 
         // Tries the zlib form first and falls back to a raw deflate stream without the two-byte header.
-        public static byte[] InflateAny(byte[] data, int offset, int count)
+        // With an expected size, inflating stops once that much has come out.
+        public static byte[] InflateAny(byte[] data, int offset, int count, long expected = -1L)
         {
-            var r = Decompress(data, offset, count);
+            var r = Decompress(data, offset, count, expected);
             if (r != null) return r;
             try
             {
                 using var src = new MemoryStream(data, offset, count, false);
                 using var df = new DeflateStream(src, CompressionMode.Decompress);
                 var o = new MemoryStream();
-                df.CopyTo(o);
+                var buf = new byte[65536];
+                int n;
+                while ((expected <= 0 || o.Length < expected) && (n = df.Read(buf, 0, buf.Length)) > 0) o.Write(buf, 0, n);
                 return o.ToArray();
             }
             catch { return null; }

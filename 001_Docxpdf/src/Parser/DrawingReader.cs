@@ -162,7 +162,7 @@ namespace Docxpdf.Parser
         static readonly Dictionary<string, string> PresetColors = new Dictionary<string, string>
         {
             ["black"] = "000000", ["white"] = "FFFFFF", ["red"] = "FF0000", ["blue"] = "0000FF",
-            ["green"] = "00FF00", ["yellow"] = "FFFF00", ["gray"] = "808080",
+            ["green"] = "008000", ["yellow"] = "FFFF00", ["gray"] = "808080",
         };
 
         // A solid-fill colour element (srgbClr / schemeClr / sysClr / prstClr) -> hex
@@ -588,7 +588,8 @@ namespace Docxpdf.Parser
             return true;
         }
 
-        // (sppr-or-grpsppr-or-null, xfrm) -- spPr first, falling back to grpSpPr.
+        // (sppr-or-grpsppr-or-null, xfrm) -- spPr first, falling back to grpSpPr. Without either,
+        // as in a graphicFrame, the xfrm is the element's own child.
         private (XElement, XElement) XfrmOf(XElement el)
         {
             XElement spPr = null;
@@ -598,7 +599,7 @@ namespace Docxpdf.Parser
                 if (spPr is not null)
                     break;
             }
-            XElement xfrm = spPr is not null ? ChildNamed(spPr, "xfrm") : null;
+            XElement xfrm = ChildNamed(spPr ?? el, "xfrm");
             return (spPr, xfrm);
         }
 

@@ -824,11 +824,12 @@ internal sealed class LibxmlRecoverParser
     }
 
     // xmlParseAttValueInternal: character and entity references are expanded;
-    // \t \n \r become a space. With normalize, consecutive &#32; references
-    // collapse and a trailing space is dropped.
+    // \t \n \r become a space. With normalize, consecutive blanks and &#32;
+    // references collapse and a trailing space is dropped.
     private string? ParseAttValue(bool isNamespace, bool normalize = false)
     {
-        // inSpace starts true so that with normalize, leading &#32; references are dropped.
+        // inSpace starts true so that with normalize, leading blanks and &#32; references are
+        // dropped.
         // Example: "&#32;&#32;a&#32;" yields "a": the two leading ones are skipped, the trailing
         // one is appended and then trimmed at the end.
         bool inSpace = true;
@@ -936,13 +937,15 @@ internal sealed class LibxmlRecoverParser
                 cur++;
                 continue;
             }
-            // \t \n \r become a space; a \r\n pair counts once
-            if (c < 0x20)
+            // \t \n \r become a space; a \r\n pair counts once. With normalize, blanks collapse
+            // and leading ones are dropped, as for &#32;.
+            if (c < 0x20 || normalize)
             {
                 FlushChunk();
-                sb.Append(' ');
+                if (!normalize || !inSpace) sb.Append(' ');
             }
             else chunkSize++;
+            inSpace = true;
             // A "\r\n" pair was appended above as a single space; this extra step skips the '\n'.
             if (c == 0x0D && NXT(1) == '\n') cur++;
             cur++;
@@ -950,7 +953,7 @@ internal sealed class LibxmlRecoverParser
         FlushChunk();
         cur += 1; // closing quote
         string value = sb.ToString();
-        // This drops the single trailing space that a final &#32; leaves under normalize.
+        // This drops the single trailing space that a final blank or &#32; leaves under normalize.
         if (normalize && inSpace && value.Length > 0)
             value = value.Substring(0, value.Length - 1);
         return value;
@@ -1644,15 +1647,14 @@ internal sealed class LibxmlRecoverParser
     {
         if (Cmp("#REQUIRED")) { Skip(9); return true; }
         if (Cmp("#IMPLIED")) { Skip(8); return true; }
-        bool fixed_ = false;
         if (Cmp("#FIXED"))
         {
             Skip(6);
-            fixed_ = true;
             if (SkipBlanksPE() == 0) Fatal();
         }
+        // A plain or #FIXED default value: the declaration goes on either way.
         if (ParseAttValue(false) == null) Fatal();
-        return fixed_;
+        return true;
     }
 
     private void ParseNotationDecl()

@@ -502,7 +502,8 @@ namespace Docxpdf.Parser
                 if (mar is not null)
                     foreach (var side in Sides4)
                     {
-                        var m = Xml.Find(mar, "w:" + side);
+                        var m = Xml.Find(mar, "w:" + side) ?? Xml.Find(mar, "w:" +
+                            (side == "left" ? "start" : side == "right" ? "end" : side));
                         if (m is not null) cell.Margins[side] = PyX.Or(Xml.Twips(Xml.WAttr(m, "w")), 0.0);
                     }
             }

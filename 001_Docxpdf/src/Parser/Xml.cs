@@ -51,7 +51,7 @@ namespace Docxpdf.Parser
             ["cx"] = "http://schemas.microsoft.com/office/drawing/2014/chartex",
             ["m"] = "http://schemas.openxmlformats.org/officeDocument/2006/math",
             ["dgm"] = "http://schemas.openxmlformats.org/drawingml/2006/diagram",
-            ["dsp"] = "http://schemas.microsoft.com/office/drawingml/2008/diagram",
+            ["dsp"] = "http://schemas.microsoft.com/office/drawing/2008/diagram",
             ["wpc"] = "http://schemas.microsoft.com/office/word/2010/wordprocessingCanvas",
             ["w14"] = "http://schemas.microsoft.com/office/word/2010/wordml",
             ["a14"] = "http://schemas.microsoft.com/office/drawing/2010/main",

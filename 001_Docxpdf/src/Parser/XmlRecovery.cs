@@ -37,9 +37,9 @@ namespace Docxpdf.Parser
         internal static string Encode(string local)
         {
             var e = XmlConvert.EncodeLocalName(local);
-            // The map is capped at 100000 entries. Names first seen after that stay encoded when
-            // passed to DecodeName.
-            if (Encoded.Count < 100000)
+            // Only escaped names are recorded, and the map is capped at 100000 entries. Names first
+            // seen after that stay encoded when passed to DecodeName.
+            if (e != local && Encoded.Count < 100000)
             {
                 Encoded[e] = local;
             }
