@@ -555,35 +555,35 @@ internal sealed class LibxmlRecoverParser
     private string? ParseQName(out string? prefix)
     {
         prefix = null;
-        int q = cur;
-        string? l = null;
-        string? p = ParseNCName();
+        int start = cur;
+        string? prefixName = null;
+        string? localName = ParseNCName();
         bool ncname = false;
-        if (p != null)
+        if (localName != null)
         {
             ncname = true;
             if (buf[cur] == ':')
             {
                 Next();
-                l = p;
-                p = ParseNCName();
+                prefixName = localName;
+                localName = ParseNCName();
             }
         }
         // A second colon or an empty local part means the token is not a QName, so it is taken
         // whole as a name with no prefix. Example: "a:b:c" parses "a", then "b", sees ':' and
-        // re-reads "a:b:c" from q via ParseNmtoken.
-        if (p == null || buf[cur] == ':')
+        // re-reads "a:b:c" from start via ParseNmtoken.
+        if (localName == null || buf[cur] == ':')
         {
-            p = null;
-            l = null;
+            localName = null;
+            prefixName = null;
             // Nothing name-like was read and the next byte is not ':', so there is no name here.
             if (!ncname && buf[cur] != ':') return null;
             ParseNmtoken();
-            string qnameText = Str(q, cur - q);
-            p = qnameText;
+            string qnameText = Str(start, cur - start);
+            localName = qnameText;
         }
-        prefix = l;
-        return p;
+        prefix = prefixName;
+        return localName;
     }
 
     // xmlParseNameAndCompare / xmlParseQNameAndCompare: fast match of the
