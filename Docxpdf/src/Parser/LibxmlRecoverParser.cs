@@ -1020,11 +1020,11 @@ internal sealed class LibxmlRecoverParser
                IsByteChar(RAW) &&
                !Stopped)
         {
-            string? attname = ParseAttribute2(prefix, name, out string? att, out string? valueRaw);
+            string? attname = ParseAttribute2(prefix, name, out string? aprefix, out string? valueRaw);
             if (attname == null) break;
             if (valueRaw != null)
             {
-                if (attname == "xmlns" && att == null)
+                if (attname == "xmlns" && aprefix == null)
                 {
                     string nsValue = valueRaw;
                     // A default namespace bound to the xml or xmlns namespace URI is ignored. An
@@ -1034,7 +1034,7 @@ internal sealed class LibxmlRecoverParser
                     if (!reserved && NsPush(null, nsValue) > 0)
                         nbNs++;
                 }
-                else if (att == "xmlns")
+                else if (aprefix == "xmlns")
                 {
                     string nsValue = valueRaw;
                     // A prefixed declaration may not bind "xml" or "xmlns", use either reserved
@@ -1045,7 +1045,7 @@ internal sealed class LibxmlRecoverParser
                         nbNs++;
                 }
                 else
-                    raw.Add((attname, att, valueRaw));
+                    raw.Add((attname, aprefix, valueRaw));
             }
 
             if (RAW == '>' || (RAW == '/' && NXT(1) == '>')) break;
@@ -1104,10 +1104,10 @@ internal sealed class LibxmlRecoverParser
         var atts = new List<(string? Bind, string? Prefix, string Name, string? Uri, string Value)>();
         for (int i = 0; i < raw.Count; i++)
         {
-            var (a, ap, rawVal) = raw[i];
+            var (aname, aprefix, rawVal) = raw[i];
             // Unbound attributes keep their prefix so StartElementNs writes "p:name" in no
             // namespace. Bound ones carry only their URI.
-            atts.Add((null, unbound[i] ? ap : null, a, attUris[i], rawVal));
+            atts.Add((null, unbound[i] ? aprefix : null, aname, attUris[i], rawVal));
         }
         // element prefix resolution
         string? elemUri = NsLookupUri(prefix);
