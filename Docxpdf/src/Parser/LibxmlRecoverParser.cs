@@ -2068,10 +2068,10 @@ internal sealed class LibxmlRecoverParser
             Next();
             int s = cur;
             versionOk = ParseVersionNum();
-            string real = Str(s, cur - s);
+            string version = Str(s, cur - s);
             if (RAW != q) Fatal(); else Next();
             // Any "1.x" version is accepted; others, such as "2.0", are errors.
-            if (versionOk && real != "1.0" && (real.Length < 2 || real[0] != '1' || real[1] != '.'))
+            if (versionOk && version != "1.0" && (version.Length < 2 || version[0] != '1' || version[1] != '.'))
                 Fatal();
         }
         else Fatal();
@@ -2175,10 +2175,10 @@ internal sealed class LibxmlRecoverParser
             // '-'.
             if (AsciiAlpha(RAW))
             {
-                int s2 = cur;
+                int start = cur;
                 Next();
                 while (AsciiAlpha(RAW) || (RAW >= '0' && RAW <= '9') || RAW == '.' || RAW == '_' || RAW == '-') Next();
-                label = Str(s2, cur - s2);
+                label = Str(start, cur - start);
             }
             else
             {
@@ -2254,13 +2254,13 @@ internal sealed class LibxmlRecoverParser
         else
         {
             Fatal();
-            int quote;
+            int c;
             // A malformed declaration is skipped up to and including the next '>', or to the end
             // of input.
-            while (!Stopped && (quote = RAW) != 0)
+            while (!Stopped && (c = RAW) != 0)
             {
                 Next();
-                if (quote == '>') break;
+                if (c == '>') break;
             }
         }
     }
