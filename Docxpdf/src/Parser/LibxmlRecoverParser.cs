@@ -579,8 +579,7 @@ internal sealed class LibxmlRecoverParser
             // Nothing name-like was read and the next byte is not ':', so there is no name here.
             if (!ncname && buf[cur] != ':') return null;
             ParseNmtoken();
-            string qnameText = Str(start, cur - start);
-            localName = qnameText;
+            localName = Str(start, cur - start);
         }
         prefix = prefixName;
         return localName;
@@ -1297,9 +1296,8 @@ internal sealed class LibxmlRecoverParser
         string? name = ParseName();
         if (name != null && name.Length == 3)
         {
-            var lower = name.ToLowerInvariant();
             // The target is still returned, so the PI is parsed and skipped as usual.
-            if (lower == "xml") { Fatal(); return name; }
+            if (name.ToLowerInvariant() == "xml") { Fatal(); return name; }
         }
         return name;
     }

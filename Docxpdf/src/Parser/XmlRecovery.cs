@@ -59,8 +59,7 @@ namespace Docxpdf.Parser
 
         internal static XElement ParseImpl(byte[] data)
         {
-            var lexer = new LibxmlRecoverParser(data);
-            return lexer.ParseDocument();
+            return new LibxmlRecoverParser(data).ParseDocument();
         }
     }
 }
