@@ -370,12 +370,12 @@ namespace Docxpdf.Parser
             // Split on "/" outside braces, so Clark tags like
             // {http://…/more} don't break into extra steps.
             var current = new System.Text.StringBuilder();
-            int quote = 0;
+            int braceDepth = 0;
             foreach (char c in path)
             {
-                if (c == '{') quote++;
-                else if (c == '}') quote--;
-                if (c == '/' && quote == 0) { parts.Add(current.ToString()); current.Clear(); }
+                if (c == '{') braceDepth++;
+                else if (c == '}') braceDepth--;
+                if (c == '/' && braceDepth == 0) { parts.Add(current.ToString()); current.Clear(); }
                 else current.Append(c);
             }
             parts.Add(current.ToString());
