@@ -140,12 +140,12 @@ namespace Docxpdf.Parser
                 // A '<' as the last byte has no following byte to inspect.
                 if (i < 0 || i + 1 >= data.Length) return false;
                 byte c = data[i + 1];
-                if (c == (byte)'!')
+                if (c == '!')
                 {
                     if (Py.StartsWith(data, i, DocType)) return true;
                     i += 2;           // comment / CDATA: keep scanning
                 }
-                else if (c == (byte)'?' || c == 0)
+                else if (c == '?' || c == 0)
                 {
                     i += 2;           // XML decl / illegal "<\0"
                 }
@@ -293,7 +293,7 @@ namespace Docxpdf.Parser
                 if (n is XText t) { sb.Append(t.Value); any = true; }
                 else if (n is XElement) break;
             }
-            return any ? sb.ToString() : (string)null;
+            return any ? sb.ToString() : null;
         }
 
         /// <summary>Concatenated text of all descendant nodes.</summary>
@@ -472,7 +472,7 @@ namespace Docxpdf.Parser
                 {
                     // Once a suffix matches, an unparsable remainder gives null; no other unit is
                     // tried.
-                    return PyX.TryFloat(value.Substring(0, value.Length - unit.Length), out double num) ? (double?)(num * mult) : null;
+                    return PyX.TryFloat(value.Substring(0, value.Length - unit.Length), out double num) ? num * mult : null;
                 }
             }
             return null;
@@ -483,7 +483,7 @@ namespace Docxpdf.Parser
         {
             double? v = Num(value);
             // For example, "240" and "12pt" both give 12.
-            return v.HasValue ? (double?)(v.Value / 20d) : null;
+            return v.HasValue ? v.Value / 20d : null;
         }
 
         /// <summary>Half points → points.</summary>
@@ -491,7 +491,7 @@ namespace Docxpdf.Parser
         {
             double? v = Num(value);
             // For example, "24" gives 12.
-            return v.HasValue ? (double?)(v.Value / 2d) : null;
+            return v.HasValue ? v.Value / 2d : null;
         }
 
         /// <summary>EMU → points.</summary>
@@ -499,7 +499,7 @@ namespace Docxpdf.Parser
         {
             double? v = Num(value);
             // There are 12700 EMU per point, so "914400" gives 72.
-            return v.HasValue ? (double?)(v.Value / 12700d) : null;
+            return v.HasValue ? v.Value / 12700d : null;
         }
 
         /// <summary>Parse an int attribute, returning <paramref name="dflt"/> on failure.</summary>
