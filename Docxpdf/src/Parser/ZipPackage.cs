@@ -123,10 +123,9 @@ namespace Docxpdf.Parser
         private static (long numEntries, long offset, long dirEnd)? EndRecData(byte[] d)
         {
             long fileSize = d.Length;
-            const int sizeEnd = 22;
-            if (fileSize >= sizeEnd)
+            if (fileSize >= SizeEnd)
             {
-                long start = fileSize - sizeEnd;
+                long start = fileSize - SizeEnd;
                 // Fast path: a record sitting exactly at the end, whose last two bytes (the
                 // comment length) are zero.
                 if (Sig(d, start, EndSig) && d[fileSize - 2] == 0 && d[fileSize - 1] == 0)
@@ -136,14 +135,14 @@ namespace Docxpdf.Parser
             }
 
             // Otherwise search backwards through the largest possible comment, 65535 bytes.
-            long backup = Math.Max(fileSize - 65535 - sizeEnd, 0);
+            long backup = Math.Max(fileSize - 65535 - SizeEnd, 0);
             for (long p = fileSize - 4; p >= backup; p--)
             {
                 if (Sig(d, p, EndSig))
                 {
                     // The scan starts 4 bytes from the end, so a signature found there may leave
                     // no room for the 22-byte record.
-                    if (p + sizeEnd > fileSize)
+                    if (p + SizeEnd > fileSize)
                     {
                         return null;
                     }
