@@ -283,16 +283,12 @@ namespace Docxpdf.Parser
             }
 
             (long numEntries, long offset, long dirEnd) = dataReader.Value;
-            // From here on, diskNumberWithCd holds the directory's byte size and sizeCd its
-            // recorded offset.
-            long diskNumberWithCd = numEntries;
-            long sizeCd = offset;
 
             // This is the number of bytes prepended to the archive. Example: directory recorded at
             // 1000 with size 200, end record found at 1300; the prefix is 1300 - 200 - 1000 = 100,
             // and the directory is read from 1100.
-            long sizeOfSubTree = dirEnd - diskNumberWithCd - sizeCd;
-            long offsetCd = sizeCd + sizeOfSubTree;
+            long sizeOfSubTree = dirEnd - numEntries - offset;
+            long offsetCd = offset + sizeOfSubTree;
             if (offsetCd < 0)
             {
                 throw new BadZip("Bad offset for central directory");
@@ -300,7 +296,7 @@ namespace Docxpdf.Parser
 
             // Field reads are clamped to the directory's end, or to the buffer's end if that comes
             // first.
-            long cdEnd = Math.Min((long)d.Length, offsetCd + diskNumberWithCd);
+            long cdEnd = Math.Min((long)d.Length, offsetCd + numEntries);
             var infos = new List<Info>();
             long pos = offsetCd;
             long bytesRead = 0;
