@@ -120,7 +120,7 @@ namespace Docxpdf.Parser
         /// holds, in order: the directory's byte size, its recorded offset, and where the end
         /// record was found.
         /// </summary>
-        private static (long numEntries, long offset, long dirEnd)? EndRecData(byte[] d)
+        private static (long sizeCd, long offsetCd, long dirEnd)? EndRecData(byte[] d)
         {
             long fileSize = d.Length;
             if (fileSize >= SizeEnd)
@@ -158,7 +158,7 @@ namespace Docxpdf.Parser
         /// Looks for a zip64 locator just before the end record. Without one, the classic values
         /// come back unchanged, with the end record's position as the third item.
         /// </summary>
-        private static (long numEntries, long offset, long dirEnd) EndRecData64(byte[] d, long offset, long sizeCd, long offsetCd)
+        private static (long sizeCd, long offsetCd, long dirEnd) EndRecData64(byte[] d, long offset, long sizeCd, long offsetCd)
         {
             long inferred = offset;
             offset -= SizeEnd64Loc;
@@ -172,12 +172,12 @@ namespace Docxpdf.Parser
                 return (sizeCd, offsetCd, inferred);
             }
 
-            uint sigLoc = U32(d, offset + 4);
+            uint diskNumber = U32(d, offset + 4);
             long offEnd = (long)U64(d, offset + 8);
             uint totalDisks = U32(d, offset + 16);
             // The locator's disk field and its total-disk count must describe a single-disk
             // archive.
-            if (sigLoc != 0 || totalDisks > 1)
+            if (diskNumber != 0 || totalDisks > 1)
             {
                 throw new BadZip("zipfiles that span multiple disks are not supported");
             }
@@ -218,17 +218,17 @@ namespace Docxpdf.Parser
             }
 
             long sizeEnd64 = (long)U64(d, posEnd + 4);
-            long numEntries = (long)U64(d, posEnd + 40);
-            long sizeCd64 = (long)U64(d, posEnd + 48);
+            long sizeCd64 = (long)U64(d, posEnd + 40);
+            long offsetCd64 = (long)U64(d, posEnd + 48);
             // The directory offset plus its size must equal the recorded record position. The
             // record's size field, which excludes its first 12 bytes, must equal 56 plus diskOff.
-            if (sizeCd64 + numEntries != offEnd || sizeEnd64 + 12 != SizeEnd64 + diskOff)
+            if (offsetCd64 + sizeCd64 != offEnd || sizeEnd64 + 12 != SizeEnd64 + diskOff)
             {
                 throw new BadZip("Corrupt zip64 end of central directory record");
             }
 
             // The third item is where the zip64 record starts in the buffer.
-            return (numEntries, sizeCd64, offset64 - diskOff);
+            return (sizeCd64, offsetCd64, offset64 - diskOff);
         }
         // ------------------------------------------------------------ central dir
 
@@ -276,19 +276,19 @@ namespace Docxpdf.Parser
         /// </summary>
         private static ZipPackage? ReadCentralDirectory(byte[] d)
         {
-            var dataReader = EndRecData(d);
-            if (dataReader == null)
+            var endRecord = EndRecData(d);
+            if (endRecord == null)
             {
                 throw new BadZip("File is not a zip file");
             }
 
-            (long numEntries, long offset, long dirEnd) = dataReader.Value;
+            (long sizeCd, long recordedOffsetCd, long dirEnd) = endRecord.Value;
 
             // This is the number of bytes prepended to the archive. Example: directory recorded at
             // 1000 with size 200, end record found at 1300; the prefix is 1300 - 200 - 1000 = 100,
             // and the directory is read from 1100.
-            long sizeOfSubTree = dirEnd - numEntries - offset;
-            long offsetCd = offset + sizeOfSubTree;
+            long prefixLen = dirEnd - sizeCd - recordedOffsetCd;
+            long offsetCd = recordedOffsetCd + prefixLen;
             if (offsetCd < 0)
             {
                 throw new BadZip("Bad offset for central directory");
@@ -296,13 +296,13 @@ namespace Docxpdf.Parser
 
             // Field reads are clamped to the directory's end, or to the buffer's end if that comes
             // first.
-            long cdEnd = Math.Min((long)d.Length, offsetCd + numEntries);
+            long cdEnd = Math.Min((long)d.Length, offsetCd + sizeCd);
             var infos = new List<Info>();
             long pos = offsetCd;
             long bytesRead = 0;
-            // numEntries holds the directory's byte size here, so the loop stops once the declared
-            // record lengths add up to it.
-            while (bytesRead < numEntries)
+            // The loop stops once the declared record lengths add up to the directory's byte
+            // size.
+            while (bytesRead < sizeCd)
             {
                 if (pos + SizeCentral > cdEnd)
                 {
@@ -353,7 +353,7 @@ namespace Docxpdf.Parser
                 DecodeExtra(d, extraStart, extraLen, zi, rawNameCrc);
                 // This runs after DecodeExtra so that a zip64 header offset is shifted by the
                 // prefix too.
-                zi.HeaderOffset += sizeOfSubTree;
+                zi.HeaderOffset += prefixLen;
                 infos.Add(zi);
 
                 long commentStart = extraStart + extraLen;
@@ -518,13 +518,13 @@ namespace Docxpdf.Parser
                     }
 
                     byte version = d[dataStart];
-                    uint uVid = U32(d, dataStart + 1);
-                    if (version == 1 && uVid == nameCrc)
+                    uint pathCrc = U32(d, dataStart + 1);
+                    if (version == 1 && pathCrc == nameCrc)
                     {
-                        string uTrim;
+                        string unicodeName;
                         try
                         {
-                            uTrim = PyX.StrictUtf8.GetString(d, checked((int)(dataStart + 5)), checked((int)(next - dataStart - 5)));
+                            unicodeName = PyX.StrictUtf8.GetString(d, checked((int)(dataStart + 5)), checked((int)(next - dataStart - 5)));
                         }
                         catch (DecoderFallbackException)
                         {
@@ -533,9 +533,9 @@ namespace Docxpdf.Parser
 
                         // An empty UTF-8 name keeps the directory's name. OrigName is never
                         // replaced, so the local header check still compares against the raw name.
-                        if (uTrim.Length > 0)
+                        if (unicodeName.Length > 0)
                         {
-                            zi.Name = Sanitize(uTrim);
+                            zi.Name = Sanitize(unicodeName);
                         }
                     }
                 }
