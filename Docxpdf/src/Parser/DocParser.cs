@@ -163,7 +163,7 @@ namespace Docxpdf.Parser
                         // Entries are overwritten per type, and the inherited dictionaries persist
                         // across sections. A type not referenced here keeps the previous section's
                         // part.
-                        inherited[kind] = HeaderFooter((string)Xml.Get(r, Xml.Q("r", "id")));
+                        inherited[kind] = HeaderFooter(Xml.Get(r, Xml.Q("r", "id")));
                     }
                       // unspecified types inherit from the previous section
                         foreach (var kv in inherited) target[kv.Key] = kv.Value;

@@ -102,7 +102,7 @@ namespace Docxpdf.Parser
                 foreach (var rel in Xml.FindAll(root, "rel:Relationship"))
                 {
                     string target = Xml.Get(rel, "Target", "");
-                    bool external = Xml.Get(rel, "TargetMode", (string)null) == "External";
+                    bool external = Xml.Get(rel, "TargetMode", null) == "External";
                     if (!external)
                     {
                         // A leading slash marks a target at the package root. Other targets
@@ -115,7 +115,7 @@ namespace Docxpdf.Parser
                             target = PyX.NormPath(PyX.PathJoin(baseDir, new[] { target }));
                     }
                     // A repeated Id replaces the earlier entry.
-                    dict[PyX.K(Xml.Get(rel, "Id", (string)null))] = new Rel(target, external, Xml.Get(rel, "Type", ""));
+                    dict[PyX.K(Xml.Get(rel, "Id", null))] = new Rel(target, external, Xml.Get(rel, "Type", ""));
                 }
             }
 

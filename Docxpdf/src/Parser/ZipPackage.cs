@@ -296,7 +296,7 @@ namespace Docxpdf.Parser
 
             // Field reads are clamped to the directory's end, or to the buffer's end if that comes
             // first.
-            long cdEnd = Math.Min((long)d.Length, offsetCd + sizeCd);
+            long cdEnd = Math.Min(d.Length, offsetCd + sizeCd);
             var infos = new List<Info>();
             long pos = offsetCd;
             long bytesRead = 0;
@@ -683,7 +683,7 @@ namespace Docxpdf.Parser
             {
                 using var ms = new MemoryStream(d, checked((int)offset), checked((int)count), writable: false);
                 using var def = new DeflateStream(ms, CompressionMode.Decompress);
-                long cap = Math.Min(maxOut, (long)MaxEntry + 1);
+                long cap = Math.Min(maxOut, MaxEntry + 1);
                 // The initial buffer is the hint when it lies between 1 byte and 64 MiB, otherwise
                 // four times the input with a 64 KiB minimum. It is never larger than 64 MiB or
                 // cap. Example: 10 KiB of input without a hint starts at 64 KiB.
