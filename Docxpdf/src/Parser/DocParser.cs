@@ -89,36 +89,29 @@ namespace Docxpdf.Parser
             if (_sections.Count > 1 && _sections[_sections.Count - 1].Blocks.Count == 0)
                 _sections.RemoveAt(_sections.Count - 1);
             (string title, string author) props = CoreProperties();
-            var titlePropName = props.title;
-            var authorPropName = props.author;
             var defaultTabValue = DefaultTab();
             // Only the element's presence counts; its val attribute is not read.
             bool evenOddValue = Settings != null && Xml.Find(Settings, "w:evenAndOddHeaders") != null;
             int compatModeValue = CompatMode();
             var footnotePropName = NoteFormat("footnote", body);
-            string footnoteFmtValue = footnotePropName.fmt;
-            int footnoteStartValue = footnotePropName.start;
             var endnotePropName = NoteFormat("endnote", body);
-            string endnoteFmtValue = endnotePropName.fmt;
-            int endnoteStartValue = endnotePropName.start;
             var footnotesValue = Notes("/footnotes", "footnote");
             var endnotesValue = Notes("/endnotes", "endnote");
-            Document doc = new Document(_sections)
+            return new Document(_sections)
             {
                 Warnings = Warnings,
-                Title = titlePropName,
-                Author = authorPropName,
+                Title = props.title,
+                Author = props.author,
                 DefaultTab = defaultTabValue,
                 EvenOddHeaders = evenOddValue,
                 CompatMode = compatModeValue,
-                FootnoteFormat = footnoteFmtValue,
-                FootnoteStart = footnoteStartValue,
-                EndnoteFormat = endnoteFmtValue,
-                EndnoteStart = endnoteStartValue,
+                FootnoteFormat = footnotePropName.fmt,
+                FootnoteStart = footnotePropName.start,
+                EndnoteFormat = endnotePropName.fmt,
+                EndnoteStart = endnotePropName.start,
                 Footnotes = footnotesValue,
                 Endnotes = endnotesValue
             };
-            return doc;
         }
 
         // ---------------------------------------------------------- sections
@@ -232,11 +225,10 @@ namespace Docxpdf.Parser
                 ps.Height = PyX.Or(Xml.Twips(Xml.WAttr(pgsz, "h")), ps.Height);
                 if (Xml.WAttr(pgsz, "orient") == "landscape" && ps.Width < ps.Height)
                 {
-                    PageSetup swapped = ps;
                     double w = ps.Width;
                     double h = ps.Height;
-                    swapped.Width = h;
-                    swapped.Height = w;
+                    ps.Width = h;
+                    ps.Height = w;
                 }
             }
 
