@@ -29,11 +29,11 @@ namespace Docxpdf.Parser
         {
             Pkg = new Package(zf);
             Main = Pkg.MainPart();
-            Theme = new Theme(Ge("/theme"));
-            Styles = new StyleSheet(Ge("/styles"), Theme);
-            Numbering = new Numbering(Ge("/numbering"), Styles);
-            byte[] s = Ge("/settings");
-            Settings = s != null && s.Length > 0 ? Xml.ParseXml(Ge("/settings")) : null;
+            Theme = new Theme(ReadPartOfType("/theme"));
+            Styles = new StyleSheet(ReadPartOfType("/styles"), Theme);
+            Numbering = new Numbering(ReadPartOfType("/numbering"), Styles);
+            byte[] s = ReadPartOfType("/settings");
+            Settings = s != null && s.Length > 0 ? Xml.ParseXml(ReadPartOfType("/settings")) : null;
         }
 
         public void WarnOnce(string key, string message)
@@ -47,12 +47,12 @@ namespace Docxpdf.Parser
             byte[] data = Pkg.Read(Main);
             if (data == null) throw new PyError("argument of type 'NoneType' is not iterable");
             XElement root = Xml.ParseXml(data);
-            List<XElement> body0 = Xml.FindAll(root, "w:body");
-            XElement body = body0.Count > 0 ? body0[0] : null;
+            List<XElement> bodies = Xml.FindAll(root, "w:body");
+            XElement body = bodies.Count > 0 ? bodies[0] : null;
             // Any further w:body elements are moved into the first one, so a single loop sees all
             // content in order.
-            for (int i = 1; i < body0.Count; i++)
-                foreach (XElement child in body0[i].Elements().ToList())
+            for (int i = 1; i < bodies.Count; i++)
+                foreach (XElement child in bodies[i].Elements().ToList())
                 {
                     // Removing first makes Add move the element rather than copy it. ToList
                     // snapshots the children before the tree changes.
@@ -93,8 +93,8 @@ namespace Docxpdf.Parser
             // Only the element's presence counts; its val attribute is not read.
             bool evenOddValue = Settings != null && Xml.Find(Settings, "w:evenAndOddHeaders") != null;
             int compatModeValue = CompatMode();
-            var footnotePropName = NoteFormat("footnote", body);
-            var endnotePropName = NoteFormat("endnote", body);
+            var footnoteFormat = NoteFormat("footnote", body);
+            var endnoteFormat = NoteFormat("endnote", body);
             var footnotesValue = Notes("/footnotes", "footnote");
             var endnotesValue = Notes("/endnotes", "endnote");
             return new Document(_sections)
@@ -105,10 +105,10 @@ namespace Docxpdf.Parser
                 DefaultTab = defaultTabValue,
                 EvenOddHeaders = evenOddValue,
                 CompatMode = compatModeValue,
-                FootnoteFormat = footnotePropName.fmt,
-                FootnoteStart = footnotePropName.start,
-                EndnoteFormat = endnotePropName.fmt,
-                EndnoteStart = endnotePropName.start,
+                FootnoteFormat = footnoteFormat.fmt,
+                FootnoteStart = footnoteFormat.start,
+                EndnoteFormat = endnoteFormat.fmt,
+                EndnoteStart = endnoteFormat.start,
                 Footnotes = footnotesValue,
                 Endnotes = endnotesValue
             };
@@ -194,10 +194,10 @@ namespace Docxpdf.Parser
 
         private Dictionary<string, List<Block>> Notes(string suffix, string kind)
         {
-            var out2 = new Dictionary<string, List<Block>>();
+            var notes = new Dictionary<string, List<Block>>();
             string part = Pkg.PartOfType(Main, suffix);
             byte[] data = part != null ? Pkg.Read(part) : null;
-            if (data == null || data.Length == 0) return out2;
+            if (data == null || data.Length == 0) return notes;
             PartParser bp = new PartParser(this, part);
             foreach (XElement n in Xml.FindAll(Xml.ParseXml(data), "w:" + kind))
             {
@@ -205,10 +205,10 @@ namespace Docxpdf.Parser
                 // Separator and notice notes are skipped; only real notes are kept, keyed by id. A
                 // repeated id overwrites the earlier note.
                 if (t == "separator" || t == "continuationSeparator" || t == "continuationNotice") continue;
-                out2[PyX.K(Xml.WAttr(n, "id"))] = bp.ParseBlocks(n);
+                notes[PyX.K(Xml.WAttr(n, "id"))] = bp.ParseBlocks(n);
             }
 
-            return out2;
+            return notes;
         }
 
         // ---------------------------------------------------------- properties
@@ -361,12 +361,12 @@ namespace Docxpdf.Parser
                 return el != null ? (Xml.Text(el) ?? "") : null;
             }
 
-            string t2 = Field("title");
-            string a = Field("creator");
-            return (string.IsNullOrEmpty(t2) ? null : t2, string.IsNullOrEmpty(a) ? null : a);
+            string title = Field("title");
+            string author = Field("creator");
+            return (string.IsNullOrEmpty(title) ? null : title, string.IsNullOrEmpty(author) ? null : author);
         }
 
-        private byte[] Ge(string suffix)
+        private byte[] ReadPartOfType(string suffix)
         {
             string part = Pkg.PartOfType(Main, suffix);
             // A missing part yields null, which the constructors receive as is.
