@@ -85,12 +85,12 @@ namespace Docxpdf.Parser
             if (PageFields.Contains(code)) { return (code, fmt, null); }
             if (code == "HYPERLINK")
             {
-                Match a = AnchorRe.Match(instr);
-                Match u = UrlRe.Match(instr);
+                Match anchorMatch = AnchorRe.Match(instr);
+                Match urlMatch = UrlRe.Match(instr);
                 // A \l anchor takes precedence over a URL and is prefixed with "#" to mark an
                 // internal target, e.g. HYPERLINK \l "top" → "#top".
-                if (a.Success) { return ("HYPERLINK", null, "#" + a.Groups[1].Value); }
-                if (u.Success) { return ("HYPERLINK", null, u.Groups[1].Value); }
+                if (anchorMatch.Success) { return ("HYPERLINK", null, "#" + anchorMatch.Groups[1].Value); }
+                if (urlMatch.Success) { return ("HYPERLINK", null, urlMatch.Groups[1].Value); }
                 // A HYPERLINK with no quoted target still reports its kind, with a null target.
                 return ("HYPERLINK", null, null);
             }

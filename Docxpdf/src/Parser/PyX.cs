@@ -303,9 +303,9 @@ namespace Docxpdf.Parser
                 int m0 = n + 1;
                 // The exponent needs at least one digit, so "1e" and "1e+" fail.
                 if (m0 < s.Length && (s[m0] == '+' || s[m0] == '-')) m0++;
-                int exp = 0;
-                while (m0 < s.Length && s[m0] >= '0' && s[m0] <= '9') { m0++; exp++; }
-                if (exp == 0) return false;
+                int expDigits = 0;
+                while (m0 < s.Length && s[m0] >= '0' && s[m0] <= '9') { m0++; expDigits++; }
+                if (expDigits == 0) return false;
                 n = m0;
             }
 
@@ -405,32 +405,32 @@ namespace Docxpdf.Parser
         /// descending case each group of equal items is reversed first, so the final reversal
         /// restores their input order and the sort stays stable.
         /// </summary>
-        private static int CountRun<T>(List<T> lo, int nremaining, Func<T, T, bool> lt)
+        private static int CountRun<T>(List<T> list, int nremaining, Func<T, T, bool> lt)
         {
             int n = 1;
-            for (; n < nremaining; n++) { if (lt(lo[n], lo[n - 1])) break; }
+            for (; n < nremaining; n++) { if (lt(list[n], list[n - 1])) break; }
             if (n == nremaining) return n;
             if (n > 1)
             {
                 // At least one strict rise means a normal ascending run. Otherwise every item so
                 // far is equal and can open a descending run.
-                if (lt(lo[0], lo[n - 1])) return n;
-                Reverse(lo, 0, n);
+                if (lt(list[0], list[n - 1])) return n;
+                Reverse(list, 0, n);
             }
-            // lo[n] is already known to be below lo[n-1], so the descending scan starts one
+            // list[n] is already known to be below list[n-1], so the descending scan starts one
             // further on.
             n++;
             int runn = 0;
             for (; n < nremaining; n++)
             {
-                if (lt(lo[n], lo[n - 1])) { if (runn != 0) { runn++; Reverse(lo, n - runn, n); runn = 0; } }
-                else { if (lt(lo[n - 1], lo[n])) break; runn++; }
+                if (lt(list[n], list[n - 1])) { if (runn != 0) { runn++; Reverse(list, n - runn, n); runn = 0; } }
+                else { if (lt(list[n - 1], list[n])) break; runn++; }
             }
-            if (runn != 0) { runn++; Reverse(lo, n - runn, n); runn = 0; }
-            Reverse(lo, 0, n);
+            if (runn != 0) { runn++; Reverse(list, n - runn, n); runn = 0; }
+            Reverse(list, 0, n);
             // After the reversal, the run keeps growing while following items do not drop below
             // it.
-            for (; n < nremaining; n++) if (lt(lo[n], lo[n - 1])) break;
+            for (; n < nremaining; n++) if (lt(list[n], list[n - 1])) break;
             return n;
         }
 
@@ -522,9 +522,9 @@ namespace Docxpdf.Parser
                 }
                 else newComps.Add(comp);
             }
-            string objPath = string.Join("/", newComps);
-            if (initial > 0) objPath = new string('/', initial) + objPath;
-            return objPath.Length > 0 ? objPath : ".";
+            string result = string.Join("/", newComps);
+            if (initial > 0) result = new string('/', initial) + result;
+            return result.Length > 0 ? result : ".";
         }
 
         /// <summary>
