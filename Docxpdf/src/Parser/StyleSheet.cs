@@ -200,28 +200,28 @@ namespace Docxpdf.Parser
                     // are kept in chain order. New dictionaries and lists are built so the values
                     // stored for an ancestor's entry are not changed in place.
                     var cond = PyX.K(Xml.WAttr(cnd, "type"));
-                    Props pp;
-                    Props rr;
-                    List<XElement> tc2;
-                    if (info.Conditional.TryGetValue(cond, out var cc))
+                    Props condPPr;
+                    Props condRPr;
+                    List<XElement> condTcPrs;
+                    if (info.Conditional.TryGetValue(cond, out var existing))
                     {
-                        pp = cc.Item1;
-                        rr = cc.Item2;
-                        tc2 = cc.Item3;
+                        condPPr = existing.Item1;
+                        condRPr = existing.Item2;
+                        condTcPrs = existing.Item3;
                     }
                     else
                     {
-                        pp = new Props();
-                        rr = new Props();
-                        tc2 = new List<XElement>();
+                        condPPr = new Props();
+                        condRPr = new Props();
+                        condTcPrs = new List<XElement>();
                     }
-                    pp = StyleReader.MergePPr(pp, StyleReader.ReadPPr(Xml.Find(cnd, "w:pPr")));
-                    var rr2 = new Props(rr);
-                    rr2.Update(StyleReader.ReadRPr(Xml.Find(cnd, "w:rPr"), Theme));
+                    condPPr = StyleReader.MergePPr(condPPr, StyleReader.ReadPPr(Xml.Find(cnd, "w:pPr")));
+                    var mergedRPr = new Props(condRPr);
+                    mergedRPr.Update(StyleReader.ReadRPr(Xml.Find(cnd, "w:rPr"), Theme));
                     var tcnd = Xml.Find(cnd, "w:tcPr");
-                    var tc2plus = new List<XElement>(tc2);
-                    if (tcnd != null) tc2plus.Add(tcnd);
-                    info.Conditional[cond] = (pp, rr2, tc2plus);
+                    var mergedTcPrs = new List<XElement>(condTcPrs);
+                    if (tcnd != null) mergedTcPrs.Add(tcnd);
+                    info.Conditional[cond] = (condPPr, mergedRPr, mergedTcPrs);
                 }
             }
             _tableCache[key] = info;
