@@ -124,8 +124,8 @@ namespace Docxpdf.Parser
         {
             string link = Py.Get(_styleLink, PyX.K(aid));
             if (string.IsNullOrEmpty(link) || depth > 5) return aid;
-            var rpr = _styles.StyleProps(link).Item1;
-            var nr = rpr.Val("_num") as NumRef;
+            var ppr = _styles.StyleProps(link).Item1;
+            var nr = ppr.Val("_num") as NumRef;
             if (nr != null && _nums.ContainsKey(PyX.K(nr.Id)))
             {
                 string target = _nums[PyX.K(nr.Id)].Item1;
@@ -214,8 +214,8 @@ namespace Docxpdf.Parser
                     // example, "%1.%2" with counters 3 and 2 gives "3.2" in decimal.
                     int val = counters.TryGetValue(idx, out int x) ? x : l.Start;
                     // Legal numbering renders every non-bullet referenced level in decimal.
-                    string f2 = lvl.Legal && l.Fmt != "bullet" ? "decimal" : l.Fmt;
-                    return NumFmt.FormatNumber(val, f2);
+                    string fmt = lvl.Legal && l.Fmt != "bullet" ? "decimal" : l.Fmt;
+                    return NumFmt.FormatNumber(val, fmt);
                 });
 
             var rp = new Props(runBase);
