@@ -395,9 +395,9 @@ namespace Docxpdf.Parser
             }
             // The layer holds tab changes, not a full tab list. Each change is applied onto a copy
             // of the base's resolved "_tabs". A null entry removes the stop at that position.
-            if (layer.TryGetValue("_tab_changes", out object lvlChanges))
+            if (layer.TryGetValue("_tab_changes", out object layerChanges))
             {
-                var changes = (FloatDict<TabStop>)lvlChanges;
+                var changes = (FloatDict<TabStop>)layerChanges;
                 FloatDict<TabStop> tabs = base_.TryGetValue("_tabs", out object b)
                     ? new FloatDict<TabStop>((FloatDict<TabStop>)b)
                     : new FloatDict<TabStop>();
@@ -408,9 +408,9 @@ namespace Docxpdf.Parser
                 }
                 r["_tabs"] = tabs;
             }
-            if (layer.TryGetValue("_borders", out object lvlBorders))
+            if (layer.TryGetValue("_borders", out object layerBorders))
             {
-                var lb = (Dictionary<string, Border>)lvlBorders;
+                var lb = (Dictionary<string, Border>)layerBorders;
                 var borders = base_.TryGetValue("_borders", out object bBorders)
                     ? new Dictionary<string, Border>((Dictionary<string, Border>)bBorders)
                     : new Dictionary<string, Border>();
@@ -419,9 +419,9 @@ namespace Docxpdf.Parser
                 foreach (var kv in lb) borders[kv.Key] = kv.Value;
                 r["_borders"] = borders;
             }
-            if (layer.TryGetValue("_num", out object lvlNum))
+            if (layer.TryGetValue("_num", out object layerNum))
             {
-                var ln = (NumRef)lvlNum;
+                var ln = (NumRef)layerNum;
                 NumRef prev = base_.TryGetValue("_num", out object bNum) ? (NumRef)bNum : new NumRef(null, null);
                 // The layer's numbering id and level each win only when present. A missing part
                 // keeps the base's value.
