@@ -77,16 +77,16 @@ namespace Docxpdf.Parser
         private List<Block> Paragraph(XElement p, List<(Props pPr, Props rPr)> tableLayers)
         {
             var pPr = Xml.Find(p, "w:pPr");
-            var (styleId, pProps, markBase, _clear) = Styles.ParagraphLayers(pPr, tableLayers,
+            var (styleId, pProps, markBase, numLayer) = Styles.ParagraphLayers(pPr, tableLayers,
                 Doc.Numbering.Indentation);
             var paraProps = StyleReader.MakeParaProps(pProps, styleId);
             var rpr0 = pPr is not null ? Xml.Find(pPr, "w:rPr") : null;
             var markProps = Styles.RunProps(markBase, rpr0).Item1;
 
             ListLabel label = null;
-            if (_clear is not null)
+            if (numLayer is not null)
             {
-                var (numId, ilvl) = _clear.Value.Item2;
+                var (numId, ilvl) = numLayer.Value.Item2;
                 var merged = new Props(markBase);
                 merged.Update(StyleReader.ReadRPr(rpr0, Theme));
                 label = Doc.Numbering.NextLabel(numId, ilvl, merged);
@@ -302,8 +302,8 @@ namespace Docxpdf.Parser
                     Flush();
                     if (!hidden && !Suppressed())
                     {
-                        var kind2 = tag == W + "footnoteReference" ? "footnote" : "endnote";
-                        @out.Add(new NoteRef(PyX.K(Xml.WAttr(child, "id")), kind2, props));
+                        var noteKind = tag == W + "footnoteReference" ? "footnote" : "endnote";
+                        @out.Add(new NoteRef(PyX.K(Xml.WAttr(child, "id")), noteKind, props));
                     }
                 }
                 else if (tag == W + "footnoteRef" || tag == W + "endnoteRef")
@@ -483,15 +483,15 @@ namespace Docxpdf.Parser
             {
                 var sh = StyleReader.ReadShading(Xml.Find(tp, "w:shd"));
                 if (sh is not null) shading = sh.Length > 0 ? sh : null;
-                var bl2 = StyleReader.ReadBorders(Xml.Find(tp, "w:tcBorders"), TblSides);
+                var tcBorders = StyleReader.ReadBorders(Xml.Find(tp, "w:tcBorders"), TblSides);
                 foreach (var side in Sides4)
-                    if (bl2.TryGetValue(side, out var b)) edges[side] = b;
-                if (bl2.TryGetValue("insideH", out var ih) && !ReferenceEquals(tp, tcPr))
+                    if (tcBorders.TryGetValue(side, out var b)) edges[side] = b;
+                if (tcBorders.TryGetValue("insideH", out var ih) && !ReferenceEquals(tp, tcPr))
                 {
                     if (rIdx > 0) edges["top"] = ih;
                     if (rIdx < nRows - 1) edges["bottom"] = ih;
                 }
-                if (bl2.TryGetValue("insideV", out var iv) && !ReferenceEquals(tp, tcPr))
+                if (tcBorders.TryGetValue("insideV", out var iv) && !ReferenceEquals(tp, tcPr))
                 {
                     if (col > 0) edges["left"] = iv;
                     if (col + span < nCols) edges["right"] = iv;
@@ -620,11 +620,11 @@ namespace Docxpdf.Parser
                     if (b is Paragraph cp)
                     {
                         // Carry every pending frame on this paragraph.
-                        var p2 = CopyParagraph(cp);
+                        var carrier = CopyParagraph(cp);
                         var carrierRuns = new List<Inline>(pending.Select(f => (Inline)new AnchorRun(f)));
                         carrierRuns.AddRange(cp.Runs);
-                        p2.Runs = carrierRuns;
-                        b = p2;
+                        carrier.Runs = carrierRuns;
+                        b = carrier;
                         pending = new List<Floating>();
                     }
                     else
@@ -664,9 +664,9 @@ namespace Docxpdf.Parser
             {
                 var known = table.Grid.Where(g => g > 0).ToList();
                 double avg = known.Count > 0 ? PyX.Sum(known) / known.Count : 0.0;
-                var g2 = table.Grid.Select(g => g > 0 ? g : avg).ToList();
-                for (int i = table.Grid.Count; i < n; i++) g2.Add(avg);
-                table.Grid = g2;
+                var filledGrid = table.Grid.Select(g => g > 0 ? g : avg).ToList();
+                for (int i = table.Grid.Count; i < n; i++) filledGrid.Add(avg);
+                table.Grid = filledGrid;
                 return;
             }
             double target = candidates.Max(t => t.width);
