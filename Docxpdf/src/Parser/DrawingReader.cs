@@ -630,12 +630,12 @@ namespace Docxpdf.Parser
             double sx = PyX.Truthy(cw) ? width / cw.Value : 1;
             double sy = PyX.Truthy(ch) ? height / ch.Value : 1;
             var kids = new List<Floating>();
-            foreach (XElement ch2 in grp.Elements().ToList())
+            foreach (XElement child in grp.Elements().ToList())
             {
-                string tag = Local(ch2);
+                string tag = Local(child);
                 if (tag == "wsp" || tag == "sp" || tag == "pic" || tag == "cxnSp" || tag == "graphicFrame")
                 {
-                    var (spPr, xf) = XfrmOf(ch2);
+                    var (spPr, xf) = XfrmOf(child);
                     // Children lacking xfrm, off or ext are skipped, as are pictures that fail to
                     // load and frames whose content cannot render.
                     if (xf is null)
@@ -645,12 +645,12 @@ namespace Docxpdf.Parser
                         continue;
                     double x = (PyX.Or(Xml.Emu(Xml.Get(o, "x")), 0.0) - cox) * sx;
                     double y = (PyX.Or(Xml.Emu(Xml.Get(o, "y")), 0.0) - coy) * sy;
-                    double cw2 = PyX.Or(Xml.Emu(Xml.Get(e, "cx")), 0.0) * sx;
-                    double ch3 = PyX.Or(Xml.Emu(Xml.Get(e, "cy")), 0.0) * sy;
-                    Floating comp = new Floating("shape", cw2, ch3) { HOffset = x, VOffset = y };
+                    double w = PyX.Or(Xml.Emu(Xml.Get(e, "cx")), 0.0) * sx;
+                    double h = PyX.Or(Xml.Emu(Xml.Get(e, "cy")), 0.0) * sy;
+                    Floating comp = new Floating("shape", w, h) { HOffset = x, VOffset = y };
                     if (tag == "pic")
                     {
-                        object img = Picture(ch2);
+                        object img = Picture(child);
                         if (img is null)
                             continue;
                         comp.Kind = "image";
@@ -659,7 +659,7 @@ namespace Docxpdf.Parser
                     }
                     else if (tag == "graphicFrame")
                     {
-                        XElement frame = ChildNamed(ch2, "graphic");
+                        XElement frame = ChildNamed(child, "graphic");
                         if (frame is null)
                             continue;
                         if (!Content(frame, comp))
@@ -668,12 +668,12 @@ namespace Docxpdf.Parser
                         }
                     }
                     else
-                        ShapeContent(ch2, comp, smartart);
+                        ShapeContent(child, comp, smartart);
                     kids.Add(comp);
                 }
                 else if (tag == "grpSp")
                 {
-                    XElement sub = XfrmOf(ch2).Item2;
+                    XElement sub = XfrmOf(child).Item2;
                     if (sub is null)
                         continue;
                     XElement o = ChildNamed(sub, "off"), e = ChildNamed(sub, "ext");
@@ -686,11 +686,11 @@ namespace Docxpdf.Parser
                     // The nested group is laid out at its own scaled size, and its children are
                     // then shifted by the group's scaled offset. As a result every returned offset
                     // is relative to the outermost group.
-                    foreach (Floating sub2 in GroupChildren(ch2, gw, gh, smartart))
+                    foreach (Floating nested in GroupChildren(child, gw, gh, smartart))
                     {
-                        sub2.HOffset += cx;
-                        sub2.VOffset += cy;
-                        kids.Add(sub2);
+                        nested.HOffset += cx;
+                        nested.VOffset += cy;
+                        kids.Add(nested);
                     }
                 }
             }
@@ -1179,10 +1179,10 @@ namespace Docxpdf.Parser
             }
             if (body is not null)
             {
-                var st2 = ParseVmlStyle(Xml.Get(Xml.Find(shape, "v:textbox"), "style", ""));
-                string flw = Py.Get(st2, "layout-flow", (string)null);
+                var textboxStyle = ParseVmlStyle(Xml.Get(Xml.Find(shape, "v:textbox"), "style", ""));
+                string flw = Py.Get(textboxStyle, "layout-flow", (string)null);
                 if (flw == "vertical" || flw == "vertical-ideographic")
-                    fl2.Vertical = Py.Get(st2, "mso-layout-flow-alt", (string)null) == "bottom-to-top" ? "ccw" : "cw";
+                    fl2.Vertical = Py.Get(textboxStyle, "mso-layout-flow-alt", (string)null) == "bottom-to-top" ? "ccw" : "cw";
                 string insetAttr = Xml.Get(Xml.Find(shape, "v:textbox"), "inset");
                 if (!string.IsNullOrEmpty(insetAttr))
                 {
@@ -1320,10 +1320,10 @@ namespace Docxpdf.Parser
                 return null;
             // Only the first whitespace token counts, so anything after the colour is ignored. A
             // value of only whitespace raises PyError.
-            var firstTok = PyX.Split(value);
-            if (firstTok.Count == 0)
+            var tokens = PyX.Split(value);
+            if (tokens.Count == 0)
                 throw new PyError("list index out of range");
-            value = firstTok[0];
+            value = tokens[0];
             if (value.StartsWith("#", StringComparison.Ordinal) && value.Length == 7)
                 return PyX.Upper(value.Substring(1));
             // Three-digit form doubles each digit, so "#abc" becomes "AABBCC".
