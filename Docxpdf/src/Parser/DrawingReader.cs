@@ -195,7 +195,7 @@ namespace Docxpdf.Parser
                     string val = Xml.Get(c, "val");
                     // Preset colours skip ApplyMods, and only the names in PresetColors resolve;
                     // any other name gives null.
-                    return val is null ? null : Py.Get(PresetColors, val, (string)null);
+                    return val is null ? null : Py.Get(PresetColors, val, null);
                 }
             }
             return null;
@@ -290,7 +290,7 @@ namespace Docxpdf.Parser
             ctx.WarnOnce(key, message);
         }
 
-        static readonly XNamespace V = (XNamespace)Xml.NS["v"];
+        static readonly XNamespace V = Xml.NS["v"];
         static readonly XName WordWrap = XNamespace.Get("urn:schemas-microsoft-com:office:word") + "wrap";
 
         // --- entry points ----------------------------------------------------------
@@ -622,8 +622,8 @@ namespace Docxpdf.Parser
             XElement ext = xfrm is not null ? ChildNamed(xfrm, "chExt") : null;
             double cox = off is not null ? PyX.Or(Xml.Emu(Xml.Get(off, "x")), 0.0) : 0;
             double coy = off is not null ? PyX.Or(Xml.Emu(Xml.Get(off, "y")), 0.0) : 0;
-            double? cw = ext is not null ? Xml.Emu(Xml.Get(ext, "cx")) : (double?)null;
-            double? ch = ext is not null ? Xml.Emu(Xml.Get(ext, "cy")) : (double?)null;
+            double? cw = ext is not null ? Xml.Emu(Xml.Get(ext, "cx")) : null;
+            double? ch = ext is not null ? Xml.Emu(Xml.Get(ext, "cy")) : null;
             // A group maps its child coordinate space onto its real size. For example, width 100
             // pt with chExt cx 200 pt gives sx 0.5, and a child at off x 60 pt with chOff 20 pt
             // lands at (60-20)*0.5 = 10 pt. A missing or zero chExt leaves the scale at 1.
@@ -866,7 +866,7 @@ namespace Docxpdf.Parser
             {
                 fl.NoWrap = Xml.Get(bodyProps, "wrap") == "none";
                 string vert = Xml.Get(bodyProps, "vert");
-                fl.Vertical = vert is not null ? Py.Get(Vert, vert, (string)null) : null;
+                fl.Vertical = vert is not null ? Py.Get(Vert, vert, null) : null;
                 foreach (var (attr, key) in new[] { ("lIns", "left"), ("rIns", "right"), ("tIns", "top"), ("bIns", "bottom") })
                     if (Xml.Get(bodyProps, attr) is not null)
                         fl.Insets[key] = PyX.Or(Xml.Emu(Xml.Get(bodyProps, attr)), 0.0);
@@ -1072,8 +1072,8 @@ namespace Docxpdf.Parser
             // margin-left/margin-top take precedence over left/top.
             fl.HOffset = VmlLen(style.TryGetValue("margin-left", out string ml) ? ml : Py.Get(style, "left", "0"));
             fl.VOffset = VmlLen(style.TryGetValue("margin-top", out string mt) ? mt : Py.Get(style, "top", "0"));
-            fl.HAlign = Py.Get(style, "mso-position-horizontal", (string)null);
-            fl.VAlign = Py.Get(style, "mso-position-vertical", (string)null);
+            fl.HAlign = Py.Get(style, "mso-position-horizontal", null);
+            fl.VAlign = Py.Get(style, "mso-position-vertical", null);
             if (fl.HAlign == "absolute")
                 fl.HAlign = null;
             if (fl.VAlign == "absolute")
@@ -1171,7 +1171,7 @@ namespace Docxpdf.Parser
             {
                 // mso-next-textbox names the next box as "#id"; the '#' is dropped so it matches
                 // that box's "vml" ChainId.
-                string nxt = Py.Get(ParseVmlStyle(Xml.Get(tbx, "style", "")), "mso-next-textbox", (string)null);
+                string nxt = Py.Get(ParseVmlStyle(Xml.Get(tbx, "style", "")), "mso-next-textbox", null);
                 if (!string.IsNullOrEmpty(nxt))
                     fl2.ChainNext = "vml" + nxt.TrimStart('#');
                 if (body is null)
@@ -1180,9 +1180,9 @@ namespace Docxpdf.Parser
             if (body is not null)
             {
                 var textboxStyle = ParseVmlStyle(Xml.Get(Xml.Find(shape, "v:textbox"), "style", ""));
-                string flw = Py.Get(textboxStyle, "layout-flow", (string)null);
+                string flw = Py.Get(textboxStyle, "layout-flow", null);
                 if (flw == "vertical" || flw == "vertical-ideographic")
-                    fl2.Vertical = Py.Get(textboxStyle, "mso-layout-flow-alt", (string)null) == "bottom-to-top" ? "ccw" : "cw";
+                    fl2.Vertical = Py.Get(textboxStyle, "mso-layout-flow-alt", null) == "bottom-to-top" ? "ccw" : "cw";
                 string insetAttr = Xml.Get(Xml.Find(shape, "v:textbox"), "inset");
                 if (!string.IsNullOrEmpty(insetAttr))
                 {
@@ -1338,7 +1338,7 @@ namespace Docxpdf.Parser
                 return PyX.Upper(sb.ToString());
             }
             // Names are looked up case-insensitively; anything else gives null.
-            return Py.Get(NamedColors, value.ToLowerInvariant(), (string)null);
+            return Py.Get(NamedColors, value.ToLowerInvariant(), null);
         }
 
         static readonly Regex DataModelExt = new Regex("dataModelExt[^>]*relId=\"([^\"]+)\"");

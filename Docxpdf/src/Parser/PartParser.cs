@@ -621,7 +621,7 @@ namespace Docxpdf.Parser
                     {
                         // Carry every pending frame on this paragraph.
                         var carrier = CopyParagraph(cp);
-                        var carrierRuns = new List<Inline>(pending.Select(f => (Inline)new AnchorRun(f)));
+                        var carrierRuns = new List<Inline>(pending.Select(f => new AnchorRun(f)));
                         carrierRuns.AddRange(cp.Runs);
                         carrier.Runs = carrierRuns;
                         b = carrier;
@@ -647,7 +647,7 @@ namespace Docxpdf.Parser
         private static void RepairGrid(Table table)
         {
             int? max = table.Rows.Count == 0 ? 0
-                : (int?)table.Rows.Max(r => r.GridBefore + r.Cells.Sum(c => c.Span) + r.GridAfter);
+                : table.Rows.Max(r => r.GridBefore + r.Cells.Sum(c => c.Span) + r.GridAfter);
             var rn = max.GetValueOrDefault();
             if (rn <= table.Grid.Count && table.Grid.All(g => g > 0)) return;
             int n = Math.Max(rn, table.Grid.Count);

@@ -345,7 +345,7 @@ namespace Docxpdf.Parser
                 d["_borders"] = ReadBorders(pBdr, new[] { "top", "bottom", "left", "right", "between" });
 
             string shd = ReadShading(Xml.Find(ppr, "w:shd", null));
-            if (shd is not null) d["shading"] = shd.Length > 0 ? (object)shd : null;
+            if (shd is not null) d["shading"] = shd.Length > 0 ? shd : null;
 
             var numPr = Xml.Find(ppr, "w:numPr", null);
             if (numPr is not null)
