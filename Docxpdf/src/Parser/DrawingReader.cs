@@ -1114,14 +1114,13 @@ namespace Docxpdf.Parser
             {
                 var (x1, y1) = VmlPoint(Xml.Get(shape, "from", "0,0"));
                 var (x2, y2) = VmlPoint(Xml.Get(shape, "to", "0,0"));
-                Floating fl = new Floating("shape", Math.Abs(x2 - x1), Math.Abs(y2 - y1))
+                return new Floating("shape", Math.Abs(x2 - x1), Math.Abs(y2 - y1))
                 {
                     HOffset = Math.Min(x1, x2), VOffset = Math.Min(y1, y2), Geometry = "line",
                     FlipH = !(x2 < x1 == y2 < y1),
                     LineColor = VmlColor(Xml.Get(shape, "strokecolor", "#000000")) ?? "000000",
                     LineWidth = PyX.Or(VmlLen(Xml.Get(shape, "strokeweight", "0.75pt")), 0.75),
                 };
-                return fl;
             }
             // Picture data is used only when the shape has no text box body. An unreadable picture
             // or a zero size drops the shape.

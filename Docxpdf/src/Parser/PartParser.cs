@@ -372,8 +372,7 @@ namespace Docxpdf.Parser
                     if (wt == "dxa") table.Width = Xml.Twips(wv);
                     else if (wt == "pct")
                     {
-                        var frac = Xml.ToFloat(wv, 0) / (wv.EndsWith("%", StringComparison.Ordinal) ? 100 : 5000);
-                        table.WidthPct = frac;
+                        table.WidthPct = Xml.ToFloat(wv, 0) / (wv.EndsWith("%", StringComparison.Ordinal) ? 100 : 5000);
                     }
                 }
                 var look_el = Xml.Find(tp, "w:tblLook");
