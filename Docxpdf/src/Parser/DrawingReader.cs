@@ -1132,9 +1132,9 @@ namespace Docxpdf.Parser
                     return null;
                 return new Floating("image", w, h) { Image = img };
             }
-            Floating fl2 = new Floating(body is not null ? "textbox" : "shape", w, h);
+            Floating fl = new Floating(body is not null ? "textbox" : "shape", w, h);
             if (body is not null)
-                fl2.Blocks = ctx.ParseBlocks(body);
+                fl.Blocks = ctx.ParseBlocks(body);
             // rect, roundrect and oval default to a white fill. Other shapes are filled only when
             // fillcolor is given.
             string fillAttr = Xml.Get(shape, "fillcolor", (tag == "rect" || tag == "roundrect" || tag == "oval") ? "#FFFFFF" : null);
@@ -1147,7 +1147,7 @@ namespace Docxpdf.Parser
                     filled = "f";
             }
             if (!string.IsNullOrEmpty(fillAttr) && filled != "f" && filled != "false")
-                fl2.Fill = VmlColor(fillAttr);
+                fl.Fill = VmlColor(fillAttr);
             XElement st = Xml.Find(shape, "v:stroke");
             string stroked = Xml.Get(shape, "stroked");
             if (st is not null)
@@ -1158,13 +1158,13 @@ namespace Docxpdf.Parser
             // Stroke is on unless stroked or v:stroke turns it off.
             if (stroked != "f" && stroked != "false")
             {
-                fl2.LineColor = VmlColor(Xml.Get(shape, "strokecolor", "#000000")) ?? "000000";
-                fl2.LineWidth = PyX.Or(VmlLen(Xml.Get(shape, "strokeweight", "0.75pt")), 0.75);
+                fl.LineColor = VmlColor(Xml.Get(shape, "strokecolor", "#000000")) ?? "000000";
+                fl.LineWidth = PyX.Or(VmlLen(Xml.Get(shape, "strokeweight", "0.75pt")), 0.75);
             }
-            fl2.Geometry = tag == "oval" ? "ellipse" : tag == "roundrect" ? "roundRect" : "rect";
+            fl.Geometry = tag == "oval" ? "ellipse" : tag == "roundrect" ? "roundRect" : "rect";
             string sid = Xml.Get(shape, "id");
             if (!string.IsNullOrEmpty(sid))
-                fl2.ChainId = "vml" + sid;
+                fl.ChainId = "vml" + sid;
             XElement tbx = Xml.Find(shape, "v:textbox");
             if (tbx is not null)
             {
@@ -1172,16 +1172,16 @@ namespace Docxpdf.Parser
                 // that box's "vml" ChainId.
                 string nxt = Py.Get(ParseVmlStyle(Xml.Get(tbx, "style", "")), "mso-next-textbox", null);
                 if (!string.IsNullOrEmpty(nxt))
-                    fl2.ChainNext = "vml" + nxt.TrimStart('#');
+                    fl.ChainNext = "vml" + nxt.TrimStart('#');
                 if (body is null)
-                    fl2.Kind = "textbox";
+                    fl.Kind = "textbox";
             }
             if (body is not null)
             {
                 var textboxStyle = ParseVmlStyle(Xml.Get(Xml.Find(shape, "v:textbox"), "style", ""));
                 string flw = Py.Get(textboxStyle, "layout-flow", null);
                 if (flw == "vertical" || flw == "vertical-ideographic")
-                    fl2.Vertical = Py.Get(textboxStyle, "mso-layout-flow-alt", null) == "bottom-to-top" ? "ccw" : "cw";
+                    fl.Vertical = Py.Get(textboxStyle, "mso-layout-flow-alt", null) == "bottom-to-top" ? "ccw" : "cw";
                 string insetAttr = Xml.Get(Xml.Find(shape, "v:textbox"), "inset");
                 if (!string.IsNullOrEmpty(insetAttr))
                 {
@@ -1192,11 +1192,11 @@ namespace Docxpdf.Parser
                     for (int i = 0; i < keys.Length && i < vals.Count; i++)
                     {
                         if (vals[i].Length > 0)
-                            fl2.Insets[keys[i]] = VmlLen(vals[i]);
+                            fl.Insets[keys[i]] = VmlLen(vals[i]);
                     }
                 }
             }
-            return fl2;
+            return fl;
         }
 
         private Inline VmlGroup(XElement group, RunProps props, string link)
