@@ -203,16 +203,16 @@ namespace Docxpdf.Layout
 
         private static List<string> WordTokens(string piece)
         {
-            var exits = new List<string>();
+            var tokens = new List<string>();
             var buf = new StringBuilder();
             foreach (char ch in piece)
             {
                 if (IsCjk(ch))
                 {
-                    if (buf.Length > 0) exits.Add(buf.ToString());
+                    if (buf.Length > 0) tokens.Add(buf.ToString());
                     // Each CJK character is its own word. The empty markers around it end the
                     // running word on both sides, allowing a break anywhere.
-                    exits.Add(""); exits.Add(ch.ToString()); exits.Add("");
+                    tokens.Add(""); tokens.Add(ch.ToString()); tokens.Add("");
                     buf.Clear();
                     continue;
                 }
@@ -224,14 +224,14 @@ namespace Docxpdf.Layout
                     // "-5" stays one token.
                     if (PyText.Len(buf.ToString()) > 1)
                     {
-                        exits.Add(buf.ToString());
-                        exits.Add("");
+                        tokens.Add(buf.ToString());
+                        tokens.Add("");
                         buf.Clear();
                     }
                 }
             }
-            if (buf.Length > 0) exits.Add(buf.ToString());
-            return exits;
+            if (buf.Length > 0) tokens.Add(buf.ToString());
+            return tokens;
         }
 
         // ------------------------------------------------------- fragments
@@ -247,8 +247,8 @@ namespace Docxpdf.Layout
         private List<(string Text, string Font)> FontRuns(string text, RunProps p)
         {
             var (name, face) = PrimaryFont(p);
-            var exits = new List<(string, string)>();
-            if (face == null) { exits.Add((text, name)); return exits; }
+            var runs = new List<(string, string)>();
+            if (face == null) { runs.Add((text, name)); return runs; }
             foreach (string ch in PyText.Chars(text))
             {
                 string font = name;
@@ -258,12 +258,12 @@ namespace Docxpdf.Layout
                     if (fb != null) font = fb.Register();
                 }
                 // Neighbouring characters that resolve to the same font are merged into one run.
-                if (exits.Count > 0 && exits[exits.Count - 1].Item2 == font)
-                    exits[exits.Count - 1] = (exits[exits.Count - 1].Item1 + ch, font);
+                if (runs.Count > 0 && runs[runs.Count - 1].Item2 == font)
+                    runs[runs.Count - 1] = (runs[runs.Count - 1].Item1 + ch, font);
                 else
-                    exits.Add((ch, font));
+                    runs.Add((ch, font));
             }
-            return exits;
+            return runs;
         }
 
         public List<Fragment> Fragments(string text, RunProps p,
@@ -316,7 +316,7 @@ namespace Docxpdf.Layout
                 }
             }
 
-            var exits = new List<Fragment>();
+            var frags = new List<Fragment>();
             foreach (var (gtext, gsize) in groups)
             {
                 foreach (var (chunk, font) in FontRuns(gtext, p))
@@ -329,12 +329,12 @@ namespace Docxpdf.Layout
                                  + p.CharSpacing * PyText.Len(visual);
                     char dir = Bidi.TextDir(visual);
                     if (dir == 'R') visual = Bidi.VisualText(visual);
-                    exits.Add(new Fragment(visual, font, gsize, p, width,
+                    frags.Add(new Fragment(visual, font, gsize, p, width,
                                            m.Ascent * gsize, m.Descent * gsize, pos,
                                            p.CharSpacing, "text", payload, link, dir));
                 }
             }
-            return exits;
+            return frags;
         }
 
         // -------------------------------------------------- atomization
@@ -744,22 +744,22 @@ namespace Docxpdf.Layout
 
         private void LineHeight(Line line, ParagraphProps props, RunProps markProps)
         {
-            var exits = new List<Fragment>();
+            var textFrags = new List<Fragment>();
             var exotic = new List<Fragment>();
             foreach (var pl in line.Placed)
             {
-                if (pl.Frag.Kind == "text") exits.Add(pl.Frag);
+                if (pl.Frag.Kind == "text") textFrags.Add(pl.Frag);
                 else exotic.Add(pl.Frag);
             }
             // A line with no text, such as an empty paragraph or a line of images only, takes its
             // metrics from a space in markProps, so it still has a height.
-            if (exits.Count == 0)
-                exits = Fragments(" ", markProps);
+            if (textFrags.Count == 0)
+                textFrags = Fragments(" ", markProps);
 
             double ascent = double.NegativeInfinity, descent = double.NegativeInfinity;
-            foreach (var f in exits)
+            foreach (var f in textFrags)
                 ascent = Math.Max(ascent, f.Ascent + Math.Max(f.Shift, 0));
-            foreach (var f in exits)
+            foreach (var f in textFrags)
                 descent = Math.Max(descent, f.Descent - Math.Min(f.Shift, 0));
             double natural = ascent + descent;
 
