@@ -445,10 +445,10 @@ namespace Docxpdf.Layout
                 }
                 else
                 {
-                    foreach (string cur2 in WordTokens(cur))
+                    foreach (string token in WordTokens(cur))
                     {
-                        if (cur2.Length == 0) { endWord(); continue; }
-                        addToWord(Fragments(cur2, props, link));
+                        if (token.Length == 0) { endWord(); continue; }
+                        addToWord(Fragments(token, props, link));
                     }
                 }
             }
@@ -499,7 +499,7 @@ namespace Docxpdf.Layout
                 // segment ends at the stop, as for a right stop.
                 if (stop != null && stop.Align == "decimal")
                 {
-                    double before2 = 0;
+                    double beforeDot = 0;
                     for (int i = segStart; i < end; i++)
                     {
                         var sb = new StringBuilder();
@@ -509,17 +509,17 @@ namespace Docxpdf.Layout
                         if (dot >= 0)
                         {
                             var first = atoms[i].Frags[0];
-                            before2 += FontRegistry.StringWidth(s.Substring(0, dot),
+                            beforeDot += FontRegistry.StringWidth(s.Substring(0, dot),
                                 string.IsNullOrEmpty(first.Font) ? "Helvetica" : first.Font,
                                 first.Size);
                             break;
                         }
-                        before2 += atoms[i].Width;
+                        beforeDot += atoms[i].Width;
                     }
                     // The segment never starts left of where the tab began. Example: a right stop
                     // at 200 with 50 of content after a tab at 100 starts at 150, but 120 of
                     // content starts at 100, not 80.
-                    seg0 = Math.Max(before, pos - before2);
+                    seg0 = Math.Max(before, pos - beforeDot);
                 }
                 else if (stop != null && stop.Align == "right")
                     seg0 = Math.Max(before, pos - content);
@@ -645,12 +645,12 @@ namespace Docxpdf.Layout
                 if (atom.Kind == "space" && stretch != 0 && i > maxTab
                     && AnyWordBefore(atoms, i))
                     st = stretch;
-                int last2 = atom.Frags.Count;
-                for (int j = 0; j < last2; j++)
+                int fragCount = atom.Frags.Count;
+                for (int j = 0; j < fragCount; j++)
                 {
                     var fr = atom.Frags[j];
                     line.Placed.Add(new Placed(fr, posX,
-                        object.ReferenceEquals(fr, atom.Frags[last2 - 1]) ? st : 0));
+                        object.ReferenceEquals(fr, atom.Frags[fragCount - 1]) ? st : 0));
                     posX += fr.Width;
                 }
                 added += st;
