@@ -296,7 +296,7 @@ namespace Docxpdf.Layout
             Y += gap;
             // The paragraph top after spacing; paragraph-relative floats anchor here. Floats are
             // placed before the lines so their exclusions already shape this paragraph's wrapping.
-            double binderY = Y;
+            double paraTop = Y;
             if (borderKey != null)
             {
                 if (grouped)
@@ -314,7 +314,7 @@ namespace Docxpdf.Layout
                 }
             }
             foreach (var a in atoms)
-                if (a.Kind == "anchor") PlaceFloat((Floating)a.Payload!, binderY);
+                if (a.Kind == "anchor") PlaceFloat((Floating)a.Payload!, paraTop);
 
             PlaceLines(para, breaker, firstH);
             if (borderKey != null && Group != null)
@@ -434,16 +434,16 @@ namespace Docxpdf.Layout
                     // True only when lines of this paragraph are already in this frame and the
                     // first of them was not at the frame top. Moving them to an empty frame could
                     // then help.
-                    var willBorder = records.Count > 0 && !records[0].AtTop;
+                    var canMove = records.Count > 0 && !records[0].AtTop;
                     int move = 0;
-                    if (props.WidowControl && willBorder)
+                    if (props.WidowControl && canMove)
                     {
                         if (records.Count == 1 && !records[0].NotFirst) move = 1;
                         else if (records.Count >= 2 && breaker.Finished) move = 1;
                     }
                     // Keep-lines moves every line placed in this frame, but only when the
                     // paragraph began in this frame below its top.
-                    if (props.KeepLines && willBorder && !records[0].NotFirst) move = records.Count;
+                    if (props.KeepLines && canMove && !records[0].NotFirst) move = records.Count;
                     if (move > 0)
                     {
                         var keep = records[records.Count - move];
