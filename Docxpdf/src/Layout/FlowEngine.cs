@@ -63,7 +63,7 @@ namespace Docxpdf.Layout
         public double Bottom()
         {
             // Static layout never breaks, so its bottom is effectively unbounded.
-            if (Static) return 1e9;
+            if (Static) return Flow.INF;
             return Math.Min(Region.Bottom, Canvas.BottomLimit());
         }
 
@@ -424,7 +424,7 @@ namespace Docxpdf.Layout
                 var newNotes = NewFootnotes(line);
                 var notesH = PyText.Sum(newNotes.Select(n => n.Height));
                 // The first footnote on a canvas reserves 12 extra points.
-                if (newNotes.Count > 0 && Canvas.Footnotes.Count == 0) notesH += 12;
+                if (newNotes.Count > 0 && Canvas.Footnotes.Count == 0) notesH += Flow.FootnoteSeparator;
                 var bottom = Bottom();
                 // A line is always placed at the top of a frame or in static layout, even if it
                 // overflows. This guarantees progress; otherwise a line taller than the frame
@@ -717,7 +717,7 @@ namespace Docxpdf.Layout
             var page = reg.PageW != 0 ? reg.PageW : reg.Width;
             // Zero means an unbounded canvas; page- and margin-relative vertical anchors then fall
             // back to the paragraph.
-            var pageH = Canvas.Height < 1e9 ? Canvas.Height : 0;
+            var pageH = Canvas.Height < Flow.INF ? Canvas.Height : 0;
 
             double x1, x2, y1, y2;
             var hrel = fl.HRelative;
@@ -755,7 +755,7 @@ namespace Docxpdf.Layout
             if (fl.Behind || fl.Wrap == "none") return;
             var dist = fl.Dist;
             if (fl.Wrap == "topAndBottom")
-                Canvas.Exclusions.Add(new ExclRect(-1e9, fy - dist["top"], 1e9, fy + fl.Height + dist["bottom"]));
+                Canvas.Exclusions.Add(new ExclRect(-Flow.INF, fy - dist["top"], Flow.INF, fy + fl.Height + dist["bottom"]));
             else
                 Canvas.Exclusions.Add(new ExclRect(fx - dist["left"], fy - dist["top"],
                     fx + fl.Width + dist["right"], fy + fl.Height + dist["bottom"]));
