@@ -8,7 +8,7 @@ using static Docxpdf.Layout.PyText;
 namespace Docxpdf.Layout
 {
     /// <summary>
-    /// Block flow, page split, paragraph layout, borders. Python <c>_Flow</c>. Port of flow.py part 1.
+    /// Block flow, page split, paragraph layout, borders. Python <c>_Flow</c>.
     /// </summary>
     public static class Flow
     {
