@@ -371,8 +371,8 @@ public sealed class DocumentLayout
         {
             // The footer is measured first so its bottom can sit FooterDistance above the page
             // edge: height 792, distance 36 and a 20pt footer give y = 736.
-            var foothei = Flow.LayoutStatic(Ctx, footerBlocks, page.ContentWidth, marginVars).height;
-            var y = pg.Height - page.FooterDistance - foothei;
+            var footerHeight = Flow.LayoutStatic(Ctx, footerBlocks, page.ContentWidth, marginVars).height;
+            var y = pg.Height - page.FooterDistance - footerHeight;
             var fsrc = new StaticSource(
                 new Region(
                     canvas,
