@@ -95,18 +95,18 @@ namespace Docxpdf.Layout
                         // Notes collected while laying out this cell are moved into its box and
                         // removed from the shared list, so each cell owns its references.
                         int mark = ctx.StaticNotes.Count;
-                        double unclipped = Math.Max(w - m["left"] - m["right"], 1.0);
+                        double innerW = Math.Max(w - m["left"] - m["right"], 1.0);
                         List<Item> items;
                         double contentH;
                         List<Band> bands;
                         if (cell.TextDirection == "tbRl" || cell.TextDirection == "btLr")
                         {
-                            (items, contentH) = VerticalCell(ctx, cell, row, unclipped, m, geometry);
+                            (items, contentH) = VerticalCell(ctx, cell, row, innerW, m, geometry);
                             bands = new List<Band>();
                         }
                         else
                         {
-                            (items, contentH, bands) = Flow.LayoutStatic(ctx, cell.Blocks, unclipped, geometry);
+                            (items, contentH, bands) = Flow.LayoutStatic(ctx, cell.Blocks, innerW, geometry);
                         }
                         List<NoteRef> notes = ctx.StaticNotes.Skip(mark).ToList();
                         ctx.StaticNotes.RemoveRange(mark, ctx.StaticNotes.Count - mark);
@@ -175,28 +175,28 @@ namespace Docxpdf.Layout
 
         static (List<Item>, double) VerticalCell(LayoutContext ctx, Cell cell, Row row, double innerW, Dictionary<string, double> margins, IList<KeyValuePair<string, double>> geometry)
         {
-            double unclipped;
+            double runLength;
             // With a fixed row height, the text runs along the height minus vertical margins, at
             // least 6pt.
             if (row.Height != 0 && (row.HeightRule == "exact" || row.HeightRule == "atLeast"))
-                unclipped = Math.Max(row.Height - margins["top"] - margins["bottom"], 6.0);
+                runLength = Math.Max(row.Height - margins["top"] - margins["bottom"], 6.0);
             else
             {
                 var natural = Flow.LayoutStatic(ctx, cell.Blocks, 2000.0, geometry).Item1.OfType<TextItem>().ToList();
                 // Otherwise the run length is estimated from the widest text at 0.6 × size per
                 // character, plus 2. Example: X 0, size 10, 20 chars gives 122.
-                unclipped = Math.Max((natural.Count > 0 ? natural.Max(it => it.X + 0.6 * it.Size * Len(it.Text)) : 6.0) + 2.0, 6.0);
+                runLength = Math.Max((natural.Count > 0 ? natural.Max(it => it.X + 0.6 * it.Size * Len(it.Text)) : 6.0) + 2.0, 6.0);
             }
-            var (items, h, _) = Flow.LayoutStatic(ctx, cell.Blocks, unclipped, geometry);
+            var (items, h, _) = Flow.LayoutStatic(ctx, cell.Blocks, runLength, geometry);
             double cx = innerW / 2.0;
-            double cy = unclipped / 2.0;
+            double cy = runLength / 2.0;
             // Centres the laid-out block on (cx, cy) so the rotation about that point keeps it
             // inside the cell.
-            foreach (var it in items) it.Translate(cx - unclipped / 2.0, cy - h / 2.0);
+            foreach (var it in items) it.Translate(cx - runLength / 2.0, cy - h / 2.0);
             double rot = cell.TextDirection == "tbRl" ? 90.0 : -90.0;
             var grp = new GroupItem(items, null, 0.0, new Rotate(rot, cx, cy));
             // The reported height is the run length, which becomes vertical after rotation.
-            return (new List<Item>{ grp }, unclipped);
+            return (new List<Item>{ grp }, runLength);
         }
 
         static void DrawCell(FlowEngine engine, CellBox box, double y, double h)
