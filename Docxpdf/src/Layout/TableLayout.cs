@@ -314,8 +314,8 @@ namespace Docxpdf.Layout
         {
             var region = engine.Region;
             double width = region.Width;
-            var tw = ColumnWidths(table, width);
-            double tblW = Sum(tw);
+            var widths = ColumnWidths(table, width);
+            double tblW = Sum(widths);
             double x0;
             switch (table.Alignment)
             {
@@ -335,7 +335,7 @@ namespace Docxpdf.Layout
             }
             if (region.PageW != 0)
                 x0 = Math.Max(Math.Min(x0, region.PageW - tblW * 0.25), -tblW * 0.75);
-            var rows = BuildRows(engine, table, tw, x0);
+            var rows = BuildRows(engine, table, widths, x0);
             if (rows.Count == 0) return;
             var headers = new List<RowBox>();
             // Header rows are only the unbroken run of flagged rows at the start.
