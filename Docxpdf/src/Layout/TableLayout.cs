@@ -328,7 +328,7 @@ namespace Docxpdf.Layout
                     if (engine.Ctx.CompatMode < 15)
                     {
                         var firstCell = table.Rows.Count > 0 && table.Rows[0].Cells.Count > 0 ? table.Rows[0].Cells[0] : null;
-                        double? cellL = (firstCell != null && firstCell.Margins.TryGetValue("left", out var cl)) ? (double?)cl : null;
+                        double? cellL = (firstCell != null && firstCell.Margins.TryGetValue("left", out var cl)) ? cl : null;
                         x0 -= cellL.HasValue ? cellL.Value : Py.Get(table.CellMargins, "left", 0.0);
                     }
                     break;
