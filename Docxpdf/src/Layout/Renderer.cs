@@ -140,8 +140,8 @@ namespace Docxpdf.Layout {
                     // "#name" links inside the document and is kept only when that destination
                     // exists. Any other non-empty target is treated as a URL.
                     if (link.Target.StartsWith("#", StringComparison.Ordinal)) {
-                        string _name = link.Target.Substring(1);
-                        if (state.DestNames.Contains(_name)) c.LinkAbsolute(_name, x1, y1, x2, y2);
+                        string name = link.Target.Substring(1);
+                        if (state.DestNames.Contains(name)) c.LinkAbsolute(name, x1, y1, x2, y2);
                     } else if (!string.IsNullOrEmpty(link.Target))
                         c.LinkUrl(link.Target, x1, y1, x2, y2);
                 }
@@ -248,11 +248,11 @@ namespace Docxpdf.Layout {
 
         private static void GradientFill(
             PdfCanvas c, PdfPath path, Gradient grad, double x, double y, double w, double h) {
-            List<GradientStop> ss = grad.Stops;
-            List<string> colors = ss.Select(s => Color(s.Color)).ToList();
+            List<GradientStop> stops = grad.Stops;
+            List<string> colors = stops.Select(s => Color(s.Color)).ToList();
             // Positions are clamped to 0..1. A single stop is doubled so that it fills evenly from
             // 0 to 1.
-            List<double> positions = ss.Select(s => Math.Max(0.0, Math.Min(1.0, s.Pos))).ToList();
+            List<double> positions = stops.Select(s => Math.Max(0.0, Math.Min(1.0, s.Pos))).ToList();
             if (colors.Count == 1) {
                 colors = new List<string> { colors[0], colors[0] };
                 positions = new List<double> { 0, 1 };
