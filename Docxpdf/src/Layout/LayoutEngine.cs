@@ -13,8 +13,7 @@ public static class LayoutEngine
     private static List<Page> RunImpl(Document doc)
     {
         Flow.ResetObjectIds();
-        var dl = new DocumentLayout(doc);
-        return dl.Run();
+        return new DocumentLayout(doc).Run();
     }
 
     /// <summary>Paginate a <see cref="Document"/> into rendered pages.</summary>
