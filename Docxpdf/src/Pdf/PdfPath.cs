@@ -105,16 +105,16 @@ internal static class Geom
     /// </summary>
     public static List<double[]> BezierArc(double x1, double y1, double x2, double y2, double startAng, double extent)
     {
-        double a = System.Math.Min(x1, x2), b = System.Math.Max(y1, y2);
-        // b is the larger y, so ry below is negative; with cy - ry*sin, angles grow
+        double xMin = System.Math.Min(x1, x2), yMax = System.Math.Max(y1, y2);
+        // yMax is the larger y, so ry below is negative; with cy - ry*sin, angles grow
         // counter-clockwise in y-up space.
-        double c = System.Math.Max(x1, x2), d = System.Math.Min(y1, y2);
+        double xMax = System.Math.Max(x1, x2), yMin = System.Math.Min(y1, y2);
         int splits; double frac;
         // Segments sweep at most 90 degrees: 360 gives 4 of 90, 200 gives 3 of about 66.67.
         if (System.Math.Abs(extent) <= 90) { frac = extent; splits = 1; }
         else { splits = (int)System.Math.Ceiling(System.Math.Abs(extent) / 90.0); frac = extent / splits; }
-        double cx = (a + c) / 2, cy = (b + d) / 2;
-        double rx = (c - a) / 2, ry = (d - b) / 2;
+        double cx = (xMin + xMax) / 2, cy = (yMax + yMin) / 2;
+        double rx = (xMax - xMin) / 2, ry = (yMin - yMax) / 2;
         double halfRad = frac * System.Math.PI / 360.0;
         // For a 90-degree segment kappa is about 0.5523. A zero sweep makes this 0/0, hence the
         // NaN check.
