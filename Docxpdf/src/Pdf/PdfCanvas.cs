@@ -282,17 +282,17 @@ namespace Docxpdf.Pdf {
         public void SetFillColor(string hexRgb) => Emit(Rgb(hexRgb) + " rg");
         public void SetStrokeColor(string hexRgb) => Emit(Rgb(hexRgb) + " RG");
 
-        void Alpha(string key, double alpha) {
+        void Alpha(string op, double alpha) {
             // NaN counts as opaque, and other values are clamped into 0 to 1, so 1.5 becomes 1 and
             // -0.2 becomes 0.
             if (double.IsNaN(alpha)) alpha = 1;
             alpha = Math.Max(0, Math.Min(1, alpha));
-            string b = PdfFmt.N(alpha);
-            string key2 = key + b;
-            if (!_gstates.TryGetValue(key2, out var gs)) {
+            string alphaText = PdfFmt.N(alpha);
+            string cacheKey = op + alphaText;
+            if (!_gstates.TryGetValue(cacheKey, out var gs)) {
                 gs = ("GS" + (++_gsCounter), _w.Alloc());
-                _w.Obj(gs.Obj, "<< /Type /ExtGState /" + key + " " + b + " >>");
-                _gstates[key2] = gs;
+                _w.Obj(gs.Obj, "<< /Type /ExtGState /" + op + " " + alphaText + " >>");
+                _gstates[cacheKey] = gs;
             }
             // The state is registered on the page at every use, because the page table is cleared
             // for each new page.
@@ -601,19 +601,19 @@ namespace Docxpdf.Pdf {
         public void LinkAbsolute(string destName, double x1, double y1, double x2, double y2) {
             // The destination is referenced by name and resolved through the catalog /Dests; the
             // name is not checked here.
-            int a = _w.Alloc();
-            _w.Obj(a, "<< /Type /Annot /Subtype /Link /Rect " + RectStr(x1, y1, x2, y2)
+            int annot = _w.Alloc();
+            _w.Obj(annot, "<< /Type /Annot /Subtype /Link /Rect " + RectStr(x1, y1, x2, y2)
                 + " /Border [0 0 0] /Dest " + PdfFmt.Name(destName ?? "") + " >>");
-            _pgAnnots.Add(a);
+            _pgAnnots.Add(annot);
         }
 
         public void LinkUrl(string url, double x1, double y1, double x2, double y2) {
-            int a = _w.Alloc();
+            int annot = _w.Alloc();
             // The URL goes in as its UTF-8 bytes inside a literal string.
             byte[] u = Encoding.UTF8.GetBytes(url ?? "");
-            _w.Obj(a, "<< /Type /Annot /Subtype /Link /Rect " + RectStr(x1, y1, x2, y2)
+            _w.Obj(annot, "<< /Type /Annot /Subtype /Link /Rect " + RectStr(x1, y1, x2, y2)
                 + " /Border [0 0 0] /A << /S /URI /URI " + PdfFmt.Literal(u) + " >> >>");
-            _pgAnnots.Add(a);
+            _pgAnnots.Add(annot);
         }
 
         /// <summary>
