@@ -23,7 +23,7 @@ internal static class PdfImages
                 "/ColorSpace /DeviceGray /BitsPerComponent 8 /SMask " + smask + " 0 R", new byte[] { 255 }, false);
             return;
         }
-        string s = "";
+        string smaskRef = "";
         // The mask is one gray byte per pixel at the image's size and is always compressed; the
         // main data follows d.Compress.
         if (d.SMask != null)
@@ -31,9 +31,9 @@ internal static class PdfImages
             int smask = w.Alloc();
             w.Stream(smask, $"/Type /XObject /Subtype /Image /Width {d.Width} /Height {d.Height} " +
                 $"/ColorSpace /DeviceGray /BitsPerComponent 8", d.SMask, true);
-            s = $" /SMask {smask} 0 R";
+            smaskRef = $" /SMask {smask} 0 R";
         }
-        w.Stream(obj, $"/Type /XObject /Subtype /Image /Width {d.Width} /Height {d.Height} {d.Dict}{s}",
+        w.Stream(obj, $"/Type /XObject /Subtype /Image /Width {d.Width} /Height {d.Height} {d.Dict}{smaskRef}",
             d.Data, d.Compress);
     }
 }
