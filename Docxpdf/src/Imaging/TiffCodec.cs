@@ -63,8 +63,8 @@ namespace Docxpdf.Imaging
             for (int k = 0; k < n; k++) { long e = ifd + 2 + 12 * k; int t = r.U16(e); try { tags[t] = Values(r, e); } catch { } }
             long T(int tag, long dflt) => tags.TryGetValue(tag, out var v) && v.Length > 0 ? v[0] : dflt;
 
-            int width = (int)T(256, 0), rh = (int)T(257, 0);
-            if (width <= 0 || rh <= 0 || (long)width * rh > 1 << 28) return null;
+            int width = (int)T(256, 0), height = (int)T(257, 0);
+            if (width <= 0 || height <= 0 || (long)width * height > 1 << 28) return null;
             int spp = (int)T(277, 1), bps = (int)T(258, 1);
             if (tags.TryGetValue(258, out var bits)) foreach (var b in bits) if (b != bps) return null;
             int comp = (int)T(259, 1), photo = (int)T(262, spp >= 3 ? 2 : 1), planar = (int)T(284, 1);
@@ -83,18 +83,18 @@ namespace Docxpdf.Imaging
 
             bool tiled = tags.ContainsKey(322);
             int tw = tiled ? (int)T(322, width) : width;
-            int th = tiled ? (int)T(323, rh) : (int)Math.Min(T(278, rh), rh);
+            int th = tiled ? (int)T(323, height) : (int)Math.Min(T(278, height), height);
             if (tw <= 0 || th <= 0 || (long)tw * th > 1 << 28) return null;
             var offsets = tiled ? (tags.TryGetValue(324, out var to) ? to : Array.Empty<long>()) : (tags.TryGetValue(273, out var so) ? so : Array.Empty<long>());
             var counts = tiled ? (tags.TryGetValue(325, out var tc) ? tc : Array.Empty<long>()) : (tags.TryGetValue(279, out var sc) ? sc : Array.Empty<long>());
             if (offsets.Length == 0) return null;
             int planes = planar == 2 ? spp : 1;
             int comps = planar == 2 ? 1 : spp;
-            int across = (width + tw - 1) / tw, down = (rh + th - 1) / th;
+            int across = (width + tw - 1) / tw, down = (height + th - 1) / th;
             int perPlane = tiled ? across * down : down;
             if ((long)tw * comps > int.MaxValue) return null;
             long tileRow = ((long)tw * comps * bps + 7) / 8;
-            var pixels = new byte[(long)width * rh * keep];
+            var pixels = new byte[(long)width * height * keep];
 
             for (int p = 0; p < planes; p++)
             for (int blk = 0; blk < perPlane; blk++)
@@ -107,26 +107,26 @@ namespace Docxpdf.Imaging
                 len = Math.Min(len, data.Length - off);
                 int bx = tiled ? blk % across * tw : 0;
                 int by = tiled ? blk / across * th : blk * th;
-                int ph = tiled ? th : Math.Min(th, rh - by);
-                long exRow = tileRow * ph;
-                if (exRow > int.MaxValue) return null;
+                int ph = tiled ? th : Math.Min(th, height - by);
+                long blockBytes = tileRow * ph;
+                if (blockBytes > int.MaxValue) return null;
                 byte[] raw = comp switch
                 {
                     1 => Slice(data, off, len),
-                    32773 => PackBits(data, off, len, exRow),
-                    5 => Lzw(data, off, len, exRow),
-                    _ => Zlib.InflateAny(data, (int)off, (int)len, exRow),
+                    32773 => PackBits(data, off, len, blockBytes),
+                    5 => Lzw(data, off, len, blockBytes),
+                    _ => Zlib.InflateAny(data, (int)off, (int)len, blockBytes),
                 };
                 if (raw == null) return null;
                 // A compressed block that comes out short is padded with zeros; short uncompressed data means a damaged file.
-                if (raw.Length < exRow) { if (comp == 1) return null; else Array.Resize(ref raw, (int)exRow); }
+                if (raw.Length < blockBytes) { if (comp == 1) return null; else Array.Resize(ref raw, (int)blockBytes); }
                 if (fill == 2) for (int k = 0; k < raw.Length; k++) raw[k] = Rev(raw[k]);
                 for (int y = 0; y < ph; y++)
                 {
                     int oy = by + y;
                     long rp = y * tileRow;
                     if (predictor == 2) Predict(raw, rp, tw, comps, bps, r.Le);
-                    if (oy >= rh) continue;
+                    if (oy >= height) continue;
                     for (int x = 0; x < tw; x++)
                     {
                         int ox = bx + x;
@@ -151,8 +151,8 @@ namespace Docxpdf.Imaging
                 }
             }
 
-            int px = width * rh;
-            var d = new Decoded { Width = width, Height = rh };
+            int px = width * height;
+            var d = new Decoded { Width = width, Height = height };
             if (alpha) d.Alpha = new byte[px];
             int ac = colours;
             if (photo == 3)
