@@ -276,10 +276,10 @@ namespace Docxpdf
             if (spec == null || spec.Series.Count == 0) return null;
             if (theme != null)
             {
-                var a = Enumerable.Range(1, 6).Select(i => theme.Color("accent" + i.ToString(CultureInfo.InvariantCulture))).ToList();
+                var accents = Enumerable.Range(1, 6).Select(i => theme.Color("accent" + i.ToString(CultureInfo.InvariantCulture))).ToList();
                 // The palette becomes the six theme accents followed by the last four defaults. It
                 // is replaced only when all six accents resolve.
-                if (a.All(x => !string.IsNullOrEmpty(x))) spec.Palette = a.Select(x => x).Concat(DefaultColors.Skip(6)).ToList();
+                if (accents.All(x => !string.IsNullOrEmpty(x))) spec.Palette = accents.Select(x => x).Concat(DefaultColors.Skip(6)).ToList();
             }
             XElement title = Xml.Find(root, "c:chart/c:title");
             if (title != null)
@@ -384,8 +384,8 @@ namespace Docxpdf
             ChartExSpec spec = new ChartExSpec(seriesList, title);
             if (theme != null)
             {
-                var a = Enumerable.Range(1, 6).Select(i => theme.Color("accent" + i.ToString(CultureInfo.InvariantCulture))).ToList();
-                if (a.All(x => !string.IsNullOrEmpty(x))) spec.Palette = a.Select(x => x).Concat(DefaultColors.Skip(6)).ToList();
+                var accents = Enumerable.Range(1, 6).Select(i => theme.Color("accent" + i.ToString(CultureInfo.InvariantCulture))).ToList();
+                if (accents.All(x => !string.IsNullOrEmpty(x))) spec.Palette = accents.Select(x => x).Concat(DefaultColors.Skip(6)).ToList();
             }
             return spec;
         }
