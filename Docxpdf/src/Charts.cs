@@ -428,13 +428,12 @@ namespace Docxpdf
             double boxW = width - leftPad - rightPad;
             double boxH = height - topPad - bottomPad;
 
-            string a = BoxAnchor;
             // North anchors put the top at the point, south anchors the bottom, and anything else
             // centres the block vertically.
-            double yDown = a == "n" || a == "ne" || a == "nw" ? 0 : a == "s" || a == "sw" || a == "se" ? height - topPad : 0.5 * boxH;
+            double yDown = BoxAnchor == "n" || BoxAnchor == "ne" || BoxAnchor == "nw" ? 0 : BoxAnchor == "s" || BoxAnchor == "sw" || BoxAnchor == "se" ? height - topPad : 0.5 * boxH;
             // East anchors put the right edge at the point, west anchors the left edge, and
             // anything else centres it.
-            double xLeft = a == "ne" || a == "e" || a == "se" ? -width : a == "nw" || a == "w" || a == "sw" ? 0 : -boxW * 0.5;
+            double xLeft = BoxAnchor == "ne" || BoxAnchor == "e" || BoxAnchor == "se" ? -width : BoxAnchor == "nw" || BoxAnchor == "w" || BoxAnchor == "sw" ? 0 : -boxW * 0.5;
             double xRight = xLeft + boxW;
             const double d = 0.8333333333333334;
             // Leading times 0.8333… equals the font size, so the first baseline sits one font size
@@ -527,9 +526,9 @@ namespace Docxpdf
                 if (u != 0 || v != 0)
                     foreach (double t in _tickValues)
                     {
-                        double w = LoScale((int)t);
-                        if (IsY) { double a = w; cc.Line(_x + u, a, _x + -v, a, strokeColor, strokeWidth); }
-                        else { double a = w; cc.Line(a, _y + u, a, _y + -v, strokeColor, strokeWidth); }
+                        double pos = LoScale((int)t);
+                        if (IsY) { cc.Line(_x + u, pos, _x + -v, pos, strokeColor, strokeWidth); }
+                        else { cc.Line(pos, _y + u, pos, _y + -v, strokeColor, strokeWidth); }
                     }
             }
             if (!visibleLabels || categoryNames == null) return;
@@ -538,17 +537,16 @@ namespace Docxpdf
             // names beyond _catCount are ignored.
             for (int i = 0; i < _catCount; i++)
             {
-                int t = i;
-                if (t >= n) continue;
+                if (i >= n) continue;
                 if (IsY)
                 {
                     double v = _y + (i + labelPosFrac) * _barWidth;
-                    labels.Draw(cc, _x + loPad, v, categoryNames[t] ?? "");
+                    labels.Draw(cc, _x + loPad, v, categoryNames[i] ?? "");
                 }
                 else
                 {
                     double v = _x + (i + labelPosFrac) * _barWidth;
-                    labels.Draw(cc, v, _y + loPad, categoryNames[t] ?? "");
+                    labels.Draw(cc, v, _y + loPad, categoryNames[i] ?? "");
                 }
             }
         }
