@@ -192,31 +192,31 @@ public sealed class ChartSpec : ChartVector {
         for (int i = 0; i < Series.Count; i++) cols.Add(ColorOf(i, Series[i]));
         Dictionary<int, string> ptcols = null;
         if (VaryColors && Series.Count == 1) { ptcols = new Dictionary<int, string>(); for (int i = 0; i < cats.Count; i++) ptcols[i] = ColorOf(i); }
-        double bw = 1;
+        double barSpacing = 1;
         // The group gap is 30% of each category's share of the width, never less than 4.
-        double bs = Math.Max(4, w / Math.Max(cats.Count, 1) * 0.3);
+        double groupSpacing = Math.Max(4, w / Math.Max(cats.Count, 1) * 0.3);
         vA.joinBottom = !vA.IsY;
         vA.joinY = () => cA._y;                 // value axis joins at the category axis Y
         // Zero of the value axis when it lies within [org, org + length], else org.
-        double LI(double org, double length) {
+        double ZeroOrOrigin(double org, double length) {
             vA.SetPosition(x, y, length);
             vA.Configure(Dims(ConfigureData(data, cA.style)));
             double zero = vA.Scale(0);
             return zero >= org && zero <= org + length ? zero : org;
         }
         // Position axes BEFORE configure (scales are drawing-absolute).
-        if (horizontal) { cA.SetPosition(LI(x, w), y, h); }
-        else { cA.SetPosition(x, LI(y, h), w); }
+        if (horizontal) { cA.SetPosition(ZeroOrOrigin(x, w), y, h); }
+        else { cA.SetPosition(x, ZeroOrOrigin(y, h), w); }
         var ds = ConfigureData(data, cA.style);
         cA.Configure(ds.Select(r => (IList<double>)r).ToList());
-        // Arguments land as barWidth 10, barSpacing bw and groupSpacing bs; all three are layout
+        // Arguments land as barWidth 10, barSpacing and groupSpacing; all three are layout
         // units that CalcBarPositions scales by dy.
-        var bars = CalcBarPositions(data, cA, vA, horizontal, 10, bw, bs);
+        var bars = CalcBarPositions(data, cA, vA, horizontal, 10, barSpacing, groupSpacing);
         vA.MakeGrid(d, cA.GetGridDims());
         for (int i = 0; i < bars.Count; i++) {
-            var cap = bars[i];
-            for (int k = 0; k < cap.Count; k++) {
-                var (bx, by, bwv, bhv) = cap[k];
+            var seriesBars = bars[i];
+            for (int k = 0; k < seriesBars.Count; k++) {
+                var (bx, by, bwv, bhv) = seriesBars[k];
                 // Per-point colours apply only to a single series with VaryColors set.
                 string fillc = ptcols != null && i == 0 && ptcols.TryGetValue(k, out var pc) ? pc : cols[i];
                 // Skips rectangles thinner than 1e-7 in either dimension, which includes the
