@@ -249,18 +249,18 @@ public sealed class ChartSpec : ChartVector {
     static List<List<(double x, double y, double w, double h)>> CalcBarPositions(
         List<List<double>> data, RLCategoryAxis cA, RLValueAxis vA, bool flipXY,
         double barWidth, double barSpacing, double groupSpacing) {
-        int cx = data.Count, nN = data.Max(r => r.Count);
-        double g = groupSpacing, cnx, cnxs, cw, cs;
-        List<double> m, p = null;
-        string s_ = cA.style;
-        int n_ = cx;
-        if (s_ == "parallel" || s_ == "parallel_3d") {
-            cnx = n_ * barWidth; cnxs = (n_ - 1) * barSpacing; cw = barWidth; cs = barSpacing; m = null;
+        int seriesCount = data.Count, rowLength = data.Max(r => r.Count);
+        double g = groupSpacing, barsWidth, gapsWidth, stepWidth, stepSpacing;
+        List<double> negTotals, posTotals = null;
+        string style = cA.style;
+        int n_ = seriesCount;
+        if (style == "parallel" || style == "parallel_3d") {
+            barsWidth = n_ * barWidth; gapsWidth = (n_ - 1) * barSpacing; stepWidth = barWidth; stepSpacing = barSpacing; negTotals = null;
         } else {
-            m = Enumerable.Repeat(0.0, nN).ToList(); p = m.ToList();
-            cnx = barWidth; cnxs = 0; cw = 0; cs = 0;
+            negTotals = Enumerable.Repeat(0.0, rowLength).ToList(); posTotals = negTotals.ToList();
+            barsWidth = barWidth; gapsWidth = 0; stepWidth = 0; stepSpacing = 0;
         }
-        double barSpace = g + cnx + cnxs;
+        double barSpace = g + barsWidth + gapsWidth;
         // Rescales the unit layout (group gap g plus bar widths and spacings) so that one barSpace
         // fills cA.Scale(0).Item2. Example: a slot of 60 with g = 18 in stacked style gives
         // barSpace = 28 and dy ≈ 2.14, so each bar is 21.4 wide with 19.3 of gap on each side.
@@ -272,40 +272,40 @@ public sealed class ChartSpec : ChartVector {
         if (vlo <= 0 && 0 <= vhi) { zeroYabs = vA.Scale(0); }
         else if (0 < vlo) { zeroYabs = vA.Scale(vlo); }
         else { zeroYabs = vA.Scale(vhi); }
-        double m42 = barWidth * m12;
-        double m5 = 0.5 * g * m22;
-        double m6 = cw * m12 + cs * m32;
+        double scaledBarWidth = barWidth * m12;
+        double halfGap = 0.5 * g * m22;
+        double seriesStep = stepWidth * m12 + stepSpacing * m32;
         var accbars = new List<List<(double, double, double, double)>>();
         for (int i = 0; i < data.Count; i++) {
             var row = data[i];
-            var baseDraw = new List<(double, double, double, double)>();
-            double m7 = i;
-            m7 = m5 + m7 * m6;
-            m7 -= 0 * m6;
-            for (int k = 0; k < nN; k++) {
-                double m10 = cA.Scale(k).Item1 + m7;
-                double cval = row[k], m0;
-                if (s_ != "parallel" && s_ != "parallel_3d") {
-                    // Negatives stack down from the running negative total m[k] and positives
-                    // stack up from p[k]. Each bar starts at its own stack end, clamped so it
+            var seriesBars = new List<(double, double, double, double)>();
+            double seriesOffset = i;
+            seriesOffset = halfGap + seriesOffset * seriesStep;
+            seriesOffset -= 0 * seriesStep;
+            for (int k = 0; k < rowLength; k++) {
+                double catPos = cA.Scale(k).Item1 + seriesOffset;
+                double cval = row[k], barBase;
+                if (style != "parallel" && style != "parallel_3d") {
+                    // Negatives stack down from the running negative total negTotals[k] and positives
+                    // stack up from posTotals[k]. Each bar starts at its own stack end, clamped so it
                     // never starts on the wrong side of the baseline.
                     if (cval <= -1e-6) {                       // negative
-                        m0 = vA.Scale(m[k]);
-                        if (m0 > zeroYabs) m0 = zeroYabs;
-                        m[k] += cval; cval = m[k];
+                        barBase = vA.Scale(negTotals[k]);
+                        if (barBase > zeroYabs) barBase = zeroYabs;
+                        negTotals[k] += cval; cval = negTotals[k];
                     } else {                                   // positive
-                        m0 = vA.Scale(p[k]);
-                        if (m0 < zeroYabs) m0 = zeroYabs;
-                        p[k] += cval; cval = p[k];
+                        barBase = vA.Scale(posTotals[k]);
+                        if (barBase < zeroYabs) barBase = zeroYabs;
+                        posTotals[k] += cval; cval = posTotals[k];
                     }
-                } else m0 = zeroYabs;
-                double height = vA.Scale(cval) - m0;
+                } else barBase = zeroYabs;
+                double height = vA.Scale(cval) - barBase;
                 // A zero-height bar keeps a height of 1e-8 with the sign of its value; DrawBar's
                 // size check then skips it.
                 if (-1e-8 < height && height <= 1e-8) { height = 1e-8; if (cval < -1e-8) height = -1e-8; }
-                baseDraw.Add(flipXY ? (m0, m10, height, m42) : (m10, m0, m42, height));
+                seriesBars.Add(flipXY ? (barBase, catPos, height, scaledBarWidth) : (catPos, barBase, scaledBarWidth, height));
             }
-            accbars.Add(baseDraw);
+            accbars.Add(seriesBars);
         }
         return accbars;
     }
