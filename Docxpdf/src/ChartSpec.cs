@@ -250,37 +250,34 @@ public sealed class ChartSpec : ChartVector {
         List<List<double>> data, RLCategoryAxis cA, RLValueAxis vA, bool flipXY,
         double barWidth, double barSpacing, double groupSpacing) {
         int seriesCount = data.Count, rowLength = data.Max(r => r.Count);
-        double g = groupSpacing, barsWidth, gapsWidth, stepWidth, stepSpacing;
+        double barsWidth, gapsWidth, stepWidth, stepSpacing;
         List<double> negTotals, posTotals = null;
         string style = cA.style;
-        int n_ = seriesCount;
         if (style == "parallel" || style == "parallel_3d") {
-            barsWidth = n_ * barWidth; gapsWidth = (n_ - 1) * barSpacing; stepWidth = barWidth; stepSpacing = barSpacing; negTotals = null;
+            barsWidth = seriesCount * barWidth; gapsWidth = (seriesCount - 1) * barSpacing; stepWidth = barWidth; stepSpacing = barSpacing; negTotals = null;
         } else {
             negTotals = Enumerable.Repeat(0.0, rowLength).ToList(); posTotals = negTotals.ToList();
             barsWidth = barWidth; gapsWidth = 0; stepWidth = 0; stepSpacing = 0;
         }
-        double barSpace = g + barsWidth + gapsWidth;
-        // Rescales the unit layout (group gap g plus bar widths and spacings) so that one barSpace
-        // fills cA.Scale(0).Item2. Example: a slot of 60 with g = 18 in stacked style gives
+        double barSpace = groupSpacing + barsWidth + gapsWidth;
+        // Rescales the unit layout (groupSpacing plus bar widths and spacings) so that one barSpace
+        // fills cA.Scale(0).Item2. Example: a slot of 60 with groupSpacing = 18 in stacked style gives
         // barSpace = 28 and dy ≈ 2.14, so each bar is 21.4 wide with 19.3 of gap on each side.
         double dy = (cA.Scale(0).Item2 - 0) / barSpace;
-        double m12, m22, m32 = dy; m22 = dy; m12 = dy;
         // zeroY = valueAxisLength + valueaxisPosition when range straddles 0.
         double vlo = vA._valueMin, vhi = vA._valueMax, zeroYabs;
         // The baseline is zero when the range contains it, else the range end nearest zero.
         if (vlo <= 0 && 0 <= vhi) { zeroYabs = vA.Scale(0); }
         else if (0 < vlo) { zeroYabs = vA.Scale(vlo); }
         else { zeroYabs = vA.Scale(vhi); }
-        double scaledBarWidth = barWidth * m12;
-        double halfGap = 0.5 * g * m22;
-        double seriesStep = stepWidth * m12 + stepSpacing * m32;
+        double scaledBarWidth = barWidth * dy;
+        double halfGap = 0.5 * groupSpacing * dy;
+        double seriesStep = stepWidth * dy + stepSpacing * dy;
         var accbars = new List<List<(double, double, double, double)>>();
         for (int i = 0; i < data.Count; i++) {
             var row = data[i];
             var seriesBars = new List<(double, double, double, double)>();
-            double seriesOffset = i;
-            seriesOffset = halfGap + seriesOffset * seriesStep;
+            double seriesOffset = halfGap + i * seriesStep;
             seriesOffset -= 0 * seriesStep;
             for (int k = 0; k < rowLength; k++) {
                 double catPos = cA.Scale(k).Item1 + seriesOffset;
