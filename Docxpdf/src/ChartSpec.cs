@@ -326,9 +326,9 @@ public sealed class ChartSpec : ChartVector {
         cA.SetPosition(x, originY, w);
         cA.Configure(data.Select(r => (IList<double>)r).ToList());
         double length = cA.Scale(0).Item2 / 1.0;
-        double hngs = 0.5 * length;
+        double halfSlot = 0.5 * length;
         var lines = data.Select(row => row.Select((datum, colNo) =>
-            (cA.Scale(colNo).Item1 + hngs, vA.Scale(datum))).ToList()).ToList();
+            (cA.Scale(colNo).Item1 + halfSlot, vA.Scale(datum))).ToList()).ToList();
         cA.Draw(d);
         vA.Draw(d);
         vA.MakeGrid(d, cA.GetGridDims());
@@ -353,23 +353,23 @@ public sealed class ChartSpec : ChartVector {
         if (double.IsNaN(step)) throw new InvalidOperationException("StopIteration");
         double top = Math.Ceiling(gmax / step) * step;
         if (top == 0) throw new DivideByZeroException();
-        (double, double) fv(int i, double v) {
+        (double, double) SpokePoint(int i, double v) {
             // Spoke 0 points straight up, and later spokes go clockwise.
             double ang = Math.PI / 2 - 2 * Math.PI * i / n;
             return (cx + Math.Cos(ang) * r * v / top, cy + Math.Sin(ang) * r * v / top);
         }
-        for (double g0 = step; g0 <= top + 1e-9; g0 += step) {
-            var tilePts = new List<double>();
-            for (int i = 0; i < n; i++) { var (a, b) = fv(i, g0); tilePts.Add(a); tilePts.Add(b); }
+        for (double ringValue = step; ringValue <= top + 1e-9; ringValue += step) {
+            var ringPts = new List<double>();
+            for (int i = 0; i < n; i++) { var (a, b) = SpokePoint(i, ringValue); ringPts.Add(a); ringPts.Add(b); }
             // Repeating the first point closes the ring.
-            var closedTile = tilePts.Concat(tilePts.Take(2)).ToArray();
-            d.PolyLine(closedTile, "D9D9D9", 0.5, null, 0, 0);
-            d.String(cx + 2, fv(0, g0).Item2 - 3, PyF.G(g0, 6), Font, 6, "595959", "start");
+            var closedRing = ringPts.Concat(ringPts.Take(2)).ToArray();
+            d.PolyLine(closedRing, "D9D9D9", 0.5, null, 0, 0);
+            d.String(cx + 2, SpokePoint(0, ringValue).Item2 - 3, PyF.G(ringValue, 6), Font, 6, "595959", "start");
         }
         for (int i = 0; i < n; i++) {
-            var (ax, ay) = fv(i, top);
+            var (ax, ay) = SpokePoint(i, top);
             d.Line(cx, cy, ax, ay, "D9D9D9", 0.5, null, 0, 0);
-            var (lx, ly) = fv(i, top * 1.12);
+            var (lx, ly) = SpokePoint(i, top * 1.12);
             // Labels sit 12% beyond the outer ring. Within 5 points of the centre line they are
             // centred; otherwise they are anchored away from the chart.
             var anchor = Math.Abs(lx - cx) < 5 ? "middle" : (lx > cx ? "start" : "end");
@@ -379,7 +379,7 @@ public sealed class ChartSpec : ChartVector {
             var pts = new List<double>();
             // GetData pads every row to the category count, so each polygon has one vertex per
             // spoke.
-            for (int i = 0; i < data[si].Count; i++) { var (a, b) = fv(i, data[si][i]); pts.Add(a); pts.Add(b); }
+            for (int i = 0; i < data[si].Count; i++) { var (a, b) = SpokePoint(i, data[si][i]); pts.Add(a); pts.Add(b); }
             d.PolyLine(pts.Concat(pts.Take(2)).ToArray(), ColorOf(si, Series[si]), 1.75, null, 0, 0);
         }
     }
@@ -434,11 +434,11 @@ public sealed class ChartSpec : ChartVector {
         // give 90 degrees per unit and slices from 90 to 0, 0 to -90 and -90 to -270.
         double startAngle = Docxpdf.Util.Py.Mod(90d, 360d);
         double direction = -1;
-        var gc = vals.Select(Math.Abs).ToList();
-        double total = PyF.Sum(gc);
+        var absVals = vals.Select(Math.Abs).ToList();
+        double total = PyF.Sum(absVals);
         double angleBy = total != 0 ? Math.Min(360, 360) / total : 1;
         var spans = new List<(double, double?)>();
-        foreach (var val in gc.Select(v => angleBy * v)) {
+        foreach (var val in absVals.Select(v => angleBy * v)) {
             double endAngle = startAngle + val * direction;
             (double, double?) sp;
             if (Math.Abs(val) < 1e-7) sp = (startAngle, null);
