@@ -107,17 +107,17 @@ namespace Docxpdf
             double bw = w / n;
             double pl(double v) { double s = hi - lo; if (s == 0) s = 1; return y + (v - lo) / s * h; }
             // Only as many bars are drawn as the shortest list holds.
-            int g = new[] { labels.Count, tops.Count, bottoms.Count, colors.Count }.Min();
-            for (int i = 0; i < g; i++)
+            int barCount = new[] { labels.Count, tops.Count, bottoms.Count, colors.Count }.Min();
+            for (int i = 0; i < barCount; i++)
             {
                 // Each bar fills the middle 60% of its slot.
                 double px = x + i * bw + bw * 0.2;
-                double a = pl(bottoms[i]), b = pl(tops[i]);
-                double lo2 = Math.Min(a, b), hi2 = Math.Max(a, b);
+                double bottomY = pl(bottoms[i]), topY = pl(tops[i]);
+                double lo2 = Math.Min(bottomY, topY), hi2 = Math.Max(bottomY, topY);
                 // pl(bottom)->pl(top) orientation decides which end is min
-                if (b < a)
-                { lo2 = b; hi2 = a; }
-                else { lo2 = a; hi2 = b; }
+                if (topY < bottomY)
+                { lo2 = topY; hi2 = bottomY; }
+                else { lo2 = bottomY; hi2 = topY; }
                 // The 0.5 minimum keeps zero-height bars visible.
                 d.Rect(px, lo2, bw * 0.6, Math.Max(hi2 - lo2, 0.5), colors[i], null, 1, null, 0, 0);
                 Label(d, px + bw * 0.3, y - 10, labels[i]);
@@ -154,12 +154,12 @@ namespace Docxpdf
             {
                 // Each bar spans the running total before and after its value. For example, 5, -2,
                 // 4 give bars 0–5, 5–3 and 3–7.
-                double t2 = v.HasValue && v.Value != 0 ? v.Value : 0;
+                double delta = v.HasValue && v.Value != 0 ? v.Value : 0;
                 bottoms.Add(rt);
-                rt += t2;
+                rt += delta;
                 tops.Add(rt);
                 // Negative and NaN steps take palette colour 1, others colour 0.
-                colors.Add(ColorOf(!(t2 >= 0) ? 1 : 0));
+                colors.Add(ColorOf(!(delta >= 0) ? 1 : 0));
             }
             Bars(d, x, y, w, h, labels, tops, bottoms, colors);
         }
