@@ -82,20 +82,20 @@ namespace Docxpdf
         private static List<PathCmd> PresetPathImpl(string name, double w, double h, IDictionary<string, double> adjIn)
         {
             var box = new { adj = adjIn ?? new Dictionary<string, double>(), w = w, h = h };
-            double pz(string key, double dflt) => Py.Get(box.adj, key, dflt) / 100000.0;
-            double pinn = PyMin(box.w, box.h);
+            double AdjFraction(string key, double dflt) => Py.Get(box.adj, key, dflt) / 100000.0;
+            double shortSide = PyMin(box.w, box.h);
 
             if (NativePresets.Contains(name)) return null; // drawn as rect or native rounded-rect
 
             if (name == "roundRect" || name == "flowChartAlternateProcess")
-                return _round_rect(box.w, box.h, pinn * pz("adj", 16667));
+                return _round_rect(box.w, box.h, shortSide * AdjFraction("adj", 16667));
             if (name == "flowChartTerminator") return _round_rect(box.w, box.h, PyMin(box.w, box.h) / 2);
             if (name == "ellipse" || name == "flowChartConnector") return _ellipse(0, 0, box.w, box.h);
 
             if (name == "triangle" || name == "flowChartExtract" || name == "flowChartMerge")
             {
                 if (name == "flowChartMerge") return _poly(new[] { P(0, 0), P(box.w, 0), P(box.w / 2, box.h) });
-                double x = box.w * pz("adj", 50000);
+                double x = box.w * AdjFraction("adj", 50000);
                 return _poly(new[] { P(x, 0), P(box.w, box.h), P(0, box.h) });
             }
             if (name == "rtTriangle") return _poly(new[] { P(0, 0), P(box.w, box.h), P(0, box.h) });
@@ -103,12 +103,12 @@ namespace Docxpdf
                 return _poly(new[] { P(box.w / 2, 0), P(box.w, box.h / 2), P(box.w / 2, box.h), P(0, box.h / 2) });
             if (name == "parallelogram" || name == "flowChartInputOutput")
             {
-                double x = name == "parallelogram" ? pinn * pz("adj", 25000) : box.w / 5;
+                double x = name == "parallelogram" ? shortSide * AdjFraction("adj", 25000) : box.w / 5;
                 return _poly(new[] { P(x, 0), P(box.w, 0), P(box.w - x, box.h), P(0, box.h) });
             }
             if (name == "trapezoid")
             {
-                double x = pinn * pz("adj", 25000);
+                double x = shortSide * AdjFraction("adj", 25000);
                 return _poly(new[] { P(x, 0), P(box.w - x, 0), P(box.w, box.h), P(0, box.h) });
             }
             if (name == "pentagon")
@@ -120,28 +120,28 @@ namespace Docxpdf
             // A pentagon flagged _homeplate is drawn as a home plate.
             if (name == "homePlate" || name == "pentagon")
             {
-                double x = pinn * pz("adj", 50000);
+                double x = shortSide * AdjFraction("adj", 50000);
                 return _poly(new[] { P(0, 0), P(box.w - x, 0), P(box.w, box.h / 2), P(box.w - x, box.h), P(0, box.h) });
             }
             if (name == "chevron")
             {
-                double x = pinn * pz("adj", 50000);
+                double x = shortSide * AdjFraction("adj", 50000);
                 return _poly(new[] { P(0, 0), P(box.w - x, 0), P(box.w, box.h / 2), P(box.w - x, box.h), P(0, box.h), P(x, box.h / 2) });
             }
             if (name == "hexagon")
             {
-                double x = pinn * pz("adj", 25000);
+                double x = shortSide * AdjFraction("adj", 25000);
                 return _poly(new[] { P(x, 0), P(box.w - x, 0), P(box.w, box.h / 2), P(box.w - x, box.h), P(x, box.h), P(0, box.h / 2) });
             }
             if (name == "octagon")
             {
-                double x = pinn * pz("adj", 29289);
+                double x = shortSide * AdjFraction("adj", 29289);
                 return _poly(new[] { P(x, 0), P(box.w - x, 0), P(box.w, x), P(box.w, box.h - x), P(box.w - x, box.h),
                     P(x, box.h), P(0, box.h - x), P(0, x) });
             }
             if (name == "plus")
             {
-                double x = pinn * pz("adj", 25000);
+                double x = shortSide * AdjFraction("adj", 25000);
                 return _poly(new[] { P(x, 0), P(box.w - x, 0), P(box.w - x, x), P(box.w, x), P(box.w, box.h - x),
                     P(box.w - x, box.h - x), P(box.w - x, box.h), P(x, box.h), P(x, box.h - x), P(0, box.h - x),
                     P(0, x), P(x, x) });
@@ -154,11 +154,11 @@ namespace Docxpdf
             }
             if (name == "donut")
             {
-                double x = pinn * pz("adj", 25000);
+                double x = shortSide * AdjFraction("adj", 25000);
                 var inner = _ellipse(x, x, box.w - 2 * x, box.h - 2 * x);
-                var out_ = _ellipse(0, 0, box.w, box.h);
-                out_.AddRange(inner);
-                return out_;
+                var outer = _ellipse(0, 0, box.w, box.h);
+                outer.AddRange(inner);
+                return outer;
             }
             if (name == "arc" || name == "blockArc")
             {
@@ -187,7 +187,7 @@ namespace Docxpdf
             {
                 if (name == "bentConnector2")
                     return new List<PathCmd> { PathCmd.M(0, 0), PathCmd.L(box.w, 0), PathCmd.L(box.w, box.h) };
-                double x = box.w * pz("adj1", 50000);
+                double x = box.w * AdjFraction("adj1", 50000);
                 return new List<PathCmd> { PathCmd.M(0, 0), PathCmd.L(x, 0), PathCmd.L(x, box.h), PathCmd.L(box.w, box.h) };
             }
             if (name == "flowChartMultidocument")
@@ -200,7 +200,7 @@ namespace Docxpdf
                 };
             if (name == "rightArrow" || name == "leftArrow" || name == "notchedRightArrow")
             {
-                double ah = box.h * pz("adj1", 50000), aw = pinn * pz("adj2", 50000);
+                double ah = box.h * AdjFraction("adj1", 50000), aw = shortSide * AdjFraction("adj2", 50000);
                 double y1 = (box.h - ah) / 2, y2 = (box.h + ah) / 2;
                 var pts = new List<(double, double)> { P(0, y1), P(box.w - aw, y1), P(box.w - aw, 0), P(box.w, box.h / 2),
                     P(box.w - aw, box.h), P(box.w - aw, y2), P(0, y2) };
@@ -209,7 +209,7 @@ namespace Docxpdf
             }
             if (name == "downArrow" || name == "upArrow")
             {
-                double aw = box.w * pz("adj1", 50000), ah = pinn * pz("adj2", 50000);
+                double aw = box.w * AdjFraction("adj1", 50000), ah = shortSide * AdjFraction("adj2", 50000);
                 double x1 = (box.w - aw) / 2, x2 = (box.w + aw) / 2;
                 var pts = new List<(double, double)> { P(x1, 0), P(x2, 0), P(x2, box.h - ah), P(box.w, box.h - ah),
                     P(box.w / 2, box.h), P(0, box.h - ah), P(x1, box.h - ah) };
@@ -218,7 +218,7 @@ namespace Docxpdf
             }
             if (name == "leftRightArrow")
             {
-                double ah = box.h * pz("adj1", 50000), aw = pinn * pz("adj2", 50000);
+                double ah = box.h * AdjFraction("adj1", 50000), aw = shortSide * AdjFraction("adj2", 50000);
                 double y1 = (box.h - ah) / 2, y2 = (box.h + ah) / 2;
                 return _poly(new[] { P(0, box.h / 2), P(aw, 0), P(aw, y1), P(box.w - aw, y1), P(box.w - aw, 0),
                     P(box.w, box.h / 2), P(box.w - aw, box.h), P(box.w - aw, y2), P(aw, y2), P(aw, box.h) });
