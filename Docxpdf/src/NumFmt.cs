@@ -93,9 +93,9 @@ namespace Docxpdf
             // Zero and negatives have no Roman form, so they print as decimal.
             if (n <= 0) return S(n);
             var parts = new StringBuilder();
-            foreach (var (d, e) in _ROMAN)
+            foreach (var (value, sym) in _ROMAN)
             {
-                while (n >= d) { parts.Append(e); n -= d; }
+                while (n >= value) { parts.Append(sym); n -= value; }
             }
             return parts.ToString();
         }
@@ -158,8 +158,8 @@ namespace Docxpdf
         {
             // Floor modulo. The 10..20 range check must come before the last-digit switch so that
             // 11, 12, 13, 111 and 112 take "th".
-            int a = Docxpdf.Util.Py.Mod(n, 100);
-            if (10 <= a && a <= 20) return S(n) + "th";
+            int lastTwo = Docxpdf.Util.Py.Mod(n, 100);
+            if (10 <= lastTwo && lastTwo <= 20) return S(n) + "th";
             switch (Docxpdf.Util.Py.Mod(n, 10))
             {
                 case 1: return S(n) + "st";
@@ -178,9 +178,9 @@ namespace Docxpdf
         private static string _cycle(int n, string alphabet, bool repeat = true)
         {
             if (n <= 0) return S(n);
-            int n2 = alphabet.Length;
-            char ch = alphabet[(n - 1) % n2];
-            int rep = (n - 1) / n2 + 1;
+            int size = alphabet.Length;
+            char ch = alphabet[(n - 1) % size];
+            int rep = (n - 1) / size + 1;
             if (repeat && rep > 10) return S(n);
             if (!repeat) return ch.ToString();
             return new string(ch, rep);
@@ -259,9 +259,9 @@ namespace Docxpdf
             // zero at the next nonzero digit, so 1005 gives "一千〇五" with one zero, not two.
             foreach (var (weight, unit) in group_units)
             {
-                var (step, rem) = DivMod(n, weight);
+                var (digit, rem) = DivMod(n, weight);
                 n = rem;
-                if (step != 0)
+                if (digit != 0)
                 {
                     // a zero gap between nonzero groups needs one digit
                     // ("一万零五"); two blocks already merge via units
@@ -271,10 +271,10 @@ namespace Docxpdf
                     // A leading 1 is written only when the flags ask for it, or before tens when
                     // something precedes. So 15 gives "十五" but 115 gives "一百一十五", and with
                     // one_before_big off 100 gives "百".
-                    bool withDigit = step > 1
+                    bool withDigit = digit > 1
                         || (weight == 10 && (one_before_ten || prefix.Length > 0))
                         || (weight > 10 && one_before_big);
-                    prefix += (withDigit ? At(digits, step).ToString() : "") + unit;
+                    prefix += (withDigit ? At(digits, digit).ToString() : "") + unit;
                 }
                 else if (prefix.Length > 0)
                 {
@@ -539,28 +539,28 @@ namespace Docxpdf
             {
                 // Code points in 0xF020..0xF0FF are shifted down by 0xF000 to the font's byte
                 // code. All others are looked up as they are.
-                int nib = (0xF020 <= cp && cp <= 0xF0FF) ? cp - 0xF000 : cp;
+                int code = (0xF020 <= cp && cp <= 0xF0FF) ? cp - 0xF000 : cp;
                 // A space in either form becomes a plain space. Tab, line feed, vertical tab and
                 // form feed are kept.
-                if (nib == 32 || cp == 9 || cp == 10 || cp == 12 || cp == 11)
+                if (code == 32 || cp == 9 || cp == 10 || cp == 12 || cp == 11)
                 {
-                    outSb.Append(nib == 32 ? " " : char.ConvertFromUtf32(cp));
+                    outSb.Append(code == 32 ? " " : char.ConvertFromUtf32(cp));
                     continue;
                 }
-                if (tbl.TryGetValue(nib, out string hit)) { outSb.Append(hit); continue; }
-                if (!symbolFont && WINGDINGS.TryGetValue(nib, out string wg)) { outSb.Append(wg); continue; }
+                if (tbl.TryGetValue(code, out string hit)) { outSb.Append(hit); continue; }
+                if (!symbolFont && WINGDINGS.TryGetValue(code, out string wg)) { outSb.Append(wg); continue; }
                 // For the Symbol font every unmapped code below 128 passes through as ASCII, and
                 // everything else becomes a bullet, ordinary non-ASCII text included. Fonts other
                 // than Wingdings pass printable ASCII through.
-                if (f == "symbol" || (32 <= nib && nib < 127 && f != "wingdings"))
+                if (f == "symbol" || (32 <= code && code < 127 && f != "wingdings"))
                 {
-                    outSb.Append(nib < 128 ? char.ConvertFromUtf32(nib)
-                                           : Docxpdf.Util.Py.Get(tbl, nib, "\u2022"));
+                    outSb.Append(code < 128 ? char.ConvertFromUtf32(code)
+                                            : Docxpdf.Util.Py.Get(tbl, code, "\u2022"));
                     continue;
                 }
                 // Unmapped byte codes become bullets. Code points above 255 fall through
                 // unchanged.
-                if (32 <= nib && nib <= 255) { outSb.Append("\u2022"); continue; }
+                if (32 <= code && code <= 255) { outSb.Append("\u2022"); continue; }
                 // other codepoints pass through; unpaired surrogates as lone chars
                 outSb.Append(PyChr(cp));
             }
