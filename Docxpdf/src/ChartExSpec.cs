@@ -192,7 +192,7 @@ namespace Docxpdf
         private void Histogram(ChartCanvas d, double x, double y, double w, double h)
         {
             // Nulls are dropped and the values sorted, so the ends are the minimum and maximum.
-            var vals = Series[0].Values.Where(v => v.HasValue).Select(v => (double)v.Value).OrderBy(v => v).ToList();
+            var vals = Series[0].Values.Where(v => v.HasValue).Select(v => v.Value).OrderBy(v => v).ToList();
             if (vals.Count == 0) return;
             // bins = ceil(sqrt(n)) limited to 1..20. For example, 10 values give 4 bins and 500
             // values give 20.

@@ -429,7 +429,7 @@ public sealed class ChartSpec : ChartVector {
         double x0 = x + (w - side) / 2, y0 = y + (h - side) / 2;
         double ew = side, eh = side;
         var cols = Enumerable.Range(0, vals.Count).Select(i => ColorOf(i)).ToList();
-        double? iradius = Kind == "doughnut" ? 0.5 : (double?)null;
+        double? iradius = Kind == "doughnut" ? 0.5 : null;
         // Slices start at 90 degrees and run with decreasing angle. Example: values 1, 1 and 2
         // give 90 degrees per unit and slices from 90 to 0, 0 to -90 and -90 to -270.
         double startAngle = Docxpdf.Util.Py.Mod(90d, 360d);

@@ -350,7 +350,7 @@ namespace Docxpdf
                     {
                         List<List<string>> levels = DimValues(child);
                         vals = (levels.Count > 0 ? levels[0] : new List<string>())
-                            .Select(v => string.IsNullOrEmpty(v) ? (double?)null : ToFloat(v, null)).ToList();
+                            .Select(v => string.IsNullOrEmpty(v) ? null : ToFloat(v, null)).ToList();
                     }
                 }
                 // Data without an id is stored under "\0None". A dataId element without val looks

@@ -487,7 +487,7 @@ namespace Docxpdf
                 case "hex":
                     // Negating through long keeps int.MinValue from overflowing, since its int
                     // negation stays negative.
-                    return n < 0 ? "-" + ((long)-(long)n).ToString("X", System.Globalization.CultureInfo.InvariantCulture)
+                    return n < 0 ? "-" + (-(long)n).ToString("X", System.Globalization.CultureInfo.InvariantCulture)
                                  : n.ToString("X", System.Globalization.CultureInfo.InvariantCulture);
                 default:
                     return S(n);
