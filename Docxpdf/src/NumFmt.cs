@@ -347,8 +347,7 @@ namespace Docxpdf
         // Renders n in the given number format.
         public static string FormatNumber(int n, string fmt)
         {
-            string res = _FormatNumberImpl(n, fmt);
-            return res;
+            return _FormatNumberImpl(n, fmt);
         }
 
         private static string _FormatNumberImpl(int n, string fmt)
