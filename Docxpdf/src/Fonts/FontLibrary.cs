@@ -122,18 +122,18 @@ namespace Docxpdf.Fonts
         public FontFace FallbackFor(string ch, bool bold, bool italic, FontFace like = null)
         {
             string[] order = FontTables.GlyphFallbacks;
-            var ga = "G"; // glyph-fallback order
+            var orderKey = "G"; // glyph-fallback order
 
             if (like != null)
             {
                 var fam = like.Family.ToLowerInvariant();
-                if (AnyHint(fam, FontTables.MonoHints)) { order = FontTables.MonoThenGlyph; ga = "M"; }
+                if (AnyHint(fam, FontTables.MonoHints)) { order = FontTables.MonoThenGlyph; orderKey = "M"; }
                 else if (AnyHint(fam, FontTables.SerifHints) || fam == "caladea" || fam == "liberation serif" || fam == "tinos" || fam == "gelasio")
-                { order = FontTables.SerifThenGlyph; ga = "S"; }
-                else { order = FontTables.SansThenGlyph; ga = "A"; }
+                { order = FontTables.SerifThenGlyph; orderKey = "S"; }
+                else { order = FontTables.SansThenGlyph; orderKey = "A"; }
             }
 
-            var ck = ch + "\u0001" + (bold ? "1" : "0") + (italic ? "1" : "0") + ga;
+            var ck = ch + "\u0001" + (bold ? "1" : "0") + (italic ? "1" : "0") + orderKey;
             if (_fbCache.TryGetValue(ck, out var hit)) return hit;
             FontFace res = null;
             foreach (var fam in order)
