@@ -14,7 +14,7 @@ public static class FontRegistry
     /// Keyed by PostScript name, so registered names whose faces share a PostScript name share one
     /// TtfData; the first one loaded is kept.
     /// </summary>
-    static readonly Dictionary<string, TtfData> _dynFaceNames = new();
+    static readonly Dictionary<string, TtfData> _ttfByPsName = new();
     /// <summary>
     /// Holds either a TtfData or the failure message string, so a face that failed once is not read
     /// again. Guarded by _regLock.
@@ -117,8 +117,8 @@ public static class FontRegistry
             var ttf = LoadTtf(face.Path, face.Index);
             // The first registration of a name wins; later calls with the same name are ignored.
             if (_fonts.ContainsKey(name)) return;
-            if (_dynFaceNames.TryGetValue(ttf.PsName, out var existing)) ttf = existing;
-            else _dynFaceNames[ttf.PsName] = ttf;
+            if (_ttfByPsName.TryGetValue(ttf.PsName, out var existing)) ttf = existing;
+            else _ttfByPsName[ttf.PsName] = ttf;
             _fonts[name] = new RegFont { Name = name, Ttf = ttf, Face = face };
         }
     }
