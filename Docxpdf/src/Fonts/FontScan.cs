@@ -389,10 +389,10 @@ internal static class FontScan
             bool allAscii = true;
             for (int i = 0; i < bytes.Length; i++)
                 if (i % 2 == 1 ? bytes[i] != 0 : !IsAscii(bytes[i])) { allAscii = false; break; }
-            bool odd0Zero = bytes.Length > 0 && bytes[0] == 0;
-            if (odd0Zero)
+            bool zeroThenAscii = bytes.Length > 0 && bytes[0] == 0;
+            if (zeroThenAscii)
                 for (int i = 1; i < bytes.Length; i++)
-                    if (!IsAscii(bytes[i])) { odd0Zero = false; break; }
+                    if (!IsAscii(bytes[i])) { zeroThenAscii = false; break; }
             if (bytes[bytes.Length - 1] == 0)
             {
                 var b2 = new byte[bytes.Length - 1];
@@ -405,7 +405,7 @@ internal static class FontScan
                 Buffer.BlockCopy(bytes, 0, b2, 1, bytes.Length);
                 bytes = b2;
             }
-            else if (odd0Zero)
+            else if (zeroThenAscii)
             {
                 var b2 = new byte[(bytes.Length - 1) * 2];
                 for (int i = 1; i < bytes.Length; i++) { b2[(i - 1) * 2] = 0; b2[(i - 1) * 2 + 1] = bytes[i]; }
