@@ -243,8 +243,7 @@ internal static class FontScan
     internal static List<NameRec> ReadNames(FileSrc f, SfntDir dir)
     {
         if (!dir.Tables.TryGetValue("name", out var rec)) throw new KeyNotFoundException("name");
-        var data = f.Read(rec.Offset, rec.Length);
-        return ParseNameTable(data);
+        return ParseNameTable(f.Read(rec.Offset, rec.Length));
     }
 
     internal static List<NameRec> ParseNameTable(byte[] data)
