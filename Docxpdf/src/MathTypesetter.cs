@@ -597,7 +597,7 @@ namespace Docxpdf
 
                 double w = size * 0.35;
                 double barT = Math.Max(size * 0.06, 0.5);
-                var out_ = new MathBox(w, asc, desc);
+                var outBox = new MathBox(w, asc, desc);
                 double top = asc, bot = -desc;
                 double x0, x1;
                 // Opening characters bulge to the left, so x0 is near the right edge and x1 near
@@ -606,37 +606,37 @@ namespace Docxpdf
                 else { x0 = w * 0.2; x1 = w * 0.75; }
 
                 if ("()".Contains(ch))
-                    out_.Ops.Add(MathOp.P(new List<(double, double)>
+                    outBox.Ops.Add(MathOp.P(new List<(double, double)>
                     {
                         (x0, top), (x1, top - T * 0.15), (x1, bot + T * 0.15), (x0, bot)
                     }, false, barT));
                 else if ("[]".Contains(ch))
-                    out_.Ops.Add(MathOp.P(new List<(double, double)>
+                    outBox.Ops.Add(MathOp.P(new List<(double, double)>
                     {
                         (x0, top), (x1, top), (x1, bot), (x0, bot)
                     }, false, barT));
                 else if ("{}".Contains(ch))
                 {
-                    double mlt = (top + bot) / 2;
+                    double midY = (top + bot) / 2;
                     double spread = x1 + (x1 - x0) * 0.6;
-                    out_.Ops.Add(MathOp.P(new List<(double, double)>
+                    outBox.Ops.Add(MathOp.P(new List<(double, double)>
                     {
-                        (x0, top), (x1, top - T * 0.05), (x1, mlt + T * 0.05), (spread, mlt),
-                        (x1, mlt - T * 0.05), (x1, bot + T * 0.05), (x0, bot)
+                        (x0, top), (x1, top - T * 0.05), (x1, midY + T * 0.05), (spread, midY),
+                        (x1, midY - T * 0.05), (x1, bot + T * 0.05), (x0, bot)
                     }, false, barT));
                 }
                 else if ("⟨⟩〈〉".Contains(ch))
-                    out_.Ops.Add(MathOp.P(new List<(double, double)>
+                    outBox.Ops.Add(MathOp.P(new List<(double, double)>
                     {
                         (x0, top), (x1, (top + bot) / 2), (x0, bot)
                     }, false, barT));
                 else
                 {
-                    out_.Ops.Add(MathOp.L(w / 2, top, w / 2, bot, barT));
+                    outBox.Ops.Add(MathOp.L(w / 2, top, w / 2, bot, barT));
                     if (ch == "‖")
-                        out_.Ops.Add(MathOp.L(w / 2 + barT * 2.5, top, w / 2 + barT * 2.5, bot, barT));
+                        outBox.Ops.Add(MathOp.L(w / 2 + barT * 2.5, top, w / 2 + barT * 2.5, bot, barT));
                 }
-                return out_;
+                return outBox;
             }
 
             private MathBox _d(XElement el, double size)
