@@ -64,7 +64,7 @@ namespace Docxpdf
         private static bool IsAsciiAlpha(int cp) => (cp >= 'a' && cp <= 'z') || (cp >= 'A' && cp <= 'Z');
 
         /// <summary>Heuristic: does string end in a letter (a math variable/italic)?</summary>
-        internal static bool ItEndsItalic(string s)
+        internal static bool EndsItalic(string s)
         {
             if (string.IsNullOrEmpty(s)) return false;
             // Only ASCII letters count here. Greek letters and digits return false.
@@ -215,7 +215,7 @@ namespace Docxpdf
                 }
                 // A small trailing gap follows text that ends in an ASCII letter, unless italic
                 // was explicitly set to false.
-                if (ItEndsItalic(s) && italic != false)
+                if (EndsItalic(s) && italic != false)
                     x += size * 0.05;
 
                 box.Width = x;
