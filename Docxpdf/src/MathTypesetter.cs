@@ -152,12 +152,12 @@ namespace Docxpdf
             {
                 var box = new MathBox();
                 double x = 0, asc = 0, desc = 0;
-                foreach (int n in Py.CodePoints(s))
+                foreach (int cp in Py.CodePoints(s))
                 {
                     // A plain space emits no glyph and advances by a quarter em.
-                    if (n == 32) { x += size * 0.25; continue; }
-                    string ch = NumFmt.PyChr(n);
-                    bool ascii_alpha = IsAsciiAlpha(n);
+                    if (cp == 32) { x += size * 0.25; continue; }
+                    string ch = NumFmt.PyChr(cp);
+                    bool ascii_alpha = IsAsciiAlpha(cp);
 
                     FontFace f;
                     string fname;
@@ -171,16 +171,16 @@ namespace Docxpdf
                     f = Face(italicLocal, bold);
                     // The minus sign and the big operators always bypass the document face, so
                     // they come from the math face whenever it has them.
-                    if (!force_math && f != null && f.Covers(n) && !ContainsCp("−∑∏∫∮∐", n))
+                    if (!force_math && f != null && f.Covers(cp) && !ContainsCp("−∑∏∫∮∐", cp))
                     {
                         // prefer the document face (Cambria) when it has the glyph
                     }
                     else
                     {
                         var mf = MathFace();
-                        if (mf != null && mf.Covers(n))
+                        if (mf != null && mf.Covers(cp))
                             f = mf;
-                        else if (f == null || !f.Covers(n))
+                        else if (f == null || !f.Covers(cp))
                         {
                             f = lib.FallbackFor(ch, bold, italicLocal, f) ?? f;
                         }
@@ -194,9 +194,9 @@ namespace Docxpdf
                     // Brackets and punctuation are in OPERATORS but get no side padding. Relations
                     // get 0.22 em on each side and other operators 0.17. For example, "=" at size
                     // 12 adds 2.64 before and after.
-                    if (OPERATORS.Contains(n) && !ContainsCp("()[]{}⟨⟩|‖,;:!′″", n))
+                    if (OPERATORS.Contains(cp) && !ContainsCp("()[]{}⟨⟩|‖,;:!′″", cp))
                     {
-                        double pad = size * (ContainsCp("=<>≤≥≠≈≡∼→←↔⇒⇐⇔∈∉⊂⊃⊆⊇", n) ? 0.22 : 0.17);
+                        double pad = size * (ContainsCp("=<>≤≥≠≈≡∼→←↔⇒⇐⇔∈∉⊂⊃⊆⊇", cp) ? 0.22 : 0.17);
                         x += pad;
                         box.Ops.Add(MathOp.T(x, 0, ch, fname, size, color));
                         x += w + pad;
