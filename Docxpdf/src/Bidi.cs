@@ -123,10 +123,10 @@ namespace Docxpdf
                 // their join.
                 var p = i - 1;
                 while (p >= 0 && _transparent(cps[p])) p--;
-                int? prev = p >= 0 ? cps[p] : (int?)null;
+                int? prev = p >= 0 ? cps[p] : null;
                 var j = i + 1;
                 while (j < n && _transparent(cps[j])) j++;
-                int? nxt = j < n ? cps[j] : (int?)null;
+                int? nxt = j < n ? cps[j] : null;
                 // The previous letter must be dual-joining; a letter with fewer forms does not
                 // connect forward.
                 var joinsPrev = prev.HasValue && _dual(prev.Value);
