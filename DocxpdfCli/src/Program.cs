@@ -21,8 +21,8 @@ internal static class Program
 
         for (int i = 0; i < args.Length; i++)
         {
-            string a = args[i];
-            switch (a)
+            string arg = args[i];
+            switch (arg)
             {
                 case "-o" or "--output":
                     if (++i >= args.Length) return Usage("-o needs a value");
@@ -50,8 +50,8 @@ internal static class Program
                     return 0;
                 default:
                     // A lone "-" is taken as an input name, not as an option.
-                    if (a.StartsWith("-") && a.Length > 1) return Usage("unknown option " + a);
-                    inputs.Add(a);
+                    if (arg.StartsWith("-") && arg.Length > 1) return Usage("unknown option " + arg);
+                    inputs.Add(arg);
                     break;
             }
         }
