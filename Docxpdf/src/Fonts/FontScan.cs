@@ -92,7 +92,7 @@ internal static class FontScan
         for (int i = 0; i < numTables; i++)
         {
             int rec = i * 16;
-            string tagName = Encoding.GetEncoding(28591).GetString(dir, rec, 4);
+            string tagName = Encoding.Latin1.GetString(dir, rec, 4);
             // An offset or length above int.MaxValue turns negative after the cast; FileSrc.Read
             // then returns an empty array, which the later length checks reject.
             d.Tables[tagName] = new TableRec

@@ -2088,8 +2088,8 @@ internal sealed class LibxmlRecoverParser
             // Code page 28591 is Latin-1. ASCII uses it too, so bytes 0x80 to 0xFF still decode
             // instead of failing.
             if (n == "iso-8859-1" || n == "latin1" || n == "iso-latin-1" || n == "iso_8859-1")
-                return System.Text.Encoding.GetEncoding(28591);
-            if (n == "us-ascii" || n == "ascii") return System.Text.Encoding.GetEncoding(28591);
+                return System.Text.Encoding.Latin1;
+            if (n == "us-ascii" || n == "ascii") return System.Text.Encoding.Latin1;
             if (n == "utf-16" || n == "utf16" || n == "utf-16le") return new System.Text.UnicodeEncoding(false, false);
             if (n == "utf-16be") return new System.Text.UnicodeEncoding(true, false);
             return System.Text.Encoding.GetEncoding(name);

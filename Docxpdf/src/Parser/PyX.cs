@@ -599,7 +599,7 @@ namespace Docxpdf.Parser
         /// Every byte maps to the code point of equal value, so decoding never fails and bytes
         /// round-trip.
         /// </summary>
-        public static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+        public static readonly Encoding Latin1 = Encoding.Latin1;
         /// <summary>
         /// Invalid UTF-8 throws instead of being replaced with U+FFFD, and encoding writes no byte
         /// order mark.

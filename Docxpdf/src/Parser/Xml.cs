@@ -166,7 +166,7 @@ namespace Docxpdf.Parser
             // Latin-1 maps each byte 0–255 to the char of the same value and back, so UTF-8
             // multibyte sequences survive the round trip unchanged. Only the ASCII namespace text
             // is rewritten.
-            var latin1 = Encoding.GetEncoding(28591);
+            var latin1 = Encoding.Latin1;
             string text = latin1.GetString(data);
             text = Strict.Replace(text, "http://schemas.openxmlformats.org/$1/2006/");
             return latin1.GetBytes(text);

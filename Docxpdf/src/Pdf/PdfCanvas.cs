@@ -136,7 +136,7 @@ namespace Docxpdf.Pdf {
             int contentId = _w.Alloc();
             // The content is built as text where each char stands for one byte; code page 28591
             // maps U+0000 to U+00FF onto the same byte values.
-            byte[] code = Encoding.GetEncoding(28591).GetBytes(_code.ToString());
+            byte[] code = Encoding.Latin1.GetBytes(_code.ToString());
             _w.Stream(contentId, "", code, true);
 
             // 2) 页对象

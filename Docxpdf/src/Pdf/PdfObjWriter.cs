@@ -22,7 +22,7 @@ internal sealed class PdfObjWriter
     /// <summary>
     /// Latin-1 writes each char 0–255 as one byte, so _pos stays equal to the byte count.
     /// </summary>
-    private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+    private static readonly Encoding Latin1 = Encoding.Latin1;
 
     public PdfObjWriter(Stream output) { _out = output; }
 
