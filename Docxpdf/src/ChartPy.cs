@@ -6,7 +6,7 @@ using Docxpdf.Util;
 using Docxpdf.Fonts;
 
 namespace Docxpdf {
-/// <summary>Python built-ins and string operations behavioural aliases written in libreoffice-chart.py.</summary>
+/// <summary>Python built-ins and string operations behavioural aliases.</summary>
 internal static class ChartPy {
     /// <summary>
     /// The first element seeds the result, so a NaN in first place is returned, while later NaNs
@@ -50,7 +50,7 @@ internal static class ChartPy {
         return n;
     }
     /// <summary>
-    /// libreoffice-chart.py hexcolor: int(,16).  int() strips surrounding whitespace, an
+    /// Python int(c, 16).  int() strips surrounding whitespace, an
     /// optional sign, an optional "0x", and allows "_" between digits; it raises ValueError
     /// when what then remains is empty or not a valid number.
     /// </summary>

@@ -9,7 +9,7 @@ using X = Docxpdf.Parser.Xml;
 
 namespace Docxpdf
 {
-    /// <summary>Path builders (geometry.py) - preset + custGeom DrawingML shapes as path commands. Shared shape geometry.</summary>
+    /// <summary>Path builders - preset + custGeom DrawingML shapes as path commands. Shared shape geometry.</summary>
     public static class Geometry
     {
         private const double K = 0.5523; // bezier circle constant

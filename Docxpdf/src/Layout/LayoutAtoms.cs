@@ -173,8 +173,7 @@ namespace Docxpdf.Layout
         }
     }
 
-    /// <summary>Atomization, break elements and line placement (port of
-    /// <c>layout/text.py</c>).</summary>
+    /// <summary>Atomization, break elements and line placement.</summary>
     public sealed class TextLayout
     {
         /// <summary>Splits text at tabs, line, page and column breaks and runs
@@ -806,7 +805,7 @@ namespace Docxpdf.Layout
         }
     }
 
-    /// <summary>Saved state around a page break (port of <c>BreakerState</c>).</summary>
+    /// <summary>Saved state around a page break.</summary>
     public sealed class BreakerState
     {
         public int I;                 // atom index to resume at

@@ -3,7 +3,7 @@ using Docxpdf.Model;
 
 namespace Docxpdf.Layout
 {
-    /// <summary>ZOrder.with_z (layout.py): reads and stamps the Z value of a layout item.</summary>
+    /// <summary>ZOrder.WithZ: reads and stamps the Z value of a layout item.</summary>
     public static class ZOrder
     {
         public static double GetZ(this Item it) { return it.Z; }
