@@ -1,70 +1,85 @@
+using System.Collections.Generic;
+
 namespace Docxpdf.Model;
 
 /// <summary>
-/// Base type for everything a paragraph's run list can hold.
+/// The struct is readonly, but the A array is not. Copies of a command share one array.
 /// </summary>
-public abstract class Inline {}
-
-public sealed class Run : Inline
+public readonly struct PathCmd
 {
-    public string Text, Link;
-    public RunProps Props;
+    public readonly char Op;
+    public readonly double[] A;
     /// <summary>
-    /// Link is null for plain text.
+    /// Close-path command with no operands. A is empty, not null.
     /// </summary>
-    public Run(string text, RunProps props, string link = null) { Text = text; Props = props; Link = link; }
+    public static readonly PathCmd Z = new('Z');
+    public static PathCmd M(double x, double y) => new('M', x, y);
+    public static PathCmd L(double x, double y) => new('L', x, y);
+    public static PathCmd C(double x1, double y1, double x2, double y2, double x, double y)
+        => new('C', x1, y1, x2, y2, x, y);
+    /// <summary>
+    /// An explicit null becomes an empty array, so readers can always use A.Length.
+    /// </summary>
+    public PathCmd(char op, params double[] a) { Op = op; A = a ?? System.Array.Empty<double>(); }
 }
 
-public sealed class InlineImage : Inline
+public sealed class PageSetup
 {
     /// <summary>
-    /// Held as an untyped object. The model itself never reads it.
+    /// US Letter at 72 units per inch with one-inch margins.
     /// </summary>
-    public object Data;
-    public double Width, Height, Descent;
-    public RunProps Props;
-    public string Link;
+    public double Width = 612, Height = 792;
+    public double MarginTop = 72, MarginBottom = 72, MarginLeft = 72, MarginRight = 72;
+    public double HeaderDistance = 36, FooterDistance = 36;
     /// <summary>
-    /// Descent defaults to 0.
+    /// 612 - 72 - 72 = 468. Margins wider than the page make this negative.
     /// </summary>
-    public InlineImage(object data, double width, double height, RunProps props, string link = null, double descent = 0)
-    { Data = data; Width = width; Height = height; Props = props; Link = link; Descent = descent; }
+    public double ContentWidth => Width - MarginLeft - MarginRight;
+    /// <summary>
+    /// Every field is a value type, so the copy is fully independent.
+    /// </summary>
+    public PageSetup Copy() => (PageSetup)MemberwiseClone();
 }
 
-public sealed class FieldRun : Inline
+public sealed class Columns
 {
-    public string Field, Fmt;
-    public RunProps Props;
-    public FieldRun(string field, RunProps props, string fmt = null) { Field = field; Props = props; Fmt = fmt; }
+    public int Count = 1;
+    public double Space = 36;
+    public bool Separator;
+    /// <summary>
+    /// BodySource uses Widths only when there is exactly one per column.
+    /// </summary>
+    public List<double> Widths = new();
+    public List<double> Spaces = new();
 }
 
-/// <summary>
-/// Refers to a note by id. Kind tells which note collection the id belongs to.
-/// </summary>
-public sealed class NoteRef : Inline
+public sealed class Section
 {
-    public string NoteId, Kind;
-    public RunProps Props;
-    public NoteRef(string noteId, string kind, RunProps props) { NoteId = noteId; Kind = kind; Props = props; }
+    public PageSetup Page;
+    public string Start = "nextPage";
+    public Columns Columns = new();
+    public List<Block> Blocks = new();
+    public Dictionary<string, List<Block>> Headers = new();
+    public Dictionary<string, List<Block>> Footers = new();
+    public bool TitlePage;
+    public int? PageNumberStart;
+    public string PageNumberFormat = "decimal";
+    public Dictionary<string, Border> PageBorders = new();
+    public string PageBorderFrom = "text";
+    public Section(PageSetup page) { Page = page; }
 }
 
-public sealed class NoteMark : Inline
+public sealed class Document
 {
-    public RunProps Props;
-    public NoteMark(RunProps props) { Props = props; }
-}
-
-public sealed class Bookmark : Inline
-{
-    public string Name;
-    public Bookmark(string name) { Name = name; }
-}
-
-/// <summary>
-/// Keeps a floating object at its position in the run sequence.
-/// </summary>
-public sealed class AnchorRun : Inline
-{
-    public Floating Floating;
-    public AnchorRun(Floating floating) { Floating = floating; }
+    public List<Section> Sections;
+    public Dictionary<string, List<Block>> Footnotes = new();
+    public Dictionary<string, List<Block>> Endnotes = new();
+    public string FootnoteFormat = "decimal", EndnoteFormat = "lowerRoman";
+    public int FootnoteStart = 1, EndnoteStart = 1;
+    public string Title, Author;
+    public double DefaultTab = 36;
+    public bool EvenOddHeaders;
+    public int CompatMode = 15;
+    public List<string> Warnings = new();
+    public Document(List<Section> sections) { Sections = sections; }
 }
