@@ -154,7 +154,6 @@ namespace Docxpdf.Imaging
             int px = width * height;
             var d = new Decoded { Width = width, Height = height };
             if (alpha) d.Alpha = new byte[px];
-            int ac = colours;
             if (photo == 3)
             {
                 if (!tags.TryGetValue(320, out var cmap) || cmap.Length < 3) return null;
@@ -176,7 +175,7 @@ namespace Docxpdf.Imaging
                 d.Pixels = new byte[(long)px * colours];
                 for (int i = 0; i < px; i++)
                 {
-                    byte a = alpha ? pixels[(long)i * keep + ac] : (byte)255;
+                    byte a = alpha ? pixels[(long)i * keep + colours] : (byte)255;
                     if (alpha) d.Alpha[i] = a;
                     for (int c = 0; c < colours; c++)
                     {
