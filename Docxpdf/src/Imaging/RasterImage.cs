@@ -197,7 +197,7 @@ namespace Docxpdf.Imaging
             int bpp = chans * depth;                // bits per pixel
             int fbpp = Math.Max(1, bpp / 8);        // filter byte distance
             long expected = 0;
-            if (interlace == 0) expected = (long)height * (1 + ((long)width * bpp + 7) / 8);
+            if (interlace == 0) expected = height * (1 + ((long)width * bpp + 7) / 8);
             else
                 foreach (var ps in Passes)
                 {

@@ -388,7 +388,7 @@ namespace Docxpdf.Parser
                     XElement align = Xml.Find(pos, ".//wp:align");
                     XElement off = Xml.Find(pos, ".//wp:posOffset");
                     XElement pct = Xml.Find(pos, tag == "positionH" ? ".//wp14:pctPosHOffset" : ".//wp14:pctPosVOffset");
-                    double? pctVal = pct is not null ? Xml.ToFloat(Xml.Text(pct)) / 100000.0 : (double?)null;
+                    double? pctVal = pct is not null ? Xml.ToFloat(Xml.Text(pct)) / 100000.0 : null;
                     // When several are present, align wins over posOffset, which wins over the
                     // percentage offset. Percentages are in thousandths of a percent, so 50000 is
                     // 0.5.

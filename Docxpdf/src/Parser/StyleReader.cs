@@ -247,7 +247,7 @@ namespace Docxpdf.Parser
             return d;
         }
 
-        private static object Box(double? v) => v.HasValue ? (object)v.Value : null;
+        private static object Box(double? v) => v.HasValue ? v.Value : null;
 
         /// <summary>
         /// A missing attribute is off. Any other value, including an empty one, is on unless it is
@@ -354,7 +354,7 @@ namespace Docxpdf.Parser
                 string ilvl = Xml.WAttr(Xml.Find(numPr, "w:ilvl", null), "val", null);
                 // Either part may be null. MergePPr fills a null part from the base.
                 d["_num"] = new NumRef(numId,
-                    !string.IsNullOrEmpty(ilvl) && PyX.IsDigit(ilvl) ? (int?)PyX.Int(ilvl) : null);
+                    !string.IsNullOrEmpty(ilvl) && PyX.IsDigit(ilvl) ? PyX.Int(ilvl) : null);
             }
 
             var tabs = Xml.Find(ppr, "w:tabs", null);
