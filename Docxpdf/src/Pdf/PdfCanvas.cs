@@ -16,25 +16,25 @@ namespace Docxpdf.Pdf {
         /// </summary>
         readonly int _catalogObj, _pagesObj, _infoObj;
 
-        // 输出
+        // Output
         bool _saved;
         /// <summary>
         /// This is allocated when the page starts, so BookmarkPage can point a destination at this
         /// page before the page object is written.
         /// </summary>
         int _curPageObj;
-        int _qDepth;                   // 未配平的 q 数（ShowPage 时补齐）
+        int _qDepth;                   // unbalanced q count (closed at ShowPage)
         bool _pageDirty;
 
-        // 元数据
+        // Metadata
         string _title = "";
         string _author = "";
         string _creator = "";
         double _pageW = 595.2756, _pageH = 841.8898;
 
-        // ---- 页内内容与资源（ShowPage 后清空）----
+        // ---- Page content and resources (cleared after ShowPage) ----
         StringBuilder _code = new StringBuilder();
-        // 字体 / 名
+        // Fonts / names
         readonly SortedDictionary<string, int> _pgFonts = new SortedDictionary<string, int>(StringComparer.Ordinal); // resName -> objNum
         /// <summary>
         /// Ordinal sorted maps make each resource dictionary come out in the same order on every
@@ -46,7 +46,7 @@ namespace Docxpdf.Pdf {
         readonly List<int> _pgAnnots = new List<int>();
         int _fontCounter, _imageCounter, _gsCounter, _shCounter;
 
-        // ---- 文本状态 ----
+        // ---- Text state ----
         string _fontName = "Helvetica";
         double _fontSize = 12;
         /// <summary>
@@ -55,7 +55,7 @@ namespace Docxpdf.Pdf {
         /// </summary>
         readonly Stack<(string, double)> _stateStack = new Stack<(string, double)>();
 
-        // ---- 资源去重（跨页共享）----
+        // ---- Resource de-duplication (shared across pages) ----
         readonly Dictionary<TtfData, PdfTtfFont> _ttfFonts = new Dictionary<TtfData, PdfTtfFont>();
         /// <summary>
         /// These fonts are keyed by base font name and shared by all pages; their objects are
@@ -73,7 +73,7 @@ namespace Docxpdf.Pdf {
         /// </summary>
         readonly Dictionary<string, (string Res, int Obj)> _gstates = new Dictionary<string, (string, int)>();
 
-        // ---- 导航 ----
+        // ---- Navigation ----
         readonly List<int> _pageObjs = new List<int>();
         readonly Dictionary<string, string> _dests = new Dictionary<string, string>(StringComparer.Ordinal); // name -> "[p /XYZ ...]"
         /// <summary>
@@ -83,13 +83,13 @@ namespace Docxpdf.Pdf {
         readonly List<string> _destOrder = new List<string>();
         readonly List<(string Title, string Dest, int Level)> _outline = new List<(string, string, int)>();
 
-        // ---- 构造 / 关闭 ----
+        // ---- Construction / closing ----
 
         public PdfCanvas(Stream output) {
             if (output == null) throw new ArgumentNullException(nameof(output));
             _w = new PdfObjWriter(output);
             _w.Raw("%PDF-1.4\n");
-            // 二进制注释（很多工具依赖它判定文件是二进制）
+            // Binary comment (many tools rely on it to tell that the file is binary)
             _w.Raw(new byte[] { 0x25, 0xE2, 0xE3, 0xCF, 0xD3, 0x0A });      //  %<binary>↵
             _catalogObj = _w.Alloc();
             _pagesObj = _w.Alloc();
@@ -113,33 +113,33 @@ namespace Docxpdf.Pdf {
         void Emit(string s) { _code.Append(s).Append('\n'); }
 
         // ============================================================
-        //   元数据
+        //   Metadata
         // ============================================================
 
         public void SetTitle(string title) { _title = title ?? ""; }
         public void SetAuthor(string author) { _author = author ?? ""; }
         public void SetCreator(string creator) { _creator = creator ?? ""; }
 
-        /// <summary>当前页尺寸；会写进即将输出的这一页。</summary>
+        /// <summary>Current page size; written into the page about to be output.</summary>
         public void SetPageSize(double width, double height) { _pageW = width; _pageH = height; }
 
         // ============================================================
-        //   页面
+        //   Pages
         // ============================================================
 
-        /// <summary>结束当前页并开始新页。</summary>
+        /// <summary>Ends the current page and starts a new one.</summary>
         public void ShowPage() {
-            // 平衡任何未配平的 q
+            // Balance any unbalanced q
             while (_qDepth > 0) { Emit("Q"); _qDepth--; }
 
-            // 1) 内容流
+            // 1) Content stream
             int contentId = _w.Alloc();
             // The content is built as text where each char stands for one byte; code page 28591
             // maps U+0000 to U+00FF onto the same byte values.
             byte[] code = Encoding.Latin1.GetBytes(_code.ToString());
             _w.Stream(contentId, "", code, true);
 
-            // 2) 页对象
+            // 2) Page object
             var page = new StringBuilder();
             // A resource kind with no entries is left out of the page's /Resources.
             void WriteRes(string key, SortedDictionary<string, int> entries) {
@@ -174,19 +174,19 @@ namespace Docxpdf.Pdf {
         }
 
         // ============================================================
-        //   保存
+        //   Saving
         // ============================================================
 
-        /// <summary>写出所有待写对象，并完成整个 PDF。</summary>
+        /// <summary>Writes all pending objects and completes the PDF.</summary>
         public void Save() {
             // Save runs only once, so a second call writes nothing.
             if (_saved) return;
             _saved = true;
 
-            // 空白文档（一页都没画过）也要输出一页，保证产物可用
+            // A blank document (no page drawn at all) still gets one page, so the output is usable
             if (_code.Length > 0 || _pageDirty || _pgAnnots.Count > 0 || _pageObjs.Count == 0) ShowPage();
 
-            // 资源对象（放在最后、页之后）
+            // Resource objects (last, after the pages)
             foreach (PdfTtfFont tf in _ttfFonts.Values) tf.Write(_w);
             foreach (var kv in _stdFonts) {
                 // Symbol and ZapfDingbats keep their built-in encoding, and only the other
@@ -198,17 +198,17 @@ namespace Docxpdf.Pdf {
             }
             foreach (var (im, obj) in _imageOrder) PdfImages.Write(_w, obj, im);
 
-            // Pages 树（一层）
+            // Pages tree (one level)
             var pages = new StringBuilder("<< /Type /Pages /Kids [");
             // The tree has one level, so /Count equals the number of kids.
             foreach (int p in _pageObjs) pages.Append(' ').Append(p).Append(" 0 R");
             pages.Append(" ] /Count ").Append(_pageObjs.Count).Append(" >>");
             _w.Obj(_pagesObj, pages.ToString());
 
-            // 大纲
+            // Outline
             int outlinesObj = WriteOutlines();
 
-            // 命名目的地（Catalog 的 /Dests 字典，直接内嵌）
+            // Named destinations (the Catalog's /Dests dictionary, inlined)
             var cat = new StringBuilder("<< /Type /Catalog /Pages ").Append(_pagesObj).Append(" 0 R");
             if (_destOrder.Count > 0) {
                 cat.Append(" /Dests <<");
@@ -220,7 +220,7 @@ namespace Docxpdf.Pdf {
             cat.Append(" >>");
             _w.Obj(_catalogObj, cat.ToString());
 
-            // 文档信息
+            // Document information
             var info = new StringBuilder("<< /Producer (Docxpdf)");
             if (_title.Length > 0) info.Append(" /Title ").Append(PdfFmt.Text(_title));
             if (_author.Length > 0) info.Append(" /Author ").Append(PdfFmt.Text(_author));
@@ -231,15 +231,15 @@ namespace Docxpdf.Pdf {
             _w.Finish(_catalogObj, _infoObj, _w.ContentId());
         }
 
-        /// <summary>释放资源（底层流由调用者管理）。</summary>
-        public void Dispose() { /* 流由调用者管理 */ }
+        /// <summary>Releases resources (the caller manages the underlying stream).</summary>
+        public void Dispose() { /* the caller manages the stream */ }
 
         // =====================================================================
-        //   绘图类部分（图形 / 字体 / 图片 / 导航）
+        //   Drawing (graphics / fonts / images / navigation)
         // =====================================================================
 
         // ============================================================
-        //   图形状态与变换
+        //   Graphics state and transforms
         // ============================================================
 
         public void SaveState() { Emit("q"); _qDepth++; _stateStack.Push((_fontName, _fontSize)); }
@@ -257,7 +257,7 @@ namespace Docxpdf.Pdf {
         /// </summary>
         public void Translate(double dx, double dy) => Emit("1 0 0 1 " + PdfFmt.N(dx) + " " + PdfFmt.N(dy) + " cm");
 
-        /// <summary>绕原点逆时针旋转 <paramref name="deg"/> 度。</summary>
+        /// <summary>Rotates counter-clockwise about the origin by <paramref name="deg"/> degrees.</summary>
         public void Rotate(double deg) {
             // For 90 degrees, c is about 0 and s is 1, which gives "0 1 -1 0 0 0 cm" and maps
             // (1,0) to (0,1).
@@ -271,7 +271,7 @@ namespace Docxpdf.Pdf {
             => Emit(PdfFmt.N(a) + " " + PdfFmt.N(b) + " " + PdfFmt.N(c) + " " + PdfFmt.N(d) + " " + PdfFmt.N(e) + " " + PdfFmt.N(f) + " cm");
 
         // ============================================================
-        //   颜色
+        //   Colours
         // ============================================================
 
         static string Rgb(string hex) {
@@ -300,18 +300,18 @@ namespace Docxpdf.Pdf {
             Emit("/" + gs.Res + " gs");
         }
 
-        /// <summary>填充透明度（Alpha 常量）。</summary>
+        /// <summary>Fill opacity (constant alpha).</summary>
         public void SetFillAlpha(double alpha) => Alpha("ca", alpha);
-        /// <summary>描边透明度（Alpha 常量）。</summary>
+        /// <summary>Stroke opacity (constant alpha).</summary>
         public void SetStrokeAlpha(double alpha) => Alpha("CA", alpha);
 
         // ============================================================
-        //   线型
+        //   Line style
         // ============================================================
 
         public void SetLineWidth(double w) => Emit(PdfFmt.N(w) + " w");
 
-        /// <summary>虚线：传入 null 或空数组恢复实线。</summary>
+        /// <summary>Dash pattern: null or an empty array restores a solid line.</summary>
         public void SetDash(double[] pattern = null, double phase = 0) {
             // A null, empty, negative, NaN or all-zero pattern (e.g. [0,0]) gives a solid line,
             // and a negative phase becomes 0.
@@ -327,14 +327,14 @@ namespace Docxpdf.Pdf {
 
         public void SetDash(double on, double off) => SetDash(new[] { on, off });
 
-        /// <summary>端点样式：0=butt，1=round，2=square。</summary>
+        /// <summary>Line cap style: 0=butt, 1=round, 2=square.</summary>
         public void SetLineCap(int cap) => Emit(Math.Max(0, Math.Min(2, cap)) + " J");
 
-        /// <summary>拐点样式：0=miter，1=round，2=bevel。</summary>
+        /// <summary>Line join style: 0=miter, 1=round, 2=bevel.</summary>
         public void SetLineJoin(int join) => Emit(Math.Max(0, Math.Min(2, join)) + " j");
 
         // ============================================================
-        //   路径
+        //   Paths
         // ============================================================
 
         public PdfPath BeginPath() => new PdfPath();
@@ -343,16 +343,16 @@ namespace Docxpdf.Pdf {
             if (stroke && fill) return evenOdd ? "B*" : "B";
             if (fill) return evenOdd ? "f*" : "f";
             // "n" ends the path without painting it.
-            return stroke ? "S" : "n";  // 两者皆否：无绘制
+            return stroke ? "S" : "n";  // neither: no painting
         }
 
-        /// <summary>绘制一条路径。</summary>
+        /// <summary>Draws a path.</summary>
         public void DrawPath(PdfPath path, bool stroke = true, bool fill = false, bool evenOdd = true) {
             if (path == null || path.IsEmpty) return;
             Emit(path.Code + " " + PathOp(stroke, fill, evenOdd));
         }
 
-        /// <summary>以路径作为裁剪区（之后的绘制被限制在其内）。</summary>
+        /// <summary>Makes the path the clipping region (later drawing stays inside it).</summary>
         public void ClipPath(PdfPath path, bool evenOdd = true) {
             // An empty path clips to a zero-area rectangle, so later drawing is hidden rather than
             // left unclipped.
@@ -369,7 +369,7 @@ namespace Docxpdf.Pdf {
         public void Rect(double x, double y, double w, double h, bool stroke = true, bool fill = false)
             => Emit(PdfFmt.N(x) + " " + PdfFmt.N(y) + " " + PdfFmt.N(w) + " " + PdfFmt.N(h) + " re " + PathOp(stroke, fill, true));
 
-        /// <summary>椭圆，(x1,y1)-(x2,y2) 为外接矩形。</summary>
+        /// <summary>Ellipse whose bounding rectangle is (x1,y1)-(x2,y2).</summary>
         public void Ellipse(double x1, double y1, double x2, double y2, bool stroke = true, bool fill = false) {
             var p = new PdfPath();
             p.Ellipse(x1, y1, x2 - x1, y2 - y1);
@@ -388,7 +388,8 @@ namespace Docxpdf.Pdf {
             DrawPath(p, stroke, fill);
         }
 
-        /// <summary>饼块：圆心 (cx,cy)、半径 r、起始角与跨度（度，逆时针为正）。</summary>
+        /// <summary>Pie slice: centre (cx,cy), radius r, start angle and extent (degrees,
+        /// counter-clockwise positive).</summary>
         public void Wedge(double cx, double cy, double r, double startDeg, double extentDeg,
             bool stroke = true, bool fill = true) {
             var p = new PdfPath();
@@ -400,7 +401,7 @@ namespace Docxpdf.Pdf {
             DrawPath(p, stroke, fill);
         }
 
-        /// <summary>线性渐变。</summary>
+        /// <summary>Linear gradient.</summary>
         public void LinearGradient(double x0, double y0, double x1, double y1,
             IList<string> colors, IList<double> positions, bool extend = true) {
             // sh paints the whole current clip area, so callers must clip to the shape first.
@@ -408,7 +409,7 @@ namespace Docxpdf.Pdf {
                 + PdfFmt.N(x1) + " " + PdfFmt.N(y1) + "]", colors, positions, extend);
         }
 
-        /// <summary>径向渐变。</summary>
+        /// <summary>Radial gradient.</summary>
         public void RadialGradient(double cx, double cy, double r,
             IList<string> colors, IList<double> positions, bool extend = true) {
             // The start circle has radius 0 at the centre and the end circle has radius r.
@@ -431,11 +432,12 @@ namespace Docxpdf.Pdf {
             Emit("/" + name + " sh");
         }
 
-        // 指数插值函数（N=1）；相邻颜色两两一段
+        // Exponential interpolation functions (N=1); one segment per pair of adjacent colours
         static string Exp(string c0, string c1)
             => "<< /FunctionType 2 /Domain [0 1] /C0 [" + Rgb(c0) + "] /C1 [" + Rgb(c1) + "] /N 1 >>";
 
-        // 单色或首尾两色用一个 Type 2，其余用 Type 3 拼接相邻两两的 Type 2
+        // One colour or two end colours use a single Type 2; more colours use a Type 3 that
+        // stitches the Type 2 of each adjacent pair
         static string GradientFunction(IList<string> colors, IList<double> positions) {
             // A positions list whose length differs from colours is dropped, and the stops are
             // then spaced evenly.
@@ -471,7 +473,7 @@ namespace Docxpdf.Pdf {
         }
 
         // ============================================================
-        //   文本
+        //   Text
         // ============================================================
 
         public void SetFont(string fontName, double size) { _fontName = fontName ?? "Helvetica"; _fontSize = size; }
@@ -487,7 +489,8 @@ namespace Docxpdf.Pdf {
             return f.Res;
         }
 
-        /// <summary>以基线左端 (x,y) 起绘制；<paramref name="charSpace"/> 为字符间距（Tc）。</summary>
+        /// <summary>Draws from the baseline's left end at (x,y); <paramref name="charSpace"/> is the
+        /// character spacing (Tc).</summary>
         public void DrawString(double x, double y, string text, double charSpace = 0) {
             if (string.IsNullOrEmpty(text)) return;
             // A font name that is not registered falls back to Helvetica.
@@ -511,7 +514,8 @@ namespace Docxpdf.Pdf {
                 sb.Append('/').Append(tf.ResName).Append(' ').Append(sz).Append(" Tf ");
                 sb.Append(tf.Encode(text)).Append(" Tj");
             } else {
-                // 标准 14 字体：按字形切分（其余字符用 Symbol / ZapfDingbats），每段单独 Tf + Tj；WinAnsi 编码
+                // Standard 14 fonts: split by glyph (other characters use Symbol / ZapfDingbats),
+                // each run with its own Tf + Tj; WinAnsi encoding
                 foreach (var (which, bytes) in StandardFont.Runs(text)) {
                     string baseName;
                     switch (which) {
@@ -530,17 +534,17 @@ namespace Docxpdf.Pdf {
             Emit(sb.ToString());
         }
 
-        /// <summary>指定字体下的字符串宽度（pt）。</summary>
+        /// <summary>Width of a string in the given font (pt).</summary>
         public double StringWidth(string text, string fontName, double size)
             => FontRegistry.StringWidth(text, fontName, size);
 
         // ============================================================
-        //   图片
+        //   Images
         // ============================================================
 
         public void DrawImage(RasterImage image, double x, double y, double w, double h) {
             if (image == null) return;
-            object key = image.SourceKey;  // 同一文件（如重复的页眉 Logo）共用一个 XObject
+            object key = image.SourceKey;  // the same file (a logo in each header) shares one XObject
             // Only the first image seen with a given key is written, and later images with the
             // same key reuse it.
             if (!_images.TryGetValue(key, out var xo)) {
@@ -549,7 +553,7 @@ namespace Docxpdf.Pdf {
             }
             _pgXObjects[xo.Res] = xo.Obj;
 
-            // 裁剪：缩小可见区域，不挤压图像
+            // Cropping: shrink the visible area, without squeezing the image
             double cl = image.CropLeft, ct = image.CropTop, cr = image.CropRight, cb = image.CropBottom;
             // The crops are fractions of the full image. For example, w=100 with 0.1 cropped from
             // each side gives vw=0.8, fullW=125 and ox=x-12.5, and the clip keeps the visible 100
@@ -572,22 +576,23 @@ namespace Docxpdf.Pdf {
         }
 
         // ============================================================
-        //   导航：目的地 / 大纲 / 链接
+        //   Navigation: destinations / outline / links
         // ============================================================
 
-        /// <summary>记录一个命名目的地（当前页，/XYZ 定位）。</summary>
+        /// <summary>Records a named destination (current page, /XYZ position).</summary>
         public void BookmarkPage(string name, double left, double top) {
             if (name == null) return;
             if (!_dests.ContainsKey(name)) _destOrder.Add(name);
             // Marking the page means Save writes it even with no content, so the destination
             // points at a page that exists.
-            _pageDirty = true;                             // 目的地本身就让这一页值得输出
+            _pageDirty = true;                             // a destination alone makes this page worth writing
             _dests[name] = "[" + _curPageObj + " 0 R /XYZ " + PdfFmt.N(left) + " "
                 + PdfFmt.N(top) + " 0]";
         }
 
-        /// <summary>追加一个大纲条目——<c>level</c> 为该条目所在整数等级，从 0 起（即 Word 大纲级别）。
-        /// 规则：(1)小于 0 时取 0；(2)大于当前层级时取当前层级的下一级。</summary>
+        /// <summary>Appends an outline entry; <c>level</c> is its integer level, from 0 (the Word
+        /// outline level). Rules: (1) below 0 becomes 0; (2) deeper than one below the current
+        /// level becomes one below it.</summary>
         public void AddOutlineEntry(string title, string destName, int level) {
             // The first entry always gets level 0, and jumps deeper are cut to one step, so levels
             // 0 then 3 become 0 then 1.
@@ -597,7 +602,8 @@ namespace Docxpdf.Pdf {
             _outline.Add((title ?? "", destName ?? "", level));
         }
 
-        /// <summary>链接矩形。<paramref name="destName"/> 指向 <see cref="BookmarkPage"/> 记录的命名目的地。</summary>
+        /// <summary>Link rectangle. <paramref name="destName"/> names a destination recorded by
+        /// <see cref="BookmarkPage"/>.</summary>
         public void LinkAbsolute(string destName, double x1, double y1, double x2, double y2) {
             // The destination is referenced by name and resolved through the catalog /Dests; the
             // name is not checked here.
@@ -624,7 +630,7 @@ namespace Docxpdf.Pdf {
                + PdfFmt.N(Math.Max(x1, x2)) + " " + PdfFmt.N(Math.Max(y1, y2)) + "]";
 
         // ============================================================
-        //   大纲树（由 AddOutlineEntry 记录的平面序列按 Level 还原层级）
+        //   Outline tree (the flat list recorded by AddOutlineEntry, nested by Level)
         // ============================================================
 
         int WriteOutlines() {
@@ -638,7 +644,7 @@ namespace Docxpdf.Pdf {
             int[] parent = new int[n], prev = new int[n], next = new int[n],
                   first = new int[n], last = new int[n], count = new int[n];
 
-            // 栈上每层最近一个条目下标
+            // index of the latest entry at each level of the stack
             var stack = new List<int>();
             int topFirst = -1, topLast = -1;
             for (int i = 0; i < n; i++) {
@@ -658,7 +664,7 @@ namespace Docxpdf.Pdf {
                     if (topFirst < 0) topFirst = i;
                     topLast = i;
                 }
-                // 沿祖先链累加（包含直接父条目）
+                // summed along the ancestor chain (the direct parent included)
                 foreach (int a in stack) count[a]++;
                 stack.Add(i);
             }
