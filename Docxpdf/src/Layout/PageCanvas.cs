@@ -101,7 +101,7 @@ public sealed class PageCanvas
     {
         if (Footnotes.Count == 0)
             return 0.0;
-        return 12.0 + PyText.Sum(Footnotes.Select(f => f.Height));
+        return Flow.FootnoteSeparator + PyText.Sum(Footnotes.Select(f => f.Height));
     }
 
     public double BottomLimit()

@@ -476,7 +476,7 @@ namespace Docxpdf.Layout
             double h = Sum(ids.Select(n => engine.Ctx.NoteLayout("footnote", n.NoteId, width).Item2));
             // Counts only notes not yet on this page. An extra 12pt is added while the page has no
             // footnotes yet.
-            return h + (engine.Canvas.Footnotes.Count > 0 ? 0.0 : 12.0);
+            return h + (engine.Canvas.Footnotes.Count > 0 ? 0.0 : Flow.FootnoteSeparator);
         }
 
         static void RegisterNote(FlowEngine engine, NoteRef r)
